@@ -1,0 +1,28 @@
+using RPFView.App.ViewModels;
+
+namespace RPFView.App.Services;
+
+public interface IDialogService
+{
+    /// <summary>
+    /// buttons is a params array, so callers may pass none at all.
+    /// </summary>
+    int ShowMessage(string title, string message, MessageKind kind, params string[] buttons);
+    string PromptText(string title, string message, string initialText, Func<string, string> validate = null);
+    string[] OpenFiles(string title, string filter, bool multiselect, string initialDirectory = null);
+    string SaveFile(string title, string filter, string defaultFileName, string initialDirectory = null);
+    string[] PickFolders(string title, bool multiselect, string initialDirectory = null);
+    ExportDialogResult ShowExportOptions(ExportOptionsViewModel viewModel);
+    void ShowKeysDialog(KeysDialogViewModel viewModel);
+    bool ShowSettings(SettingsViewModel viewModel);
+    bool ShowFeedback(FeedbackDialogViewModel viewModel);
+    /// <summary>
+    /// Both the current edition and the result are nullable, so either may be absent.
+    /// </summary>
+    Task<GameEdition?> PickGameAsync(GameEdition? current, string legacyFolder, bool canCancel);
+    void ShowCredits();
+    void ShowHashTool(HashToolViewModel viewModel);
+    void ShowTextureOptimizer(TextureOptimizerViewModel viewModel);
+    bool OrganizeFavorites(FavoritesDialogViewModel viewModel);
+    bool AddFavorite(AddFavoriteDialogViewModel viewModel);
+}

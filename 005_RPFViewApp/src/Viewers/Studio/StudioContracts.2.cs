@@ -1,0 +1,66 @@
+using RPFView.Textures;
+
+namespace RPFView.App.Viewers.Studio;
+
+/// <summary>
+/// Renderers are disposable, so whoever creates one also disposes it.
+/// </summary>
+internal interface IShotRenderer : IDisposable
+{
+    int Concurrency { get; }
+    int Workers { get; }
+    Task<byte[]> RenderAsync(ShotRenderRequest request, CancellationToken ct);
+}
+
+/// <summary>
+/// This interface shares its name with ITextureAuthoring in the TextureEditing namespace. A file
+/// importing both namespaces must qualify which one it means.
+/// </summary>
+internal interface ITextureAuthoring
+{
+    GameTexture Encode(string name, byte[] bgra, int width, int height, TextureEncodeOptions options, CancellationToken ct);
+    GameTexture Convert(GameTexture source, TextureEncodeOptions options, CancellationToken ct);
+    byte[] Build(IReadOnlyList<GameTexture> textures, bool gen9);
+}
+
+internal enum PedShotAngle
+{
+    Front = 0,
+    ThreeQuarter = 1,
+    Side = 2,
+    Back = 3,
+    ThreeQuarterRight = 4,
+}
+
+internal enum PedShotFormat
+{
+    Png = 0,
+    WebP = 1,
+    Jpeg = 2,
+}
+
+internal enum ShotLighting
+{
+    Clothing = 0,
+    Weapon = 1,
+}
+
+internal enum TextureOverrideKind
+{
+    Variation = 0,
+    DictionaryTexture = 1,
+    ImageFile = 2,
+}
+
+internal enum TextureSaveTarget
+{
+    ReplaceExisting = 0,
+    NewDictionary = 1,
+}
+
+internal enum TextureTileKind
+{
+    Variation = 0,
+    Texture = 1,
+    Dictionary = 2,
+}
