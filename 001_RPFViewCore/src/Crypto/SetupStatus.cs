@@ -35,6 +35,8 @@ public enum KeySetupStep
     GameMustRun,
     /// <summary>Reading the running game's memory for the keys.</summary>
     ReadGameMemory,
+    /// <summary>The game's version is not one whose keys can be set up.</summary>
+    UnknownGameVersion,
 }
 
 /// <summary>

@@ -172,8 +172,8 @@ public sealed class GameIndex
 				file.FullName,
 				file.Name,
 				file.Length,
-				isResource: false,
-				isDirectory: false));
+				IsResource: false,
+				IsDirectory: false));
 		}
 
 		// Expand the largest archives first so that one big or slow archive does not finish last.
@@ -283,7 +283,7 @@ public sealed class GameIndex
 			switch (entry)
 			{
 				case RpfDirectoryEntry:
-					list.Add(new IndexedEntry(physicalPath, path, entry.Name, 0, isResource: false, isDirectory: true));
+					list.Add(new IndexedEntry(physicalPath, path, entry.Name, 0, IsResource: false, IsDirectory: true));
 					break;
 				case RpfResourceFileEntry resource:
 					list.Add(new IndexedEntry(
@@ -291,8 +291,8 @@ public sealed class GameIndex
 						path,
 						entry.Name,
 						resource.Size,
-						isResource: true,
-						isDirectory: false));
+						IsResource: true,
+						IsDirectory: false));
 					break;
 				case RpfBinaryFileEntry binary:
 					list.Add(new IndexedEntry(
@@ -300,8 +300,8 @@ public sealed class GameIndex
 						path,
 						entry.Name,
 						binary.Size,
-						isResource: false,
-						isDirectory: false));
+						IsResource: false,
+						IsDirectory: false));
 					// The archive entry is listed first, then its contents, so a parent always
 					// comes before its children.
 					if (binary.IsArchive)

@@ -16,6 +16,12 @@ public sealed class ResourceReader
     /// <summary>Base address of the graphics (GPU-side) data segment in resource pointers.</summary>
     public const ulong GraphicsBase = 0x6000_0000;
 
+    /// <summary>Virtual address of the root structure of an RSC7 or RSC8 resource.</summary>
+    public const ulong VirtualBase = SystemBase;
+
+    /// <summary>Virtual address of the root structure of a GTA IV (RSC5) resource.</summary>
+    public const ulong Gta4Base = SystemBase;
+
     public ResourceReader(ResourceFile file)
     {
         // The reader keeps the file by reference and reads its segment arrays in place.
