@@ -128,7 +128,7 @@ public sealed class AesKeySearchResult
 /// <summary>Keys taken from the disk cache, with the outcome and a message describing it.</summary>
 public sealed class CachedKeysResult
 {
-    internal CachedKeysResult(CachedKeysState state, string message, GtaKeys keys)
+    internal CachedKeysResult(CachedKeysState state, string message, GtaKeys? keys)
     {
         State = state;
         Message = message;
@@ -137,7 +137,7 @@ public sealed class CachedKeysResult
 
     public CachedKeysState State { get; }
     public string Message { get; }
-    public GtaKeys Keys { get; }
+    public GtaKeys? Keys { get; }
 
     public override string ToString() => $"{State}: {Message}";
 }
