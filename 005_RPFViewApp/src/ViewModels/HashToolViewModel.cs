@@ -150,7 +150,7 @@ public sealed partial class HashToolViewModel : ObservableObject
     {
         var set = SelectedSet.Set;
         var paths = _dialogs.OpenFiles("Import names (one name per line)",
-            "Text files (*.txt)|*.txt|All files (*.*)|*.*", allowMultiple: true);
+            "Text files (*.txt)|*.txt|All files (*.*)|*.*", multiselect: true);
         // A cancelled dialog returns null, and an empty array counts as a cancel too, so the set
         // is left untouched.
         if (paths is not { Length: > 0 }) return;

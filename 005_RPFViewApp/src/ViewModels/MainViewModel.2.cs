@@ -105,10 +105,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool ShowPreviewPane
     {
-        get => ajr;
+        get => _showPreviewPane;
         set
         {
-            if (ajr == value) return;
+            if (_showPreviewPane == value) return;
             // Ask before touching the field. If the user keeps the edits, the field stays as it
             // was and the pane remains visible.
             if (!value && !Preview.ConfirmDiscardEdits())
@@ -116,7 +116,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 OnPropertyChanged(nameof(ShowPreviewPane)); // keep the checkbox in sync
                 return;
             }
-            ajr = value;
+            _showPreviewPane = value;
             OnPropertyChanged(nameof(ShowPreviewPane));
             OnShowPreviewPaneChanged(value);
         }
@@ -220,7 +220,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 await keysTask;
             }
-            await NavigateAsync(startPath, toListing: true);
+            IsSearchActive = false;
+            await NavigateAsync(startPath);
         }
 
         // The empty-state card is decided only after the first navigation has had its chance to
@@ -232,16 +233,19 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Nothing was opened, for example when navigation failed before keys were ready, so try
         // the game folder once now that keys are loaded.
         if (CurrentPath == null && ready && GameFolder != null)
-            await NavigateAsync(GameFolder, toListing: true);
+        {
+            IsSearchActive = false;
+            await NavigateAsync(GameFolder);
+        }
 
-        ShowKeyStatus(keysLoaded: true);
+        ShowKeyStatus(force: true);
 
         if (studioModels.Count > 0)
-            RequestDrawableStudio(studioModels, allowExport: false, source: "command line");
+            RequestDrawableStudio(studioModels, addToOpenStudio: false, source: "command line");
 
         // On first run the keys dialog takes the place of the index build. Otherwise the index
         // starts only when keys loaded.
-        if (!_settings.Current.FirstRunCompleted) ShowKeysDialog(firstRun: true);
+        if (!_settings.Current.FirstRunCompleted) ShowKeysDialog(isFirstRun: true);
         else if (ready) StartIndexIfEnabled();
 
         ShowFeedbackNotice = IsFeedbackNoticeDue(_settings.Current, CanSendFeedback);
@@ -262,7 +266,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         GameEdition? picked;
         try
         {
-            picked = await _dialogs.PickGameAsync(folderFallback: _settings.Current.GameFolder);
+            picked = await _dialogs.PickGameAsync(null, _settings.Current.GameFolder, canCancel: false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
@@ -454,7 +458,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // Navigation is not awaited. Activating the folder that is already listed does
             // nothing.
-            NavigateAsync(node.VirtualPath, toListing: true);
+            IsSearchActive = false;
+            _ = NavigateAsync(node.VirtualPath);
         }
     }
 

@@ -105,10 +105,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // This is a counter, not a flag, so overlapping refreshes keep the indicator on until the
         // last one ends. The decrement sits in finally so a failing refresh can't leave it stuck.
         _treeRefreshDepth++;
+        OnPropertyChanged(nameof(IsRefreshingTree));
         try { await refresh().ConfigureAwait(true); }
         finally
         {
             _treeRefreshDepth--;
+            OnPropertyChanged(nameof(IsRefreshingTree));
         }
 
         // The refresh may have been kicked off before a place was chosen; reconcile now so
@@ -124,6 +126,26 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private Task RefreshTreeUnderAsync(string archiveFilePath)
     {
         return RunTreeRefreshAsync(() => RefreshTreeUnderCoreAsync(archiveFilePath));
+    }
+
+    /// <summary>
+    /// Refreshes each loaded node that is the archive or lies inside it, descending only through
+    /// loaded nodes on the way to it.
+    /// </summary>
+    private async Task RefreshTreeUnderCoreAsync(string archiveFilePath)
+    {
+        async Task VisitAsync(IEnumerable<TreeNodeViewModel> nodes)
+        {
+            // A snapshot, since a refresh may replace the children being walked.
+            foreach (var node in nodes.Where(n => !n.IsPlaceholder).ToList())
+            {
+                if (VirtualPaths.IsUnder(node.VirtualPath, archiveFilePath))
+                    await node.RefreshAsync().ConfigureAwait(true);
+                else if (node.IsLoaded && VirtualPaths.IsUnder(archiveFilePath, node.VirtualPath))
+                    await VisitAsync(node.Children).ConfigureAwait(true);
+            }
+        }
+        await VisitAsync(RootNodes).ConfigureAwait(true);
     }
 
     /// <summary>Navigates to a folder, or to a file (selecting it, or opening its contents).</summary>
@@ -484,7 +506,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (GameFolder is { } game)
             await NavigateAsync(game).ConfigureAwait(true);
         else
-            ShowKeysDialog(quiet: false);
+            ShowKeysDialog(isFirstRun: false);
     }
 
     [RelayCommand]
@@ -581,7 +603,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         else if (FileTypes.IsDrawableModel(item.Name) && SupportsDrawableStudio)
         {
             // Double-clicking a model opens it in the studio.
-            RequestDrawableStudio(new[] { item.VirtualPath }, addToExisting: false, via: "open item");
+            RequestDrawableStudio(new[] { item.VirtualPath }, addToOpenStudio: false, source: "open item");
         }
         else if (!ShowPreviewPane)
         {
@@ -664,15 +686,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (location.IsArchive)
         {
-            // PC and XBOX both display as "encrypted", and any value not listed here displays as
+            // RDR2 and GTA IV both display as "encrypted", and any value not listed here displays as
             // unencrypted.
             string encryption = location.ArchiveEncryption switch
             {
-                RpfEncryption.NG => "NG-encrypted",
-                RpfEncryption.AES => "AES-encrypted",
-                RpfEncryption.OPEN => "OPEN",
-                RpfEncryption.PC => "encrypted",
-                RpfEncryption.XBOX => "encrypted",
+                RpfEncryption.Ng => "NG-encrypted",
+                RpfEncryption.Aes => "AES-encrypted",
+                RpfEncryption.Open => "OPEN",
+                RpfEncryption.Rdr2 => "encrypted",
+                RpfEncryption.Gta4 => "encrypted",
                 _ => "unencrypted"
             };
             LocationStatus = location.IsReadOnly

@@ -61,6 +61,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         Preview.Reset();
         _sessions.ArchiveChanged -= OnArchiveChanged;
         Keys.KeysChanged -= OnKeysChanged;
+        Index.IndexReady -= OnIndexReady;
+        UserMilestones.Changed -= OnMilestonesChanged;
         _editAccess.EditModeChanged -= OnEditModeChanged;
         _editAccess.ModsCopyCreated -= OnModsCopyCreated;
         _services.ViewerHost.TextureDictionarySaved -= OnTextureDictionarySaved;
@@ -372,7 +374,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         try
         {
             // The source scan touches the file system, so it runs off the UI thread.
-            conflicts = await Task.Run(() => ArchiveSessionManager.FindExistingSourceNames(paths, target));
+            conflicts = await Task.Run(() => _sessions.FindExistingNames(target, names));
         }
         catch (Exception ex) // e.g. an inaccessible folder picked
         {
@@ -404,13 +406,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // When importing into a named subfolder, that folder is selected afterwards instead of the
         // imported names.
         _pendingSelection = targetFolderName is not null ? [targetFolderName] : names;
-        ArchiveSessionManager.ImportResult? result = null;
+        ImportResult? result = null;
         var undo = new EditUndoInfo(
             names.Count == 1 ? $"import of '{names[0]}'" : $"import of {CountItems(names.Count)}",
             current,
             targetFolderName is not null ? [targetFolderName] : []);
         // The result is assigned inside the lambda and stays null if the edit did not complete.
-        if (!await RunEditAsync("Import", async () => result = await _sessions.ImportAsync(target, paths, overwrite, default, undo))
+        if (!await RunEditAsync("Import", async () => result = await _sessions.ImportAsync(target, paths, overwrite, undo: undo))
             || result is null)
             return;
 
@@ -561,7 +563,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         int deleted = 0;
         var undo = new EditUndoInfo(names.Count == 1 ? $"delete of '{names[0]}'" : $"delete of {CountItems(names.Count)}",
             current, names);
-        if (await RunEditAsync("Delete", async () => deleted = await _sessions.DeleteAsync(current, names, default, undo)))
+        if (await RunEditAsync("Delete", async () => deleted = await _sessions.DeleteAsync(names.Select(n => VirtualPaths.Combine(current, n)).ToList(), default, undo)))
         {
             SetStatus($"Deleted {deleted} item(s) (pending until saved).");
             // The count comes from what the session reports as deleted, which may differ from the

@@ -585,7 +585,7 @@ namespace RPFView.App.ViewModels
             _settings.Current.LastArchiveFolder = Path.GetDirectoryName(path);
             // If creation fails, the method returns before edit mode is switched on or anything is
             // navigated to.
-            try { await _sessions.CreateNewArchiveAsync(path); }
+            try { await _sessions.CreateNewArchiveAsync(path, overwrite: true); }
             catch (Exception ex)
             {
                 AppLog.Warn("Creating '" + path + "' failed.", ex);

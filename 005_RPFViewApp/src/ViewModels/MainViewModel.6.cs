@@ -5,9 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RPFView.App.Services;
 using RPFView.App.Viewers;
-using RPFView.App.Viewers.Models;
 using RPFView.App.Viewers.Thumbnails;
-using RPFView.Textures.Textures;
 
 namespace RPFView.App.ViewModels;
 
@@ -74,7 +72,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         var vm = new KeysDialogViewModel(Keys, _settings, _dialogs, isFirstRun);
         _dialogs.ShowKeysDialog(vm);
-        ShowKeyStatus();
+        ShowKeyStatus(force: true);
         if (vm.GameFolderChanged)
         {
             // Not awaited, so the setup state below is updated before the folder change finishes.
@@ -143,7 +141,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (vm.UpdateChannelChanged && Updates.CanCheck)
         {
             AppLog.Info($"Update channel changed to {UpdateChannels.DisplayName(Updates.Channel)}.");
-            Updates.CheckAsync(silent: true);
+            _ = Updates.CheckAsync(manual: false);
         }
 
         // A folder change takes precedence over a key-folder change. Keys are reloaded from the
@@ -231,6 +229,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsGtaVGame));
         OnPropertyChanged(nameof(SupportsThumbnails));
         OnPropertyChanged(nameof(SupportsWeaponThumbnails));
+        OnPropertyChanged(nameof(SupportsDrawableStudio));
+        OnPropertyChanged(nameof(GuideTips));
+        OnPropertyChanged(nameof(CanOptimizeSelection));
+        OnPropertyChanged(nameof(IsModelSelected));
         OpenAllClothingStudioCommand.NotifyCanExecuteChanged();
         OpenWeaponStudioCommand.NotifyCanExecuteChanged();
         OpenWeaponThumbnailsCommand.NotifyCanExecuteChanged();
@@ -566,7 +568,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // The log folder is created first so Explorer always has a folder to open.
         Directory.CreateDirectory(AppLog.Folder);
-        OpenInExplorer(AppLog.Folder);
+        OpenInExplorer(AppLog.Folder, select: false);
     }
 
     public bool CanSendFeedback => _services.Feedback.IsAvailable;
@@ -626,7 +628,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             "A modern archive manager for GTA V Legacy, GTA V Enhanced, GTA IV (with The Lost and Damned and The Ballad of Gay Tony) and Red Dead Redemption 2 (PC): archives, textures, models, maps and game data.\n\n" +
             "Edit archives and textures, try clothing in Drawable Studio, see every weapon in Weapon Studio, and make images of clothing and weapons with the Thumbnail Generator.\n\n" +
             "RPFView works with your own copy of the game: no game files are included. The GTA V keys are worked out from your game and the GTA IV key is read from GTAIV.exe; the Red Dead Redemption 2 keys are included in a form that only your copy of the game can unlock.\n\n" +
-            "Help → Credits & sources lists the projects RPFView builds on. Not affiliated with Rockstar Games or Take-Two.");
+            "Help → Credits & sources lists the projects RPFView builds on. Not affiliated with Rockstar Games or Take-Two.",
+            MessageKind.Info);
     }
 
     [RelayCommand]

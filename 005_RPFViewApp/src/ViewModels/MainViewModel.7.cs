@@ -52,7 +52,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (result is null)
         {
             SetStatus("Checking for updates…", isError: false);
-            result = await _services.Updates.CheckAsync(userInitiated: true)
+            result = await _services.Updates.CheckAsync(manual: true)
                                             .ConfigureAwait(true);
         }
         switch (result.Outcome)
@@ -84,7 +84,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             case UpdateCheckOutcome.Failed:
                 SetStatus("The update check failed.", isError: true);
-                UsageStatistics.ErrorShown("update_check", reason: "check_failed");
+                UsageStatistics.ErrorShown("update_check", category: "check_failed");
                 _dialogs.ShowMessage("Check for updates", result.Message, MessageKind.Error, "OK");
                 break;
 

@@ -30,7 +30,7 @@ public sealed partial class MainViewModel
             return;
         }
 
-        await NavigateAsync(path, null, recordHistory: true).ConfigureAwait(true);
+        await NavigateAsync(path, null, addToHistory: true).ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -134,7 +134,7 @@ public sealed partial class MainViewModel
         // A folder may hold anything, so any directory in the selection turns on all three
         // conversion toggles.
         var options = new ExportOptionsViewModel(_dialogs, _settings.Current,
-            selectionDescription: items.Count == 1 ? items[0].Name : $"{items.Count} items",
+            summary: items.Count == 1 ? items[0].Name : $"{items.Count} items",
             hasTextures: hasFolder || items.Any(i => FileTypes.IsTextureDictionary(i.Name)),
             hasModels: hasFolder || items.Any(i => FileTypes.IsModel(i.Name)),
             hasMeta: hasFolder || items.Any(i => FileTypes.IsMetaCandidate(i.Name)));
@@ -186,7 +186,7 @@ public sealed partial class MainViewModel
                 }
                 // Only set when collisions were found. Otherwise the conflict mode passed in is
                 // used unchanged.
-                options = options with { Conflicts = answer == 0 ? ExportConflictMode.Replace : ExportConflictMode.Skip };
+                options = options with { Conflicts = answer == 0 ? ExportConflictMode.Overwrite : ExportConflictMode.Skip };
             }
 
             var summary = await Tasks.RunAsync(options.Convert ? "Exporting (converted)" : "Exporting",
@@ -271,7 +271,7 @@ public sealed partial class MainViewModel
         }
         // Directory and File rows are passed back as their virtual paths, with no size limit and
         // no extraction.
-        if (rows.All(r => r.Info.Kind is ItemKind.Directory or ItemKind.File))
+        if (rows.All(r => r.Info.Kind is ItemKind.DiskFolder or ItemKind.DiskFile))
         {
             return rows.Select(r => r.VirtualPath).ToList();
         }

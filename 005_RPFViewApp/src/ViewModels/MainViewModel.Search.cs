@@ -15,21 +15,21 @@ namespace RPFView.App.ViewModels;
 public sealed partial class MainViewModel
 {
     /// <summary>The search box text — a whole-game name search over the index.</summary>
-    public string SearchText { get => ajt; set => SetProperty(ref ajt, value); }
+    public string SearchText { get => _searchText; set => SetProperty(ref _searchText, value); }
 
     /// <summary>True while the search results are shown.</summary>
-    public bool IsSearchActive { get => akp; set => SetProperty(ref akp, value); }
+    public bool IsSearchActive { get => _isSearchActive; set => SetProperty(ref _isSearchActive, value); }
 
     /// <summary>
     /// Reset only by the search that still owns the current cancellation source, or by CloseSearch.
     /// </summary>
-    public bool IsSearching { get => akq; private set => SetProperty(ref akq, value); }
+    public bool IsSearching { get => _isSearching; private set => SetProperty(ref _isSearching, value); }
 
     /// <summary>Status text under the box (count, warnings for a missing or still-building index).</summary>
-    public string SearchStatus { get => akr; private set => SetProperty(ref akr, value); }
+    public string SearchStatus { get => _searchStatus; private set => SetProperty(ref _searchStatus, value); }
 
     /// <summary>The result rows, assigned from the search result.</summary>
-    public ObservableCollection<SearchResultItem> SearchResultItems { get => aju; private set => SetProperty(ref aju, value); }
+    public ObservableCollection<SearchResultItem> SearchResultItems { get => _searchResultItems; private set => SetProperty(ref _searchResultItems, value); }
 
     /// <summary>Runs the search over the index.</summary>
     [RelayCommand]
@@ -141,7 +141,7 @@ public sealed partial class MainViewModel
         }
         // Only the search view is left. Navigation then records history like any other open.
         IsSearchActive = false;
-        await NavigateAsync(item.VirtualPath, null, recordHistory: true).ConfigureAwait(true);
+        await NavigateAsync(item.VirtualPath, null, addToHistory: true).ConfigureAwait(true);
     }
 
     #region Drawable Studio
@@ -306,8 +306,8 @@ public sealed partial class MainViewModel
             SetStatus("Select a model (.ydr, .ydd or .yft) to open it in Drawable Studio.", isError: true);
             return;
         }
-        // add: false replaces the studio's scene. AddToDrawableStudio appends instead.
-        RequestDrawableStudio(paths, add: false, source: "selection");
+        // addToOpenStudio: false replaces the studio's scene. AddToDrawableStudio appends instead.
+        RequestDrawableStudio(paths, addToOpenStudio: false, source: "selection");
     }
 
     /// <summary>"Add to Studio" on a model with a studio open.</summary>
@@ -321,7 +321,7 @@ public sealed partial class MainViewModel
         // Does nothing when no model is found, with no status message.
         if (paths.Count > 0)
         {
-            RequestDrawableStudio(paths, add: true, source: "add to open studio");
+            RequestDrawableStudio(paths, addToOpenStudio: true, source: "add to open studio");
         }
     }
     #endregion

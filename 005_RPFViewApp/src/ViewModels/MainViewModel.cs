@@ -1,12 +1,7 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RPFView.Core.Game;
-using RPFView.Core.Operations;
 using RPFView.Models;
-using RPFView.Models.Resources.Meta;
-using RPFView.Models.Resources.Ytd;
-using RPFView.Models.Rpf;
 using RPFView.App.Services;
 using RPFView.App.Viewers;
 
@@ -30,6 +25,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private IReadOnlyList<EntryItemViewModel> _selectedItems = Array.Empty<EntryItemViewModel>();
     private bool _initialized;
     private bool _startupNavigationDone;
+    private bool _showPreviewPane;
+    private string _searchText = "";
+    private bool _isSearchActive;
+    private bool _isSearching;
+    private string _searchStatus = "";
+    private ObservableCollection<SearchResultItem> _searchResultItems = new();
 
     public ObservableCollection<TreeNodeViewModel> RootNodes { get; } = new();
     public ObservableCollection<BreadcrumbItem> Breadcrumbs { get; } = new();

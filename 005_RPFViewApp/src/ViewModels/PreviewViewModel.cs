@@ -89,7 +89,7 @@ public sealed partial class PreviewViewModel : ObservableObject
     /// <summary>
     /// Requires a host, a non-empty path, and a model that is neither IsGta4 nor Swf.
     /// </summary>
-    public bool CanOpenInDrawableStudio => Host is not null && Content is ModelPreviewContent { VirtualPath: { Length: > 0 } path, Model: { IsGta4: false, Type: not ModelFileType.Swf } model };
+    public bool CanOpenInDrawableStudio => Host is not null && Content is ModelPreviewContent { VirtualPath: { Length: > 0 } path, Model: { IsGta4: false, Type: not ModelFileType.Bounds } model };
 
     /// <summary>Asks the owner to restage <see cref="CurrentPath"/> as a session and show it in the Drawable Model Studio tab.</summary>
     public event EventHandler<string>? OpenInDrawableStudioRequested;

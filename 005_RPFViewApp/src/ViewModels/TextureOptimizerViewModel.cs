@@ -552,7 +552,7 @@ public sealed partial class TextureOptimizerViewModel : ObservableObject
         {
             row.State = TextureOptimizerRowState.ToOptimize;
             row.After = "about " + TextureOptimizer.FormatMiB(plan.OptimizedPhysicalSize);
-            var rewritten = resized.Count(t => t.Method == TextureShrinkMethod.Rewrite);
+            var rewritten = resized.Count(t => t.Method == TextureShrinkMethod.Resample);
             // Textures with method None are counted as kept even when the file is being optimized.
             var smaller = plan.Textures.Count(t => t.Method == TextureShrinkMethod.None);
             row.Status = rewritten == 0 ? "Smaller mip levels are kept as they are."

@@ -210,7 +210,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject {
 
     private static TreeNodeKind KindOf(ItemInfo item)
         => item.IsArchive ? TreeNodeKind.Archive
-            : item.Kind == ItemKind.Folder ? TreeNodeKind.DiskFolder
+            : item.Kind == ItemKind.DiskFolder ? TreeNodeKind.DiskFolder
             : TreeNodeKind.ArchiveFolder;
 
     /// <summary>
@@ -226,7 +226,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject {
     /// </summary>
     internal static string DescribeError(Exception ex) => ex switch {
         RPFView.Core.Archives.RpfKeysRequiredException krk
-            when krk.Encryption == RPFView.Core.Archives.RpfEncryption.Rsa =>
+            when krk.Encryption == RPFView.Core.Archives.RpfEncryption.Rdr2 =>
             "Encrypted archive – Red Dead Redemption 2 keys are required (Tools → Game folder & keys…).",
         RPFView.Core.Archives.RpfKeysRequiredException krk
             when krk.Encryption == RPFView.Core.Archives.RpfEncryption.Gta4 =>

@@ -38,6 +38,15 @@ public sealed class DialogService : IDialogService
     public int ShowMessage(string title, string message, MessageKind kind, params string[] buttons) =>
         MessageDialog.Show(Owner, title, message, kind, buttons);
 
+    public bool Confirm(string title, string message, string confirmText, string cancelText,
+        MessageKind kind = MessageKind.Question) =>
+        ShowMessage(title, message, kind, confirmText, cancelText) == 0;
+
+    public void ShowError(string title, string message) => ShowMessage(title, message, MessageKind.Error, "OK");
+
+    public string PickFolder(string title, string initialDirectory = null) =>
+        PickFolders(title, false, initialDirectory)?.FirstOrDefault();
+
     public string PromptText(string title, string message, string initialText,
         Func<string, string> validate = null) =>
         InputDialog.Show(Owner, title, message, initialText, validate);
@@ -147,7 +156,7 @@ public sealed class DialogService : IDialogService
     public bool ShowFeedback(FeedbackDialogViewModel viewModel) =>
         new FeedbackDialog(viewModel) { Owner = Owner }.ShowDialog() == true && viewModel.Sent;
 
-    public Task<GameEdition?> PickGameAsync(GameEdition? current, string legacyFolder, bool canCancel)
+    public Task<GameEdition?> PickGameAsync(GameEdition? current = null, string legacyFolder = null, bool canCancel = true)
     {
         // The game picker is hosted by the main window, so it cannot run before that window
         // exists.
