@@ -50,9 +50,9 @@ internal static class GtaCrypto
         };
     }
 
-    /// <summary>The index (0..100) of the NG key for a name and length.</summary>
+    /// <summary>The index (0..100) of the NG key for a name and length (32-bit sum, wrapping as the game's does).</summary>
     public static uint NgKeyIndex(GtaKeys keys, string name, uint length)
-        => (uint)(((ulong)Jenkins.Hash(name, keys.HashLutSpan) + length + 61) % GtaKeys.NgKeyCount);
+        => unchecked(Jenkins.Hash(name, keys.HashLutSpan) + length + 61) % GtaKeys.NgKeyCount;
 
     private static void DecryptNgBlock(Span<byte> block, uint[] key, uint[] tables)
     {

@@ -164,6 +164,35 @@ public sealed class RpfArchiveTests : IDisposable
             () => RpfArchive.Open(WriteWith(file, RpfEncryption.Ng), GtaKeys.Empty)).Encryption);
     }
 
+    [Fact]
+    public void NgArchive_IsReadWithTheKeyChosenByNameAndLength()
+    {
+        // Tables that make type-A rounds the identity and type-B rounds a byte permutation (out[i] = in[Perm[i]],
+        // of order 4), and one key of 0x5A bytes: 17 rounds then decrypt as Perm applied 13 times (= once) and one
+        // XOR with 0x5A, so a block is encrypted by XOR and the inverse permutation.
+        int[] perm = [0, 13, 10, 7, 4, 1, 14, 11, 8, 5, 2, 15, 12, 9, 6, 3];
+        uint[][][] tables = [.. Enumerable.Range(0, 17).Select(_ => Enumerable.Range(0, 16)
+            .Select(t => Enumerable.Range(0, 256).Select(b => (uint)b << (8 * (t % 4))).ToArray()).ToArray())];
+        byte[] file = File.ReadAllBytes(MakeArchive("ng.rpf"));
+        byte[][] keys = [.. Enumerable.Range(0, 101).Select(_ => new byte[272])];
+        keys[unchecked(Jenkins.Hash("ng.rpf") + (uint)file.Length + 61) % 101].AsSpan().Fill(0x5A);
+
+        int tocLength = (int)(BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(4)) * 16 + BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(8)));
+        for (var block = 16; block + 16 <= 16 + tocLength; block += 16)
+        {
+            byte[] plain = file[block..(block + 16)];
+            for (var i = 0; i < 16; i++)
+                file[block + perm[i]] = (byte)(plain[i] ^ 0x5A);
+        }
+        BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), (uint)RpfEncryption.Ng);
+        string path = PathOf("ng.rpf");
+        File.WriteAllBytes(path, file);
+
+        using var archive = RpfArchive.Open(path, new GtaKeys(null, keys, tables));
+        Assert.Equal(RpfEncryption.Ng, archive.Encryption);
+        Assert.Equal(_noise, Read(archive, "data\\noise.bin"));
+    }
+
     private string WriteWith(byte[] file, RpfEncryption encryption)
     {
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), (uint)encryption);
