@@ -8,7 +8,8 @@ namespace RPFView.Meta;
 public enum ShopItemPed
 {
     Male,
-    Female
+    Female,
+    Animal
 }
 
 /// <summary>

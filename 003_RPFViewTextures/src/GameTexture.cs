@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using RPFView.Core.Hashing;
@@ -93,6 +94,7 @@ public sealed class GameTexture
     public bool IsGta4 { get; init; }
     public byte[]? Data { get; init; }
     public bool IsDataTruncated { get; init; }
+    [MemberNotNullWhen(true, nameof(Data))]
     public bool HasData => Data is { Length: > 0 };
     public string FormatName => IsGen9 ? TextureFormats.GetDxgiName(Format, RawFormat) : TextureFormats.GetName(Format, RawFormat);
 
@@ -155,7 +157,7 @@ public sealed class GameTexture
 
     public override string ToString() => $"{Name} ({Width}x{Height}, {FormatName}, {MipLevels} mips)";
 
-    public TextureMetadata Metadata { get; init; }
+    public TextureMetadata? Metadata { get; init; }
 
     public static GameTexture Read(ResourceReader reader, ulong pointer, bool readData = true)
         => ReadCore(reader, pointer, readData, 0);
@@ -217,7 +219,7 @@ public sealed class GameTexture
         TextureFormat format = TextureFormats.FromRaw(rawFormat);
         byte[]? data = null;
         bool truncated = false;
-        if (readData && format != TextureFormat.None && width > 0 && height > 0 && dataPointer != 0)
+        if (readData && format != TextureFormat.Unknown && width > 0 && height > 0 && dataPointer != 0)
             (data, truncated) = ReadPixelData(reader, dataPointer, format, width, height, depth, ref levels);
 
         return new GameTexture
@@ -271,7 +273,7 @@ public sealed class GameTexture
         byte[]? data = null;
         bool truncated = false;
         // Only linear (0xFF) tile mode is read as-is; any other tile mode leaves Data null.
-        if (readData && format != TextureFormat.None && tileMode == Gen9LinearTileMode && width > 0 && height > 0 && dataPointer != 0)
+        if (readData && format != TextureFormat.Unknown && tileMode == Gen9LinearTileMode && width > 0 && height > 0 && dataPointer != 0)
             (data, truncated) = ReadPixelData(reader, dataPointer, format, width, height, depth, ref levels);
 
         return new GameTexture
@@ -326,7 +328,7 @@ public sealed class GameTexture
         TextureFormat format = TextureFormats.FromDxgi(rawFormat);
         byte[]? data = null;
         bool truncated = false;
-        if (readData && format != TextureFormat.None && width > 0 && height > 0 && dataPointer != 0)
+        if (readData && format != TextureFormat.Unknown && width > 0 && height > 0 && dataPointer != 0)
         {
             // Uses the raw stored mip count rather than the clamped levels, because padding and
             // TotalSize depend on how many mips were actually laid out.
@@ -420,7 +422,7 @@ public sealed class GameTexture
         if (pointer == 0 || pointer > uint.MaxValue || !reader.IsValid(pointer, 1))
             return null;
 
-        string value = reader.ReadString(pointer, MaxNameLength);
+        string? value = reader.ReadString(pointer, MaxNameLength);
         if (string.IsNullOrEmpty(value))
             return null;
 
@@ -603,7 +605,7 @@ public sealed class GameTexture
         TextureFormat format = TextureFormats.FromRaw(rawFormat);
         byte[]? data = null;
         bool truncated = false;
-        if (readData && format != TextureFormat.None && width > 0 && height > 0 && dataPointer != 0)
+        if (readData && format != TextureFormat.Unknown && width > 0 && height > 0 && dataPointer != 0)
             (data, truncated) = ReadPixelData(reader, dataPointer, format, width, height, 1, ref levels);
 
         return new GameTexture

@@ -177,8 +177,7 @@ public static class TextureEncoder
         {
             // The `with { }` copy makes the usage change land on a fresh object rather than on
             // metadata shared with the source or the caller.
-            metadata = (metadata ?? TextureMetadata.ForName(source.Name, isNormalMap)) with { };
-            metadata.Usage = usage;
+            metadata = (metadata ?? TextureMetadata.ForName(source.Name, isNormalMap)) with { Usage = usage };
         }
 
         var image = new BgraImage(bgra, source.Width, source.Height);
@@ -214,7 +213,7 @@ public static class TextureEncoder
 
         // These single-channel or two-channel formats hold data rather than colour, so no
         // colour-space conversion applies whatever the usage.
-        if (format is TextureFormat.ATI1 or TextureFormat.A8 or TextureFormat.CTX1 or TextureFormat.DXN2)
+        if (format is TextureFormat.ATI1 or TextureFormat.A8 or TextureFormat.ATI2)
             return PixelSpace.Linear;
 
         return usage switch

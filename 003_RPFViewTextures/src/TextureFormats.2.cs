@@ -1,11 +1,6 @@
 namespace RPFView.Textures;
 
 /// <summary>
-/// Texture resource layouts.
-/// </summary>
-internal enum TextureLayoutKind { Legacy, Gen9, Rdr2 }
-
-/// <summary>
 /// Mip chain shrinkage behaviour.
 /// </summary>
 public enum TextureShrinkMethod

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 
@@ -139,6 +138,5 @@ public sealed partial record TextureMetadata
     }
 
     [GeneratedRegex(@"_diff_[0-9]{3}_[a-z](?:_|$)", RegexOptions.CultureInvariant)]
-    [GeneratedCode("System.Text.RegularExpressions.Generator", "10.0.15.3008")]
     private static partial Regex VariationNameRegex();
 }

@@ -249,7 +249,7 @@ public static class TextureOptimizer
         var (encodedWidth, encodedHeight) = TextureEncoder.GetEncodedSize(width, height, texture.Format);
         // A single-level texture stays single-level; otherwise the chain is rebuilt down to 4
         // pixels on the smaller side.
-        var mipLevels = texture.MipLevels > 1 ? TextureEncoder.GetMipLevelCount(encodedWidth, encodedHeight, minSize: 4) : 1;
+        var mipLevels = texture.MipLevels > 1 ? TextureEncoder.GetMipLevelCount(encodedWidth, encodedHeight, minMipSize: 4) : 1;
 
         return new TexturePlan(
             new TextureShrink(texture.Name, format, texture.Width, texture.Height, encodedWidth, encodedHeight, TextureShrinkMethod.Resample),
@@ -281,9 +281,8 @@ public static class TextureOptimizer
         }
 
         var alignments = Enumerable.Repeat(PixelDataAlignment, expected.Length).ToArray();
-        // The estimate is always laid out as a non-Enhanced resource, even when the dictionary is
-        // Enhanced.
-        var layout = ResourcePageLayout.Compute(expected, alignments, isGen9: false, fileType: 126);
+        // The estimate lays out the graphics segment, which has no root block.
+        var layout = ResourcePageLayout.Compute(expected, alignments, hasRoot: false, maxPages: ResourcePageLayout.MaxTotalPages);
         return ResourceFlags.GetSizeLong(layout.Flags);
     }
 

@@ -11,7 +11,7 @@ internal sealed class HashResolver
     /// </summary>
     private readonly MetaHashStatistics? _stats;
 
-    public HashResolver(MetaHashStatistics stats) => _stats = stats;
+    public HashResolver(MetaHashStatistics? stats) => _stats = stats;
 
     /// <summary>A tag/attribute name hash — unknown hashes are formatted as <c>hash_XXXXXXXX</c>.</summary>
     public string Name(uint hash)
@@ -44,5 +44,21 @@ internal sealed class HashResolver
                 if (v == value) return Name(hash);
         }
         return Fmt.Int(value);
+    }
+
+    /// <summary>
+    /// Flag text: the names of the set bits, space-separated. An enum value is a bit index; bits with
+    /// no name are written as their number, and no set bit gives an empty string.
+    /// </summary>
+    public string Flags(IReadOnlyList<(uint NameHash, int Value)>? values, uint bits) => Flags(values, [bits]);
+
+    /// <summary>Like <see cref="Flags(IReadOnlyList{ValueTuple{uint, int}}?, uint)"/>; bit i of word k is bit k·32+i.</summary>
+    public string Flags(IReadOnlyList<(uint NameHash, int Value)>? values, uint[] bits)
+    {
+        var names = new List<string>();
+        for (var k = 0; k < bits.Length; k++)
+            for (var i = 0; i < 32; i++)
+                if ((bits[k] & (1u << i)) != 0) names.Add(EnumValue(values, k * 32L + i));
+        return string.Join(' ', names);
     }
 }

@@ -90,10 +90,10 @@ internal sealed class MetaXmlWriter
     }
 
     /// <summary>A leaf element whose value is stored in a <c>value</c> attribute.</summary>
-    public void Value(string name, string value) => Empty(name, "value", value);
+    public void Value(string name, string? value) => Empty(name, "value", value);
 
     /// <summary>An inline text element.</summary>
-    public void Text(string name, string text, string? attrName = null, string? attrValue = null)
+    public void Text(string name, string? text, string? attrName = null, string? attrValue = null)
     {
         // Null or empty text gives a self-closing element that keeps the attribute.
         if (string.IsNullOrEmpty(text)) { Empty(name, attrName, attrValue); return; }
@@ -162,7 +162,7 @@ internal sealed class MetaXmlWriter
     /// A single element with arbitrary attributes and optional text, left open when
     /// <paramref name="open"/> is set.
     /// </summary>
-    public void Element(string name, IReadOnlyList<(string Name, string Value)> attributes, string? text, bool open)
+    public void Element(string name, IReadOnlyList<(string Name, string Value)> attributes, string? text = null, bool open = false)
     {
         var tag = SanitizeName(name);
         Indent();

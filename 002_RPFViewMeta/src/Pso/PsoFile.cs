@@ -214,7 +214,7 @@ internal sealed class PsoFile
                         NameHash: BinaryPrimitives.ReadUInt32BigEndian(md),
                         Type: (PsoType)md[4],
                         SubType: md[5],
-                        Unk: BinaryPrimitives.ReadUInt16BigEndian(md[6..]),
+                        Offset: BinaryPrimitives.ReadUInt16BigEndian(md[6..]),
                         ReferenceKey: BinaryPrimitives.ReadUInt32BigEndian(md[8..]));
                 }
                 localStructs[offset] = (flags, size, members);

@@ -120,7 +120,7 @@ internal sealed class RscMeta
         long enumEntryBytes = 0;
         long blockDataBytes = 0;
         var entryInfosByTable = new Dictionary<(ulong Pointer, int Count), RscEntryInfo[]>();
-        var enumEntriesByTable = new Dictionary<(ulong Pointer, int Count), (uint Value, int Name)[]>();
+        var enumEntriesByTable = new Dictionary<(ulong Pointer, int Count), (uint NameHash, int Value)[]>();
         var blockDataByRange = new Dictionary<(ulong Pointer, int Length), byte[]>();
 
         var structInfos = new RscStructureInfo[structCount];
@@ -158,9 +158,9 @@ internal sealed class RscMeta
                             BitConverter.ToUInt32(e),       // nameHash
                             BitConverter.ToInt32(e[4..]),   // offset
                             (RscDataType)e[8],              // type
-                            e[9],                           // refTypeIndex
-                            BitConverter.ToInt16(e[10..]),  // arrayCountOrBitIndex
-                            BitConverter.ToUInt32(e[12..])  // unk
+                            e[9],                           // unknown
+                            BitConverter.ToInt16(e[10..]),  // referenceTypeIndex
+                            BitConverter.ToUInt32(e[12..])  // referenceKey
                         );
                     }
                     entryInfosByTable[(entriesAddr, flags)] = entryInfos;
@@ -183,7 +183,7 @@ internal sealed class RscMeta
             if (valueCount is < 0 or > 1000000)
                 throw new InvalidDataException($"Enum info {ei} has an invalid entry count ({valueCount}).");
 
-            (uint Value, int Name)[] entries;
+            (uint NameHash, int Value)[] entries;
             // As with structures, identical (address, count) enum tables share one array and are
             // counted once.
             if (valueCount > 0 && enumEntriesByTable.TryGetValue((entriesAddr, valueCount), out var existingEntries))
@@ -193,7 +193,7 @@ internal sealed class RscMeta
                 entries = new (uint, int)[valueCount];
                 if (valueCount > 0)
                 {
-                    // Each enum entry is 8 bytes: a uint value followed by an int name.
+                    // Each enum entry is 8 bytes: a uint name hash followed by an int value.
                     enumEntryBytes += valueCount * 8L;
                     if (enumEntryBytes > available)
                         throw new InvalidDataException("Meta enum entry tables overlap or exceed the resource size.");

@@ -17,9 +17,6 @@ internal sealed class FloatImage(int width, int height)
 	public Span<float> Row(int y) => Pixels.AsSpan(y * Width * 4, Width * 4);
 }
 
-/// <summary>Source loader for <see cref="ImageResampler"/>.</summary>
-internal delegate void RowLoader(int row, Span<float> target);
-
 /// <summary>
 /// Separable resampling with a Kaiser windowed sinc filter of radius 3, widening the kernel for
 /// reductions. Out of bounds sources are clamped to the edge.

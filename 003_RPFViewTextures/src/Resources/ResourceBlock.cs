@@ -25,7 +25,7 @@ internal sealed class ResourceBlock
     /// virtual block at offset 0x100 yields 0x50000100.
     /// </summary>
     public ulong Pointer => Length == 0 ? 0UL : Offset >= 0
-        ? (ulong)((Segment == ResourceSegment.Virtual ? 0x5000_0000L : 0x6000_0000L) + Offset)
+        ? (ulong)((Segment == ResourceSegment.System ? 0x5000_0000L : 0x6000_0000L) + Offset)
         : throw new InvalidOperationException("The resource layout has not been computed yet.");
 
     internal void Write(Span<byte> target) => _write(this, target);
