@@ -363,7 +363,7 @@ public static class ModelReader
                 }
                 else name = embedded ?? rawName;
                 drawables.Add(DrawableReader.Read(ctx, drawableOffsets[i],
-                    DrawableKind.Gta, name, withTextures: true).Drawable);
+                    DrawableKind.Gta, name, preferFallbackName: true).Drawable);
             }
             catch (Exception ex) when (ParseContext.IsDataError(ex))
             {

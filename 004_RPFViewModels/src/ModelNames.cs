@@ -337,6 +337,9 @@ public static class ModelNames
         all.AddRange(Gen9TextureParameterPairs.SelectMany(p => new[] { p.Texture, p.Sampler }));
         all.AddRange(Rdr2TextureParameterPairs.SelectMany(p => new[] { p.Texture, p.Sampler }));
         all.AddRange(Rdr2Names());
+        // The vehicle palette binding is looked up by this name (VehicleTint.PaletteOf), so its hash
+        // must resolve to it whether or not the RDR2 name list holds it.
+        all.Add(VehicleTint.PaletteParameter);
         // The return value of HashNames.Shared.AddRange becomes the cached Lazy value. It is
         // computed only once for the process lifetime.
         return HashNames.Shared.AddRange(all);

@@ -174,7 +174,7 @@ internal sealed class BoundsMeshBuilder
         // up to 6.
         double i = Math.Floor(h * 6), f = h * 6 - i;
         double p = v * (1 - s), q = v * (1 - f * s), t = v * (1 - (1 - f) * s);
-        var (r, g, b) = (int)i % 6 switch
+        var (r, g, b) = ((int)i % 6) switch
         {
             0 => (v, t, p), 1 => (q, v, p), 2 => (p, v, t), 3 => (p, q, v), 4 => (t, p, v), _ => (v, p, q),
         };
@@ -192,7 +192,7 @@ internal sealed class BoundsMeshBuilder
         return new GameTexture
         {
             Name = name, NameHash = Jenkins.Hash(name),
-            Width = 4, Height = 4, Stride = 16, Format = TextureFormat.Bgra8888,
+            Width = 4, Height = 4, Stride = 16, Format = TextureFormat.A8R8G8B8,
             RawFormat = 21, IsGta4 = _isGta4, Data = data,
         };
     }

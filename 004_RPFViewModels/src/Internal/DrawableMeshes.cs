@@ -3,15 +3,10 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using RPFView.Core;
 using RPFView.Core.Hashing;
-using RPFView.Core.PackFile;
 using RPFView.Core.Resources;
-using RPFView.IO;
 using RPFView.Textures;
-using RPFView.Textures.Internal;
 
 namespace RPFView.Models.Internal;
-
-internal enum DrawableKind { Model, Fragment }
 
 internal sealed class DrawableHeader
 {
@@ -77,7 +72,7 @@ internal sealed class DrawableHeader
             // Null lists, and lists whose 16-byte array header cannot be read, are skipped rather
             // than treated as errors.
             if (list == 0 || !ctx.Reader.IsValid(list, 16)) continue;
-            var (_, count) = ctx.Reader.ReadArrayHeader(list);
+            var (_, count, _) = ctx.Reader.ReadArrayHeader(list);
             if (count > 0) return true;
         }
         return false;

@@ -1,3 +1,4 @@
+#nullable disable
 using System.Numerics;
 using RPFView.Core.Resources;
 using RPFView.Textures;

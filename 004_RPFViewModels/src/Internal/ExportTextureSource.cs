@@ -1,3 +1,4 @@
+#nullable disable
 using RPFView.Textures;
 
 namespace RPFView.Models.Internal;

@@ -106,6 +106,7 @@ internal static class FragmentReader
                 NormalTexture = material.NormalTexture,
                 SpecularTexture = material.SpecularTexture,
                 TextureParameters = material.TextureParameters,
+                RenderBucket = material.RenderBucket,
             });
         }
 

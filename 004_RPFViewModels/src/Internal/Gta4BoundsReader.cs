@@ -8,12 +8,12 @@ internal static class Gta4BoundsReader {
     private const int MaxDepth = 4;
 
     public static ModelDrawable ReadSingle(ParseContext ctx, ulong root, string name,
-        IReadOnlyList<string> materialNames) {
+        IReadOnlyList<string>? materialNames) {
         return ReadBound(ctx, ctx.Reader.ReadUInt32(root + 8), name, materialNames);
     }
 
     public static List<ModelDrawable> ReadDictionary(ParseContext ctx, ulong root, string baseName,
-        IReadOnlyList<string> materialNames) {
+        IReadOnlyList<string>? materialNames) {
         ResourceReader reader = ctx.Reader;
         uint nameArray = reader.ReadUInt32(root + 16);
         int nameCount = reader.ReadUInt16(root + 20);
@@ -51,9 +51,9 @@ internal static class Gta4BoundsReader {
 
     // GTA IV collision shapes: sphere, capsule, box and mesh-like bounds.
     private static ModelDrawable ReadBound(ParseContext ctx, ulong bound, string name,
-        IReadOnlyList<string> materialNames) {
+        IReadOnlyList<string>? materialNames) {
         ResourceReader reader = ctx.Reader;
-        BoundsMeshBuilder builder = new(materialNames, yUp: true);
+        BoundsMeshBuilder builder = new(materialNames, isGta4: true);
         // The shape is added before the bounding values are read, and those values come straight
         // from the header instead of from the built mesh.
         AddBound(ctx, bound, Matrix4x4.Identity, builder, "", 0);

@@ -1,0 +1,20 @@
+namespace RPFView.Models;
+
+/// <summary>
+/// The render buckets <see cref="ModelMaterial.RenderBucket"/> holds. Byte constants rather than an enum,
+/// so they compare with the stored byte as they are.
+/// </summary>
+public static class RenderBucketKind
+{
+    /// <summary>Opaque geometry.</summary>
+    public const byte Opaque = 0;
+
+    /// <summary>Alpha-blended geometry (glass, alpha shaders).</summary>
+    public const byte Alpha = 1;
+
+    /// <summary>Decals drawn over other surfaces.</summary>
+    public const byte Decal = 2;
+
+    /// <summary>Alpha-tested cutouts.</summary>
+    public const byte Cutout = 3;
+}
