@@ -15,29 +15,32 @@ public sealed class ModelReaderTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    /// <summary>A system segment the test fills at fixed offsets; pointers are 0x5000_0000 + offset.</summary>
+    /// <summary>
+    /// A system segment the test fills; offsets (and pointer targets) are relative to <see cref="Base"/>,
+    /// pointers are 0x5000_0000 + offset.
+    /// </summary>
     private sealed class Segment(int size)
     {
         public readonly byte[] Data = new byte[size];
-        public static ulong P(int offset) => ResourceReader.SystemBase + (ulong)offset;
-        public void U8(int o, byte v) => Data[o] = v;
-        public void U16(int o, ushort v) => BinaryPrimitives.WriteUInt16LittleEndian(Data.AsSpan(o), v);
-        public void U32(int o, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(Data.AsSpan(o), v);
-        public void I32(int o, int v) => BinaryPrimitives.WriteInt32LittleEndian(Data.AsSpan(o), v);
-        public void Ptr(int o, int target) => BinaryPrimitives.WriteUInt64LittleEndian(Data.AsSpan(o), P(target));
-        public void F32(int o, float v) => BinaryPrimitives.WriteSingleLittleEndian(Data.AsSpan(o), v);
+        public int Base;
+        public void U8(int o, byte v) => Data[Base + o] = v;
+        public void U16(int o, ushort v) => BinaryPrimitives.WriteUInt16LittleEndian(Data.AsSpan(Base + o), v);
+        public void U32(int o, uint v) => BinaryPrimitives.WriteUInt32LittleEndian(Data.AsSpan(Base + o), v);
+        public void U64(int o, ulong v) => BinaryPrimitives.WriteUInt64LittleEndian(Data.AsSpan(Base + o), v);
+        public void I32(int o, int v) => BinaryPrimitives.WriteInt32LittleEndian(Data.AsSpan(Base + o), v);
+        public void Ptr(int o, int target) => U64(o, ResourceReader.SystemBase + (ulong)(Base + target));
+        public void F32(int o, float v) => BinaryPrimitives.WriteSingleLittleEndian(Data.AsSpan(Base + o), v);
         public void Vec(int o, Vector3 v) { F32(o, v.X); F32(o + 4, v.Y); F32(o + 8, v.Z); }
-        public void Str(int o, string s) => Encoding.UTF8.GetBytes(s).CopyTo(Data, o);
+        public void Str(int o, string s) => Encoding.UTF8.GetBytes(s).CopyTo(Data, Base + o);
     }
 
     /// <summary>
-    /// A GTA V legacy .ydr: drawable, shader group with one alpha-bucket shader binding a diffuse and a
-    /// vehicle palette, a High LOD with one model and one geometry (a quad of 4 vertices: position, normal,
-    /// UV), and its vertex declaration.
+    /// A GTA V legacy drawable in 0x800 bytes at <c>s.Base</c>: header, shader group with one alpha-bucket
+    /// shader binding a diffuse and a vehicle palette, a High LOD with one model and one geometry (a quad of
+    /// 4 vertices: position, normal, UV), and its vertex declaration.
     /// </summary>
-    private static byte[] BuildDrawable()
+    private static void WriteDrawable(Segment s)
     {
-        var s = new Segment(0x800);
         s.Ptr(16, 0x200);                                   // shader group
         s.Vec(48, Vector3.Zero); s.Vec(64, new Vector3(1, 1, 0));
         s.Ptr(80, 0x300);                                   // High LOD model list
@@ -61,7 +64,7 @@ public sealed class ModelReaderTests : IDisposable
         s.Ptr(0x500 + 24, 0x600); s.Ptr(0x500 + 56, 0x680);
         s.U16(0x600 + 8, 32); s.Ptr(0x600 + 16, 0x700); s.U32(0x600 + 24, 4); s.Ptr(0x600 + 48, 0x660);
         s.U32(0x660, 0x49); s.U16(0x664, 32);               // position, normal, texcoord0
-        BinaryPrimitives.WriteUInt64LittleEndian(s.Data.AsSpan(0x668), 6 | 6 << 12 | 5 << 24);
+        s.U64(0x668, 6 | 6 << 12 | 5 << 24);
         s.U32(0x680 + 8, 6); s.Ptr(0x680 + 16, 0x6C0);
         ushort[] indices = [0, 1, 2, 0, 2, 3];
         for (int i = 0; i < indices.Length; i++) s.U16(0x6C0 + i * 2, indices[i]);
@@ -71,7 +74,6 @@ public sealed class ModelReaderTests : IDisposable
             int o = 0x700 + v * 32;
             s.Vec(o, corners[v]); s.Vec(o + 12, Vector3.UnitZ); s.F32(o + 24, corners[v].X); s.F32(o + 28, corners[v].Y);
         }
-        return ResourceFile.BuildRsc7(ModelReader.DrawableVersion, s.Data, []);
     }
 
     private static GameTexture Bgra(string name, int width, int height, params byte[] pixel)
@@ -88,7 +90,9 @@ public sealed class ModelReaderTests : IDisposable
     [Fact]
     public void Drawable_ReadsAndExportsToObjAndGlb_WithPaintBaked()
     {
-        var file = ModelReader.FromRsc7(BuildDrawable(), "test_prop.ydr");
+        var s = new Segment(0x800);
+        WriteDrawable(s);
+        var file = ModelReader.FromRsc7(ResourceFile.BuildRsc7(ModelReader.DrawableVersion, s.Data, []), "test_prop.ydr");
 
         Assert.Equal(ModelFileType.Drawable, file.Type);
         var drawable = Assert.Single(file.Drawables);
@@ -142,6 +146,21 @@ public sealed class ModelReaderTests : IDisposable
         Assert.Single(root.GetProperty("materials").EnumerateArray());
         Assert.Single(root.GetProperty("images").EnumerateArray());
         Assert.True(glb.AsSpan(20 + jsonLength).IndexOf(painted) >= 0);
+    }
+
+    [Fact]
+    public void FragmentCloth_KeepsItsMaterialsRenderBucket()
+    {
+        // Fragment root at 0, an empty main drawable at 0x200, the cloth drawable (own shader group) at 0x800.
+        var s = new Segment(0x1000);
+        s.Ptr(48, 0x200); s.Ptr(248, 0x800);
+        s.Base = 0x800;
+        WriteDrawable(s);
+        var file = ModelReader.FromRsc7(ResourceFile.BuildRsc7(ModelReader.FragmentVersion, s.Data, []), "car.yft");
+
+        var drawable = Assert.Single(file.Drawables);
+        Assert.Single(Assert.Single(drawable.Lods).Meshes);
+        Assert.Equal(RenderBucketKind.Alpha, Assert.Single(drawable.Materials).RenderBucket);
     }
 
     /// <summary>A GTA V .ybn: one geometry bound with two TARMAC triangles (a quad).</summary>
