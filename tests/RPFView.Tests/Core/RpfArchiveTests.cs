@@ -40,10 +40,12 @@ public sealed class RpfArchiveTests : IDisposable
     {
         byte[] nestedBytes = File.ReadAllBytes(MakeArchive("inner.rpf"));
         byte[] resource = ResourceFile.BuildRsc7(2, Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray(), [9, 8, 7]);
+        byte[] script = ResourceFile.BuildRsc7(10, RandomNumberGenerator.GetBytes(9000), []);
         string path = MakeArchive("outer.rpf");
         using (var archive = RpfArchive.Open(path, GtaKeys.Empty))
         {
             archive.AddFile(archive.Root, "model.ydr", resource, overwrite: false);
+            archive.AddFile(archive.Root, "plain.ysc", script, overwrite: false);
             archive.AddFile(archive.Root, "inner.rpf", nestedBytes, overwrite: false);
             // An edit inside the (still pending) nested archive is written with the parent.
             RpfArchive nested = archive.OpenNested((RpfBinaryFileEntry)archive.Root.FindChild("inner.rpf"));
@@ -57,7 +59,10 @@ public sealed class RpfArchiveTests : IDisposable
         Assert.True(File.Exists(path + ".bak"));
         using var reopened = RpfArchive.Open(path, GtaKeys.Empty);
         Assert.Equal(RpfEncryption.Open, reopened.Encryption);
-        Assert.Equal(["", "data", "inner.rpf", "model.ydr", "top.dat", "noise.bin", "text.txt"], reopened.Entries.Select(e => e.Name));
+        Assert.Equal(["", "data", "inner.rpf", "model.ydr", "plain.ysc", "top.dat", "noise.bin", "text.txt"], reopened.Entries.Select(e => e.Name));
+        // A script resource is probed: one whose payload inflates is not encrypted.
+        Assert.False(((RpfFileEntry)reopened.FindEntry("plain.ysc", out _)!).IsEncrypted);
+        Assert.Equal(script, Read(reopened, "plain.ysc"));
         Assert.Equal(_text, Read(reopened, "data\\text.txt"));
         Assert.True(((RpfBinaryFileEntry)reopened.FindEntry("data\\text.txt", out _)!).IsCompressed);
         Assert.False(((RpfBinaryFileEntry)reopened.FindEntry("data\\noise.bin", out _)!).IsCompressed);
