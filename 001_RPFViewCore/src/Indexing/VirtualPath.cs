@@ -44,7 +44,8 @@ public static class VirtualPath
 			// too short to name an archive file.
 			if (length >= 4 && RpfFormat.IsArchiveFileName(normalized.AsSpan(0, length)))
 			{
-				var candidate = normalized[..length];
+				// Off Windows the file system wants '/' separators for the part on disk.
+				var candidate = OperatingSystem.IsWindows() ? normalized[..length] : normalized[..length].Replace('\\', '/');
 				bool exists;
 				try
 				{

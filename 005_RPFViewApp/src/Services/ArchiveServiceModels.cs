@@ -8,6 +8,13 @@ namespace RPFView.App.Services;
 /// </summary>
 public sealed class FileTooLargeException : IOException
 {
+    public FileTooLargeException(string path, long size, long limit)
+        : base($"'{path}' is too large ({size:N0} bytes; the limit is {limit:N0} bytes).")
+    {
+        Size = size;
+        Limit = limit;
+    }
+
     public long Size { get; }
     public long Limit { get; }
 }
@@ -30,7 +37,7 @@ public sealed record ItemInfo
     public DateTime? LastWriteTime { get; init; }
     public int ChildCount { get; init; } = -1;
 
-    public bool IsDirectory => Kind is ItemKind.Folder or ItemKind.ArchiveFolder;
+    public bool IsDirectory => Kind is ItemKind.DiskFolder or ItemKind.ArchiveFolder;
 
     /// <summary>
     /// Archive files count as containers even though their Kind is not a folder kind, so they can

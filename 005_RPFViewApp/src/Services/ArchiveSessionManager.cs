@@ -136,13 +136,13 @@ public sealed class ArchiveSessionManager : IDisposable
         {
             // Existing folders are checked first, so a folder named like an archive is listed as a
             // disk folder.
-            if (Directory.Exists(path))
+            if (Directory.Exists(VirtualPaths.ToDiskPath(path)))
             {
                 isDiskFolder = true;
                 return false;
             }
 
-            if (File.Exists(path))
+            if (File.Exists(VirtualPaths.ToDiskPath(path)))
             {
                 if (FileTypes.IsArchive(path))
                 {
@@ -169,7 +169,7 @@ public sealed class ArchiveSessionManager : IDisposable
 
                 // The first existing ancestor decides: an archive file splits the path, and any
                 // other file or a folder means the path does not exist.
-                if (File.Exists(current))
+                if (File.Exists(VirtualPaths.ToDiskPath(current)))
                 {
                     if (!FileTypes.IsArchive(current))
                     {
@@ -179,7 +179,7 @@ public sealed class ArchiveSessionManager : IDisposable
                     innerPath = string.Join('\\', tail);
                     return true;
                 }
-                if (Directory.Exists(current))
+                if (Directory.Exists(VirtualPaths.ToDiskPath(current)))
                 {
                     return false;
                 }
@@ -216,7 +216,7 @@ public sealed class ArchiveSessionManager : IDisposable
             string fullPath;
             // Paths that GetFullPath rejects are reported as not found rather than as argument
             // errors.
-            try { fullPath = Path.GetFullPath(key); }
+            try { fullPath = Path.GetFullPath(VirtualPaths.ToDiskPath(key)); }
             catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)
             {
                 throw new VirtualPathNotFoundException(key);
@@ -224,7 +224,8 @@ public sealed class ArchiveSessionManager : IDisposable
             // The archive is opened while _gate is held, so other session lookups wait until the
             // file is open.
             var archive = RpfArchive.Open(fullPath, _keys(), _rdr2Keys(), Gta4KeyProvider());
-            var session = new Session(fullPath, archive);
+            // The session keeps the virtual form of the path, the one its entries' paths start with.
+            var session = new Session(VirtualPaths.Normalize(fullPath), archive);
             _sessions[key] = session;
             return session;
         }
@@ -559,7 +560,7 @@ public sealed class ArchiveSessionManager : IDisposable
         => Task.Run(() =>
         {
             string previewPath = VirtualPaths.Normalize(virtualPath);
-            if (Directory.Exists(previewPath))
+            if (Directory.Exists(VirtualPaths.ToDiskPath(previewPath)))
             {
                 return ListDiskContainers(previewPath, ct);
             }
@@ -645,7 +646,7 @@ public sealed class ArchiveSessionManager : IDisposable
     private static LocationInfo ListDiskFolder(string folder, string? select, CancellationToken ct)
     {
         var items = new List<ItemInfo>();
-        var info = new DirectoryInfo(folder);
+        var info = new DirectoryInfo(VirtualPaths.ToDiskPath(folder));
         // DiskEnumeration skips hidden, system and inaccessible entries and does not recurse.
         foreach (FileSystemInfo fsi in info.EnumerateFileSystemInfos("*", DiskEnumeration))
         {
@@ -693,7 +694,7 @@ public sealed class ArchiveSessionManager : IDisposable
     private static IReadOnlyList<ItemInfo> ListDiskContainers(string folder, CancellationToken ct)
     {
         var items = new List<ItemInfo>();
-        var info = new DirectoryInfo(folder);
+        var info = new DirectoryInfo(VirtualPaths.ToDiskPath(folder));
         foreach (FileSystemInfo fsi in info.EnumerateFileSystemInfos("*", DiskEnumeration))
         {
             ct.ThrowIfCancellationRequested();
@@ -776,7 +777,7 @@ public sealed class ArchiveSessionManager : IDisposable
             }
             if (isDiskFile)
             {
-                var fi = new FileInfo(path);
+                var fi = new FileInfo(VirtualPaths.ToDiskPath(path));
                 return new ItemInfo
                 {
                     Name = fi.Name,
@@ -793,7 +794,7 @@ public sealed class ArchiveSessionManager : IDisposable
         // session.
         if (inner.Length == 0)
         {
-            var fi = new FileInfo(archiveFile);
+            var fi = new FileInfo(VirtualPaths.ToDiskPath(archiveFile));
             return new ItemInfo
             {
                 Name = fi.Name,
@@ -825,11 +826,11 @@ public sealed class ArchiveSessionManager : IDisposable
         {
             // Returns the disk path for plain files and for an archive file itself. Null means the
             // file lies inside an archive.
-            return inner.Length == 0 ? archiveFile : null;
+            return inner.Length == 0 ? VirtualPaths.ToDiskPath(archiveFile) : null;
         }
         if (isDiskFile)
         {
-            return path;
+            return VirtualPaths.ToDiskPath(path);
         }
 
         throw isDiskFolder
@@ -957,8 +958,8 @@ public sealed class ArchiveSessionManager : IDisposable
                 if (session.Archive.IsReadOnly)
                 {
                     throw new NotSupportedException(session.Archive.IsGta4
-                        ? Path.GetFileName(archiveFile) + " is a GTA IV archive inside another archive; RPFView can only edit GTA IV archives that are files on disk."
-                        : Path.GetFileName(archiveFile) + " is a Red Dead Redemption 2 archive; RPFView cannot edit these yet.");
+                        ? VirtualPaths.GetName(archiveFile) + " is a GTA IV archive inside another archive; RPFView can only edit GTA IV archives that are files on disk."
+                        : VirtualPaths.GetName(archiveFile) + " is a Red Dead Redemption 2 archive; RPFView cannot edit these yet.");
                 }
 
                 session.Lock.EnterWriteLock();
@@ -1577,7 +1578,7 @@ public sealed class ArchiveSessionManager : IDisposable
                     {
                         if (!_sessions.TryGetValue(path, out existing))
                         {
-                            _sessions[path] = new Session(path, RpfArchive.CreateNew(path, _keys(), overwrite));
+                            _sessions[path] = new Session(path, RpfArchive.CreateNew(VirtualPaths.ToDiskPath(path), _keys(), overwrite));
                             break;
                         }
                     }
@@ -1610,7 +1611,7 @@ public sealed class ArchiveSessionManager : IDisposable
                             {
                                 _sessions.Remove(path);
                                 existing.Dispose();
-                                _sessions[path] = new Session(path, RpfArchive.CreateNew(path, _keys(), overwrite));
+                                _sessions[path] = new Session(path, RpfArchive.CreateNew(VirtualPaths.ToDiskPath(path), _keys(), overwrite));
                                 break;
                             }
                         }

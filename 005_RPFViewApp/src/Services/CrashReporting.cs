@@ -69,6 +69,7 @@ public static partial class CrashReporting
                     // Forwarding is wired only after Init succeeds, so no log line reaches a
                     // closed SDK.
                     AppLog.Forward = ForwardLog;
+                    AppLog.ReportError = (ex, source) => Capture(ex, source);
                     AppMetrics.Start();
                     AppLog.Info($"Crash reports are on ({_environment}).");
                 }
@@ -78,6 +79,7 @@ public static partial class CrashReporting
                     // the SDK they write to is disposed.
                     AppMetrics.Stop();
                     AppLog.Forward = null;
+                    AppLog.ReportError = null;
                     _sdk.Dispose();
                     _sdk = null;
                     AppLog.Info("Crash reports are off.");

@@ -4,15 +4,7 @@ using System.Numerics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using RPFView.Core;
-using RPFView.Core.Dat;
-using RPFView.Core.GameData;
-using RPFView.Core.Rpf;
-using RPFView.Core.Geometry;
-using RPFView.Core.Textures;
 using RPFView.Meta;
-using RPFView.Models.Export;
-using RPFView.Models.Formats;
-using RPFView.Models.Ybn;
 using RPFView.Textures;
 
 namespace RPFView.App.Services;

@@ -1,6 +1,6 @@
 namespace RPFView.App.Services;
 
-public sealed record GameFolderCheck(GameFolderStatus Status, string Message, string? Folder)
+public sealed record GameFolderCheck(GameFolderStatus Status, string Message, string? Folder = null)
 {
     /// <summary>
     /// True only for Valid; every other status counts as unusable.

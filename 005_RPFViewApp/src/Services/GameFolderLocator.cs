@@ -245,8 +245,9 @@ public static class GameFolderLocator
         try
         {
             // This strips surrounding spaces and quotes from a pasted path, then spaces again, and
-            // unifies separators. For example, ` "C:/Games/GTAV/" ` becomes `C:\Games\GTAV\`.
-            var trimmed = path.Trim().Trim('"').Trim().Replace('/', '\\');
+            // unifies separators on Windows. For example, ` "C:/Games/GTAV/" ` becomes `C:\Games\GTAV\`.
+            var trimmed = path.Trim().Trim('"').Trim();
+            if (OperatingSystem.IsWindows()) trimmed = trimmed.Replace('/', '\\');
             // A path made only of quotes and spaces ends up empty here and is treated as no path.
             if (trimmed.Length == 0) return null;
             // A relative path is resolved against the process's current directory.
@@ -825,6 +826,8 @@ public static class GameFolderLocator
     /// <summary>A non-empty string value from the 64-bit, then the 32-bit registry view; null when absent or unreadable.</summary>
     internal static string? ReadRegistryString(RegistryHive hive, string subKey, string valueName)
     {
+        // Only Windows has a registry.
+        if (!OperatingSystem.IsWindows()) return null;
         // The 64-bit view is tried first. A missing key, an empty string or a non-string value
         // falls through to the 32-bit view.
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })

@@ -57,5 +57,5 @@ public sealed record HexPreviewContent(string Title, byte[] Data) : PreviewConte
 public sealed record MessagePreviewContent(
     string Title,
     string Message,
-    bool IsError,
+    bool Warning,
     string Glyph) : PreviewContent(Title);

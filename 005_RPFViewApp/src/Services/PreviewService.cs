@@ -125,7 +125,7 @@ public sealed class PreviewService
                 Warning: true,
                 Glyph: "\uE783")
             {
-                FailureReason = UsageStatistics.ErrorType(ex)
+                FailureReason = ErrorTypes.Of(ex)
             };
         }
 
@@ -201,7 +201,7 @@ public sealed class PreviewService
                     return Hex(name, data) with
                     {
                         Notice = "Texture dictionary could not be read: " + Describe(ex),
-                        FailureReason = UsageStatistics.ErrorType(ex),
+                        FailureReason = ErrorTypes.Of(ex),
                     };
                 }
             }
@@ -222,7 +222,7 @@ public sealed class PreviewService
                     return Hex(name, data) with
                     {
                         Notice = "Model could not be read: " + Describe(ex),
-                        FailureReason = UsageStatistics.ErrorType(ex),
+                        FailureReason = ErrorTypes.Of(ex),
                     };
                 }
             }
@@ -328,7 +328,7 @@ public sealed class PreviewService
             return Hex(name, data) with
             {
                 Notice = $"The file could not be read: {ex.Message}",
-                FailureReason = UsageStatistics.ErrorType(ex),
+                FailureReason = ErrorTypes.Of(ex),
             };
         }
     }

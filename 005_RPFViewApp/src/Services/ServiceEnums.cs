@@ -31,6 +31,7 @@ public enum IndexState
     Building = 1,
     Ready = 2,
     Failed = 3,
+    Cancelling = 4,
 }
 
 public enum ItemKind

@@ -95,7 +95,7 @@ public sealed class SettingsService
             catch (Exception ex)
             {
                 AppLog.Error($"Settings could not be saved to '{FilePath}'.", ex);
-                CrashReporting.Capture(ex, "settings save");
+                AppLog.ReportError?.Invoke(ex, "settings save");
                 return false;
             }
         }

@@ -13,9 +13,9 @@ namespace RPFView.App.Services;
 /// </summary>
 public sealed partial class TaskManager : ObservableObject
 {
-    private readonly SynchronizationContext _context;
+    private readonly SynchronizationContext? _context;
 
-    public TaskManager(SynchronizationContext context) => this._context = context;
+    public TaskManager(SynchronizationContext? context) => this._context = context;
 
     public ObservableCollection<BackgroundTask> Tasks { get; } = new();
 

@@ -301,8 +301,7 @@ public static class UsageStatistics
 
     /// <summary>The exception's type name for an error event, unwrapping
     /// aggregates.</summary>
-    public static string ErrorType(Exception ex) =>
-        (ex is AggregateException && ex.InnerException is { } inner ? inner : ex).GetType().Name;
+    public static string ErrorType(Exception ex) => ErrorTypes.Of(ex);
 
     /// <summary>The extension of an archive entry name when it is a known
     /// file type, as a file-format bucket for product analytics.</summary>

@@ -51,6 +51,12 @@ public static class VirtualPaths
         return s;
     }
 
+    /// <summary>The form of a path on disk that the file system takes: unchanged on Windows, with
+    /// '/' separators elsewhere. Only the part of a virtual path that lies on disk is passed here;
+    /// paths inside archives keep their '\'.</summary>
+    public static string ToDiskPath(string path)
+        => OperatingSystem.IsWindows() ? path : path.Replace('\\', '/');
+
     /// <summary>The last component of a path. If the path has no separator or no last component, it
     /// is returned unchanged.</summary>
     public static string GetName(string path)
