@@ -124,18 +124,11 @@ public static class KeyProvisioning
                 "No SHA-1 of the AES key was given, and the key data file carries none.");
 
         var aes = FindAesKey(request, gameFolder, sha1, ct);
-        GtaKeys keys;
-        try
-        {
-            keys = GtaKeys.FromRaw(aes.Key,
-                body[..GtaKeys.NgKeysFileLength].ToArray(),
-                body.Slice(GtaKeys.NgKeysFileLength, GtaKeys.NgTablesFileLength).ToArray(),
-                body[^GtaKeys.HashLutLength..].ToArray());
-        }
-        catch (Exception ex) when (ex is InvalidDataException or ArgumentException)
-        {
-            throw Fail(KeySetupStep.MagicDatDecode, KeySetupErrorKind.BadData, "The key data file could not be decoded: " + ex.Message, ex);
-        }
+        // The sizes were checked above, so the parts fit the raw key files.
+        var keys = GtaKeys.FromRaw(aes.Key,
+            body[..GtaKeys.NgKeysFileLength].ToArray(),
+            body.Slice(GtaKeys.NgKeysFileLength, GtaKeys.NgTablesFileLength).ToArray(),
+            body[^GtaKeys.HashLutLength..].ToArray());
         Record(KeySetupStep.MagicDatDecode, KeySetupOutcome.Ok, "NG keys, decrypt tables and hash LUT");
 
         ct.ThrowIfCancellationRequested();
