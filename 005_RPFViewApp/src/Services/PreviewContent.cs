@@ -1,3 +1,5 @@
+#nullable disable
+
 using RPFView.Textures;
 using RPFView.Models;
 

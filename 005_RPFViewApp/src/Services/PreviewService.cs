@@ -234,7 +234,7 @@ public sealed class PreviewService
         var detected = SafeDetect(name, data);
         // Detected XML is already text and skips conversion. A failed detection counts as Unknown,
         // so only a name match can send such a file to the converter.
-        if (SafeIsMetaFile(name) || detected is not (MetaFormat.Unknown or MetaFormat.Xml))
+        if (SafeIsMetaFile(name) || detected is not (MetaFormat.Unknown or MetaFormat.Text))
         {
             try
             {

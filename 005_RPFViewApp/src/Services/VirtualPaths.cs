@@ -1,3 +1,5 @@
+#nullable disable
+
 namespace RPFView.App.Services;
 
 /// <summary>Structured handling of '\'-separated paths, so that normalization, identity comparison,
