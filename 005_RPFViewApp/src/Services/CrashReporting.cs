@@ -234,7 +234,7 @@ public static partial class CrashReporting
                     AppLogLevel.Info => BreadcrumbLevel.Info,
                     AppLogLevel.Warning => BreadcrumbLevel.Warning,
                     AppLogLevel.Error => BreadcrumbLevel.Error,
-                    _ => BreadcrumbLevel.Critical
+                    _ => BreadcrumbLevel.Fatal
                 });
 
             void Attributes(SentryLog log)

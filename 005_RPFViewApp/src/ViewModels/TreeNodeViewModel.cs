@@ -22,7 +22,7 @@ public sealed partial class TreeNodeViewModel : ObservableObject {
 
     public TreeNodeViewModel(
         string name, string virtualPath, TreeNodeKind kind,
-        ChildLoader loader, TreeNodeViewModel? parent) {
+        ChildLoader loader, TreeNodeViewModel? parent = null) {
         Name = name;
         VirtualPath = VirtualPaths.Normalize(virtualPath);
         Kind = kind;
