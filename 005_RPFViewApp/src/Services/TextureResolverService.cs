@@ -95,7 +95,7 @@ public sealed class TextureResolverService
         var model = VirtualPaths.Normalize(modelVirtualPath);
         // The places to look are worked out on the first lookup, and once.
         var own = new Lazy<IReadOnlyList<string>>(() => OwnDictionaries(model));
-        var others = new Lazy<IReadOnlyList<string>>(() => OtherDictionaries(model));
+        var others = new Lazy<IReadOnlyList<string>>(() => OtherDictionaries(model).Except(own.Value, StringComparer.OrdinalIgnoreCase).ToList());
         return name =>
         {
             if (string.IsNullOrWhiteSpace(name)) return null;
@@ -143,7 +143,7 @@ public sealed class TextureResolverService
             paths.Add(VirtualPaths.Combine(folder, dictionary));
             paths.AddRange(FindInIndex(dictionary, model));
         }
-        return paths.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        return paths;
     }
 
     /// <summary>Dictionaries of that file name in the search index, those sharing the longest path with the model first.</summary>
