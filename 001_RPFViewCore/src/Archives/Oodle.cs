@@ -50,6 +50,29 @@ namespace RPFView.Core.Archives
             });
         }
 
+        /// <summary>
+        /// Decodes <paramref name="source"/> into all of <paramref name="destination"/> with the library found
+        /// for <paramref name="archivePath"/>.
+        /// </summary>
+        /// <exception cref="System.IO.InvalidDataException">The library is not found, or the data does not decode to the expected length.</exception>
+        internal static unsafe void Decompress(System.ReadOnlySpan<byte> source, System.Span<byte> destination, string archivePath)
+        {
+            EnsureLoaded(archivePath);
+            nint decoded;
+            fixed (byte* src = source)
+            fixed (byte* dst = destination)
+            {
+                // Fuzz-safe decoding, no CRC check, no callbacks or decoder memory, both thread phases.
+                decoded = s_decompress(src, source.Length, dst, destination.Length, 1, 0, 0, 0, 0, 0, 0, 0, 0, 3);
+            }
+            if (decoded != destination.Length)
+            {
+                throw new System.IO.InvalidDataException(
+                    "Oodle data in '" + System.IO.Path.GetFileName(archivePath) + "' did not decompress to " +
+                    destination.Length + " bytes.");
+            }
+        }
+
         private static unsafe void EnsureLoaded(string archivePath)
         {
             if (s_decompress != null)
