@@ -99,7 +99,8 @@ namespace RPFView.Core.Archives
                 uint size = BinaryPrimitives.ReadUInt32LittleEndian(record.Slice(4));
                 uint offset = BinaryPrimitives.ReadUInt32LittleEndian(record.Slice(8));
                 uint last = BinaryPrimitives.ReadUInt32LittleEndian(record.Slice(12));
-                string name = hashedNames ? HashNames.Gta4Files.Resolve(nameWord) : ReadName(nameWord);
+                // A zero hash is that of the empty name, which the root has.
+                string name = !hashedNames ? ReadName(nameWord) : nameWord == 0 ? string.Empty : HashNames.Gta4Files.Resolve(nameWord);
                 if ((offset & Gta4DirectoryFlag) != 0)
                 {
                     firstChild[i] = offset & ~Gta4DirectoryFlag;
