@@ -387,7 +387,6 @@ namespace RPFView.Core.Archives
             {
                 throw magic switch
                 {
-                    0x52504638 => new NotSupportedException($"'{Name}' is a Red Dead Redemption 2 (RPF8) archive, which cannot be read yet."),
                     // "RPF2"/"RPF3" in either byte order, and IMG3.
                     0x32465052 or 0x33465052 or 0x52504632 or 0x52504633 or 0xA94E2A52 => new NotSupportedException($"'{Name}' is a GTA IV archive, which cannot be read yet."),
                     _ => new InvalidDataException($"'{Name}' is not an RPF archive (unknown header 0x{magic:X8})."),

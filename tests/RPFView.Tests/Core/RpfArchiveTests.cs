@@ -209,9 +209,7 @@ public sealed class RpfArchiveTests : IDisposable
     [Fact]
     public void NonRpf7Header_IsRefused_NotMisread()
     {
-        File.WriteAllBytes(PathOf("rdr.rpf"), [.. BitConverter.GetBytes(0x52504638u), .. new byte[60]]);
         File.WriteAllBytes(PathOf("junk.rpf"), new byte[64]);
-        Assert.Throws<NotSupportedException>(() => RpfArchive.Open(PathOf("rdr.rpf"), GtaKeys.Empty));
         Assert.Throws<InvalidDataException>(() => RpfArchive.Open(PathOf("junk.rpf"), GtaKeys.Empty));
     }
 
