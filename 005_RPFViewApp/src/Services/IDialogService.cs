@@ -1,3 +1,4 @@
+#nullable disable
 using RPFView.App.ViewModels;
 
 namespace RPFView.App.Services;

@@ -1,3 +1,4 @@
+#nullable disable
 using RPFView.App.Services;
 using RPFView.App.Viewers.Thumbnails;
 using RPFView.Core.Crypto;
