@@ -12,16 +12,6 @@ namespace RPFView.App.Views
         internal static NotSupportedException Pending() => new("This window comes with issue 11.");
     }
 
-    public static class MessageDialog
-    {
-        public static int Show(Window? owner, string title, string message, MessageKind kind, params string[] buttons) => throw PendingWindow.Pending();
-    }
-
-    public partial class KeysDialog
-    {
-        private void InitializeComponent() => throw PendingWindow.Pending();
-    }
-
     public sealed class SettingsDialog : Window
     {
         public SettingsDialog(SettingsViewModel viewModel) => throw PendingWindow.Pending();

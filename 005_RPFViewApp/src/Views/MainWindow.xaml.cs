@@ -118,7 +118,7 @@ public partial class MainWindow : Window
 
         _closeConfirmed = true;
         // Not from inside Closing: a window cannot be closed while it is closing.
-        Dispatcher.BeginInvoke(new Action(Close));
+        _ = Dispatcher.BeginInvoke(new Action(Close));
     }
 
     protected override void OnClosed(EventArgs e)
@@ -241,10 +241,10 @@ public partial class MainWindow : Window
         PreviewContent? content = _viewModel.Preview.Content;
         if (content is MessagePreviewContent message)
         {
-            PreviewMessageGlyph.Text = string.IsNullOrEmpty(message.Glyph) ? (message.IsError ? "\uE783" : "\uE946") : message.Glyph;
+            PreviewMessageGlyph.Text = string.IsNullOrEmpty(message.Glyph) ? (message.Warning ? "\uE7BA" : "\uE946") : message.Glyph;
             PreviewMessageText.Text = message.Message;
             PreviewMessageText.SetResourceReference(TextBlock.ForegroundProperty,
-                message.IsError ? "SystemFillColorCriticalBrush" : "TextFillColorPrimaryBrush");
+                message.Warning ? "SystemFillColorCautionBrush" : "TextFillColorPrimaryBrush");
             PreviewMessage.Visibility = Visibility.Visible;
         }
         else
