@@ -1,3 +1,4 @@
+#nullable disable
 using System.ComponentModel;
 using System.Windows;
 using RPFView.App.ViewModels;

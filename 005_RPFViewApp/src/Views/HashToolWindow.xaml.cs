@@ -1,0 +1,38 @@
+using System.Windows;
+using RPFView.App.ViewModels;
+
+namespace RPFView.App.Views;
+
+/// <summary>Tools → Hash tool: hashes names, and looks hashes up in the name lists.</summary>
+public partial class HashToolWindow : Window
+{
+    private readonly HashToolViewModel _viewModel;
+
+    public HashToolWindow(HashToolViewModel viewModel)
+    {
+        InitializeComponent();
+        _viewModel = viewModel;
+        DataContext = viewModel;
+    }
+
+    private void OnCopyHashes(object sender, RoutedEventArgs e) => Copy(_viewModel.HashRowsText);
+
+    private void OnCopyNames(object sender, RoutedEventArgs e) => Copy(_viewModel.NameRowsText);
+
+    private static void Copy(string text)
+    {
+        if (string.IsNullOrEmpty(text))
+        {
+            return;
+        }
+
+        try
+        {
+            Clipboard.SetText(text);
+        }
+        catch (System.Runtime.InteropServices.ExternalException)
+        {
+            // The clipboard is held by another program; the user can copy again.
+        }
+    }
+}
