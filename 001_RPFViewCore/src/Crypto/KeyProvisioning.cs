@@ -245,7 +245,7 @@ public static class KeyProvisioning
     {
         const int Window = GtaKeys.AesKeyLength, Slice = 1 << 16;
         var wanted = sha1.ToArray();
-        var buffer = new byte[1 << 22];
+        var buffer = new byte[1 << 20];
         using var stream = OpenShared(path);
         long bufferStart = 0;
         int filled = 0;

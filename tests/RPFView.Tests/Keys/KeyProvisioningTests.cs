@@ -124,9 +124,9 @@ public sealed class KeyProvisioningTests : IDisposable
     [Fact]
     public void FindWindowBySha1_FindsAnUnalignedKeyAcrossReadBuffers()
     {
-        // The key straddles the 4 MiB read buffer, at an offset that is not a multiple of 16.
-        int offset = (1 << 22) - 13;
-        var exe = MakeExecutable((1 << 22) + 4096, offset);
+        // The key straddles the 1 MiB read buffer, at an offset that is not a multiple of 16.
+        int offset = (1 << 20) - 13;
+        var exe = MakeExecutable((1 << 20) + 4096, offset);
         var sha1 = SHA1.HashData(_aes);
 
         Assert.Equal(-1, KeyProvisioning.FindWindowBySha1(exe, sha1, unaligned: false, CancellationToken.None));
