@@ -67,21 +67,23 @@ public sealed class Gta4Key
     /// <summary>Searches the executable for a 32-byte window whose SHA-1 is one of <paramref name="keySha1s"/>.</summary>
     internal static Gta4Key? FindInExecutable(string executablePath, IReadOnlyCollection<byte[]> keySha1s, CancellationToken ct)
     {
-        byte[] data = File.ReadAllBytes(executablePath);
-        if (keySha1s.Count == 0)
-            return null;
-
-        Span<byte> hash = stackalloc byte[SHA1.HashSizeInBytes];
-        for (var offset = 0; offset + Length <= data.Length; offset++)
+        // Opening the file first surfaces read errors even when there is nothing to look for.
+        using (File.OpenRead(executablePath))
         {
-            if ((offset & 0xFFFF) == 0)
-                ct.ThrowIfCancellationRequested();
-            var window = data.AsSpan(offset, Length);
-            SHA1.HashData(window, hash);
-            foreach (var sha1 in keySha1s)
+        }
+
+        foreach (var sha1 in keySha1s)
+        {
+            foreach (var unaligned in new[] { false, true })
             {
-                if (hash.SequenceEqual(sha1))
-                    return new Gta4Key(window.ToArray());
+                long offset = KeyProvisioning.FindWindowBySha1(executablePath, sha1, unaligned, ct);
+                if (offset < 0)
+                    continue;
+                var key = new byte[Length];
+                using var stream = File.OpenRead(executablePath);
+                stream.Position = offset;
+                stream.ReadExactly(key);
+                return new Gta4Key(key);
             }
         }
         return null;
