@@ -114,7 +114,7 @@ namespace RPFView.Core.Archives
         /// <summary>The encryption marker of the header (<see cref="RpfEncryption.Rdr2"/>/<see cref="RpfEncryption.Gta4"/> for those formats).</summary>
         public RpfEncryption Encryption { get; private set; }
 
-        internal RpfArchiveFormat Format { get; private set; }
+        public RpfArchiveFormat Format { get; private set; }
 
         /// <summary>Whether this is a GTA IV archive (RPF2, RPF3 or IMG3).</summary>
         public bool IsGta4 => Format is RpfArchiveFormat.Rpf2 or RpfArchiveFormat.Rpf3 or RpfArchiveFormat.Img3;

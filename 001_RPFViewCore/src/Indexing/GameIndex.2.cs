@@ -780,7 +780,7 @@ public sealed class GameIndex
 
 				var path = string.Concat(previous.AsSpan(0, shared), reader.ReadString());
 				// The name is whatever follows the last separator, or the whole path when there is none.
-				var slash = path.LastIndexOf('\\');
+				var slash = path.LastIndexOfAny(['\\', Path.DirectorySeparatorChar]);
 
 				entries[i] = new IndexedEntry(
 					archive == 0 ? null : archives[archive],
@@ -830,5 +830,5 @@ public sealed class GameIndex
 		Prefix(root) + relative;
 
 	private static string Prefix(string root) =>
-		root.EndsWith('\\') ? root : root + "\\";
+		Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
 }
