@@ -68,8 +68,10 @@ public sealed partial class CliApp
         {
             // Decoding runs on the reading thread, so the conversion is parallel as well.
             var decoded = Decode(file.Name, data, ct);
-            // A binary metadata file keeps its name with .xml added to it; text files keep theirs.
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath + (MetaConverter.IsMetaFile(file.Name) ? ".xml" : "")));
+            // The decoded file's suggested name, in the file's folder: a binary metadata file gets
+            // .xml added to its name; text files keep theirs.
+            string folder = Path.GetDirectoryName(file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)) ?? "";
+            string target = Path.GetFullPath(Path.Combine(output, folder, decoded.FileName ?? file.Name));
             // As in extract, a name with ".." that leads outside the output folder is never
             // written.
             if (!IsSameOrInside(target, output))
@@ -164,7 +166,7 @@ public sealed partial class CliApp
         // conversion gives none are counted and skipped); otherwise only metadata and text files.
         bool narrowed = selectors.Count > 0 || _options.Paths.Count > 0 || _options.Types.Count > 0;
         var files = Select(game, index, selectors, _options)
-            .Where(f => narrowed ? FileTypes.Classify(f.Name) is not (PreviewKind.Texture or PreviewKind.Model or PreviewKind.Resource)
+            .Where(f => narrowed ? FileTypes.Classify(f.Name) is not (PreviewKind.TextureDictionary or PreviewKind.Model or PreviewKind.Archive)
                                : IsSearchable(f.Name))
             .Where(f => f.Entry.Size <= MaxContentBytes)
             .ToList();
@@ -314,6 +316,171 @@ public sealed partial class CliApp
         return model.Drawables.SelectMany(d => d.EmbeddedTextures?.Textures ?? [])
                               .Where(t => seen.Add(t.Name))
                               .ToList();
+    }
+
+    /// <summary>
+    /// Exports (with <c>--list</c> lists) the textures of one texture dictionary or model that <c>--texture</c>
+    /// chooses, into a folder named like the file: DDS with every mip level, or PNG of mip level <paramref name="mip"/>.
+    /// </summary>
+    /// <remarks>Called from several threads at once; the lists are locked as they are added to.</remarks>
+    private void ExportTexturesOf(SelectedFile file, byte[] data, string format, int mip, List<string> texturePatterns,
+                                  string? output, List<(SelectedFile File, JsonRecord Record, string Text)> written,
+                                  List<(SelectedFile File, string Target)> skipped, List<(SelectedFile File, string Error)> failed,
+                                  ref int textures, CancellationToken ct)
+    {
+        IReadOnlyList<GameTexture> all;
+        try
+        {
+            all = TexturesOf(file.Name, data);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+        {
+            lock (failed)
+                failed.Add((file, ex.Message));
+            return;
+        }
+        // Without --texture every texture is taken.
+        var chosen = all.Where(t => texturePatterns.Count == 0 || GameFileScanner.MatchesAny(t.Name, texturePatterns)).ToList();
+        Interlocked.Add(ref textures, chosen.Count);
+        foreach (var texture in chosen)
+        {
+            ct.ThrowIfCancellationRequested();
+            var record = new JsonRecord("texture").Add("path", file.RelativePath).Add("texture", texture.Name)
+                                                  .Add("width", texture.Width).Add("height", texture.Height)
+                                                  .Add("format", texture.FormatName).Add("mips", texture.MipLevels);
+            if (_options.ListOnly || output is null)
+            {
+                lock (written)
+                    written.Add((file, record, $"{file.RelativePath}\t{texture.Name}\t{texture.Width}x{texture.Height}\t{texture.FormatName}\t{texture.MipLevels}"));
+                continue;
+            }
+            // One folder per file, named like it: out\...\vehicles.rpf\adder.ytd\adder_badges.dds.
+            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar),
+                                                          VirtualPaths.ToSafeFileName(texture.Name) + "." + format));
+            string error;
+            if (!IsSameOrInside(target, output))
+                error = "the name leads outside the output folder; skipped.";
+            else if (File.Exists(target) && !_options.Overwrite)
+            {
+                lock (skipped)
+                    skipped.Add((file, target));
+                continue;
+            }
+            else if (!texture.HasData)
+                error = $"{texture.Name}: the texture has no data.";
+            else if (mip >= texture.MipLevels)
+                error = $"{texture.Name}: there is no mip level {mip} (the texture has {texture.MipLevels}).";
+            else
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (format == "png")
+                        TextureExporter.SavePng(texture, target, mip);
+                    else
+                        TextureExporter.SaveDds(texture, target);
+                    lock (written)
+                        written.Add((file, record.Add("output", target), Path.GetRelativePath(output, target)));
+                    continue;
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+                {
+                    error = $"{texture.Name}: {ex.Message}";
+                }
+            }
+            lock (failed)
+                failed.Add((file, error));
+        }
+    }
+
+    /// <summary>
+    /// Exports (with <c>--list</c> lists) the drawables of one model at level <paramref name="lod"/>: one .glb, or
+    /// one folder with the .obj, .mtl and PNG textures, per drawable, next to where the file would be extracted.
+    /// </summary>
+    /// <remarks>Called from several threads at once; the lists are locked as they are added to.</remarks>
+    private void ExportModelsOf(SelectedFile file, byte[] data, CliGameContext game, string format, int lod,
+                                TextureResolverService? textures, string? output, List<(JsonRecord Record, string Text)> written,
+                                List<(SelectedFile File, string Target)> skipped, List<(SelectedFile File, string Error)> failed,
+                                CancellationToken ct)
+    {
+        ModelFile model;
+        try
+        {
+            model = ModelReader.FromRsc7(data, file.Name);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+        {
+            lock (failed)
+                failed.Add((file, ex.Message));
+            return;
+        }
+        // Without texture search the exporters fall back to the model's embedded textures.
+        TextureResolver resolver = textures?.CreateResolver(file.Entry.VirtualPath) ?? (_ => null);
+        string modelBase = Path.GetFileNameWithoutExtension(file.Name);
+        string folder = Path.GetDirectoryName(file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)) ?? "";
+        int number = 0;
+        foreach (var drawable in model.Drawables)
+        {
+            ct.ThrowIfCancellationRequested();
+            number++;
+            // A single drawable takes the file's name; the drawables of a dictionary add their name
+            // (or their position when it is blank).
+            string name = model.Drawables.Count == 1
+                ? modelBase
+                : modelBase + "_" + VirtualPaths.ToSafeFileName(string.IsNullOrWhiteSpace(drawable.Name) ? number.ToString() : drawable.Name);
+            if (drawable.Lods.Count == 0)
+            {
+                lock (failed)
+                    failed.Add((file, $"{name}: the model has no geometry."));
+                continue;
+            }
+            // Lods leaves out empty levels, so the level is found by its name: the asked level, else the
+            // nearest more detailed one, so a model with fewer levels gives its lowest. A level of
+            // another name (a collision) counts as the highest.
+            int position = Math.Max(0, drawable.Lods.FindLastIndex(l =>
+                Array.FindIndex(LodNames, n => n.Equals(l.Name, StringComparison.OrdinalIgnoreCase)) <= lod));
+            var record = new JsonRecord("model").Add("path", file.RelativePath).Add("drawable", drawable.Name)
+                                                .Add("lods", drawable.Lods.Select(l => l.Name).ToList())
+                                                .Add("lod", drawable.Lods[position].Name);
+            if (_options.ListOnly || output is null)
+            {
+                lock (written)
+                    written.Add((record, $"{file.RelativePath}\t{name}\t{drawable.Lods[position].Name}"));
+                continue;
+            }
+            string target = Path.GetFullPath(format == "obj"
+                ? Path.Combine(output, folder, name, name + ".obj")
+                : Path.Combine(output, folder, name + ".glb"));
+            string error;
+            if (!IsSameOrInside(target, output))
+                error = "the name leads outside the output folder; skipped.";
+            else if (File.Exists(target) && !_options.Overwrite)
+            {
+                lock (skipped)
+                    skipped.Add((file, target));
+                continue;
+            }
+            else
+            {
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                    if (format == "obj")
+                        ModelExporter.ExportObj(drawable, position, target, resolver, ct);
+                    else
+                        ModelExporter.ExportGlb(drawable, position, target, resolver, ct);
+                    lock (written)
+                        written.Add((record.Add("output", target), Path.GetRelativePath(output, target)));
+                    continue;
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException and not OutOfMemoryException)
+                {
+                    error = $"{name}: {ex.Message}";
+                }
+            }
+            lock (failed)
+                failed.Add((file, error));
+        }
     }
 
     /// <summary>
@@ -481,9 +648,6 @@ public sealed partial class CliApp
             : throw new UsageException($"unhash: '{argument}' is not a hash (0x…, hash_…, a hexadecimal or a decimal number).")).ToList();
         LoadNameDictionaries();
         int known = 0;
-        // Passed by ref to the schema lookup, which may use it as a buffer; it is read only when
-        // that lookup succeeds.
-        string? schemaName = null;
         foreach (uint hash in hashes)
         {
             string? name, source;
@@ -494,7 +658,7 @@ public sealed partial class CliApp
                 name = sharedName;
                 source = "names";
             }
-            else if (MetaNames.TryGetName(hash, ref schemaName))
+            else if (MetaNames.TryGetName(hash, out string? schemaName))
             {
                 name = schemaName;
                 source = "schema";
@@ -520,6 +684,56 @@ public sealed partial class CliApp
                  $"0x{hash:X8}\t{name ?? "?"}");
         }
         Note($"{known} of {hashes.Count} hash(es) have a known name.");
+        return ExitOk;
+    }
+
+    /// <summary>
+    /// <c>names</c>: how many names RPFView knows; <c>export &lt;file&gt;</c> writes them to a file and
+    /// <c>import &lt;file&gt;...</c> adds the names of text files to RPFView's dictionary (<c>--set</c> meta or rdr2).
+    /// </summary>
+    private int Names(List<string> args)
+    {
+        _options = CliOptions.Parse(args, ["--set", "--json", "--quiet", "--verbose"]);
+        string setName = _options.Set ?? "meta";
+        var (set, file) = setName switch
+        {
+            "meta" => (NameSet.Names, HashNamesFile),
+            "rdr2" => (NameSet.Rdr2Files, Rdr2NamesFile),
+            _ => throw new UsageException($"names: '--set {_options.Set}' is not a name set; use meta or rdr2."),
+        };
+        string? action = _options.Arguments.FirstOrDefault()?.ToLowerInvariant();
+        var files = _options.Arguments.Skip(1).ToList();
+        if (action is not (null or "export" or "import"))
+            throw new UsageException($"names: unknown action '{_options.Arguments[0]}'; use export <file> or import <file>....");
+        if (action is null && files.Count > 0 || action == "export" && files.Count != 1)
+            throw new UsageException("names: export takes one file, e.g. rpfview-cli names export names.txt.");
+        if (action == "import" && files.Count == 0)
+            throw new UsageException("names: import takes one or more text files with one name per line.");
+        // The files are checked before the names are loaded, so a typing mistake fails at once.
+        if (action == "import" && files.FirstOrDefault(f => !File.Exists(f)) is { } missing)
+            throw new CliException($"'{missing}' does not exist.");
+        LoadNameDictionaries();
+        if (action == "export")
+        {
+            string output = Path.GetFullPath(files[0]);
+            int exported = HashLookup.Export(set, output);
+            Emit(new JsonRecord("exported").Add("set", setName).Add("count", exported).Add("output", output), output);
+            Note($"{exported} name(s) of the {setName} set written to {output}.");
+        }
+        else if (action == "import")
+        {
+            // Saved to the set's own file, so the app and later commands know the names too.
+            int added = HashLookup.Import(set, files, saveTo: file);
+            Emit(new JsonRecord("imported").Add("set", setName).Add("added", added).Add("files", files.Count).Add("file", file),
+                 $"{added} new name(s) added to {file}.");
+        }
+        else
+        {
+            int count = HashLookup.Count(set);
+            Emit(new JsonRecord("names").Add("set", setName).Add("count", count)
+                                        .Add("schemaNames", MetaNames.SchemaNameCount).Add("file", file),
+                 $"{count} name(s) in the {setName} set ({file}), {MetaNames.SchemaNameCount} built-in schema name(s).");
+        }
         return ExitOk;
     }
 

@@ -119,7 +119,7 @@ public sealed partial class CliApp
         // output folder and is skipped as failed, never written.
         foreach (var file in selected)
         {
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath));
+            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)));
             if (!IsSameOrInside(target, output))
                 failed.Add((file, "the name leads outside the output folder; skipped."));
             else if (File.Exists(target) && !_options.Overwrite)
@@ -131,7 +131,7 @@ public sealed partial class CliApp
         {
             // The target is computed the same way as in the check above, which already placed it
             // inside the output folder.
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath));
+            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Writes of different files happen in parallel; each target path is unique, since the
             // paths come from unique index entries.
@@ -471,15 +471,15 @@ public sealed partial class CliApp
 
     private static GameEdition Edition(CliGame game) => game switch
     {
-        CliGame.Rdr2 => GameEdition.Rdr2,
-        CliGame.Gta4 => GameEdition.Gta4,
-        _ => GameEdition.Legacy,
+        CliGame.Rdr2 => GameEdition.RedDeadRedemption2,
+        CliGame.Gta4 => GameEdition.GtaIV,
+        _ => GameEdition.GtaVLegacy,
     };
 
     private static CliGame FromEdition(GameEdition edition) => edition switch
     {
-        GameEdition.Rdr2 => CliGame.Rdr2,
-        GameEdition.Gta4 => CliGame.Gta4,
+        GameEdition.RedDeadRedemption2 => CliGame.Rdr2,
+        GameEdition.GtaIV => CliGame.Gta4,
         _ => CliGame.Gta5,
     };
 
@@ -501,12 +501,12 @@ public sealed partial class CliApp
     {
         if (game != CliGame.Gta5)
             return GameFolderLocator.Validate(folder, Edition(game));
-        var legacy = GameFolderLocator.Validate(folder, GameEdition.Legacy);
+        var legacy = GameFolderLocator.Validate(folder, GameEdition.GtaVLegacy);
         // Only a wrong-edition result tries the other edition; any other problem with a Legacy
         // check is returned as it is.
-        if (legacy.Status != GameFolderStatus.WrongEdition)
+        if (legacy.Status != GameFolderStatus.OtherEdition)
             return legacy;
-        return GameFolderLocator.Validate(folder, GameEdition.Enhanced);
+        return GameFolderLocator.Validate(folder, GameEdition.GtaVEnhanced);
     }
 
     /// <summary>The game folder of RPFView's settings when it is valid, else a detected one; null when there is none.</summary>
@@ -536,15 +536,15 @@ public sealed partial class CliApp
         {
             // Settings that cannot be read leave the choice to the detection.
         }
-        var edition = game is { } known ? Edition(known) : GameEdition.Legacy;
+        var edition = game is { } known ? Edition(known) : GameEdition.GtaVLegacy;
         string? detected = GameFolderLocator.AutoDetect(new GameFolderDetectionOptions { Edition = edition });
         if (detected is null)
         {
             // Only GTA V gets a second try, with the Enhanced edition; other games return null
             // when not found.
-            if (edition != GameEdition.Legacy)
+            if (edition != GameEdition.GtaVLegacy)
                 return null;
-            detected = GameFolderLocator.AutoDetect(new GameFolderDetectionOptions { Edition = GameEdition.Enhanced });
+            detected = GameFolderLocator.AutoDetect(new GameFolderDetectionOptions { Edition = GameEdition.GtaVEnhanced });
         }
         return detected;
     }
@@ -613,11 +613,11 @@ public sealed partial class CliApp
                 return new KeyLoadResult(null, $"The key folder set in RPFView ({keyFolder}) could not be loaded: {ex.Message}");
             }
         }
-        // The cached keys are checked against the game folder; a state other than None means they
+        // The cached keys are checked against the game folder; a state other than Missing means they
         // exist but are not usable.
         var cachedKeys = KeyProvisioning.LoadCachedKeys(game, AppPaths.KeyCacheFolder, null);
         if (cachedKeys.Keys is null)
-            return new KeyLoadResult(null, cachedKeys.State == CachedKeysState.None
+            return new KeyLoadResult(null, cachedKeys.State == CachedKeysState.Missing
                 ? "The GTA V keys are not set up yet. Start RPFView once and set them up (Tools → Game folder & keys), or pass --keys <folder>."
                 : cachedKeys.Message + " Set the keys up again in RPFView (Tools → Game folder & keys).");
         return new KeyLoadResult(cachedKeys.Keys, cachedKeys.Message);
@@ -765,7 +765,8 @@ public sealed partial class CliApp
 
     /// <summary>The archives the index could not read, relative to the game folder.</summary>
     private static IEnumerable<string> IndexErrors(CliGameContext game, GameIndex index)
-        => index.Errors.Select(e => e.StartsWith(game.Folder + "\\", StringComparison.OrdinalIgnoreCase) ? e[(game.Folder.Length + 1)..] : e);
+        => index.Errors.Select(e => e.Replace('/', '\\'))
+                       .Select(e => e.StartsWith(game.Folder.Replace('/', '\\') + "\\", StringComparison.OrdinalIgnoreCase) ? e[(game.Folder.Length + 1)..] : e);
 
     /// <summary>
     /// <c>cat</c>: writes a file to the standard output: its bytes, or with <c>--decode</c> its text
@@ -946,7 +947,7 @@ public sealed partial class CliApp
     /// <summary>Whether convert writes a file: string tables, placements, and metadata that is not a texture or model.</summary>
     private static bool IsConvertible(string name)
         => FileTypes.GetExtension(name) is ".gxt" or ".gxt2" or ".wpl" || MetaConverter.IsMetaFile(name)
-           && FileTypes.Classify(name) is not (PreviewKind.Texture or PreviewKind.Model);
+           && FileTypes.Classify(name) is not (PreviewKind.TextureDictionary or PreviewKind.Model);
 
     #endregion
 }

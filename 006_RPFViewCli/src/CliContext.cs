@@ -1,9 +1,7 @@
 using System.Globalization;
 using RPFView.App.Services;
-using RPFView.Core.Common;
 using RPFView.Core.Crypto;
 using RPFView.Core.Indexing;
-using RPFView.Core.Resolution;
 
 namespace RPFView.Cli;
 
@@ -24,20 +22,19 @@ internal enum CliGame
 /// Built once per command instead of being re-derived (and re-locating the keys) in each place that
 /// needs it.
 /// </summary>
-internal sealed record CliGameContext(CliGame Game, string Folder, GtaKeys Keys, Rdr2Keys Rdr2Keys,
-	Gta4Key Gta4Key)
+internal sealed record CliGameContext(CliGame Game, string Folder, GtaKeys Keys, Rdr2Keys? Rdr2Keys,
+	Gta4Key? Gta4Key)
 {
-	/// <summary>The relative path of <paramref name="fullPath"/> within this game's folder, with / separators.</summary>
+	/// <summary>The relative path of <paramref name="fullPath"/> within this game's folder, with \ separators.</summary>
 	public string Relative(string fullPath) => VirtualPaths.GetRelative(fullPath, Folder) ?? fullPath;
 
 	/// <summary>The full path for a relative one; the game folder itself for an empty path.</summary>
-	public string Full(string relative) => relative.Length == 0 ? Folder : Folder + "\\" + relative;
+	public string Full(string relative) => relative.Length == 0 ? Folder : Path.Combine(Folder, relative.Replace('\\', Path.DirectorySeparatorChar));
 }
 
 /// <summary>
-/// One file found by <see cref="CliArchiveRef.Match"/>: its entry, and the path to show and reopen it by
-/// (the file name of a dumped archive, the full path or its relative path otherwise) - the same values `files`
-/// prints and accepts.
+/// One file found by <c>Select</c>: its entry, and the path to show and reopen it by (its path relative to
+/// the game folder).
 /// </summary>
 internal sealed record SelectedFile(IndexedEntry Entry, string RelativePath)
 {
@@ -47,7 +44,7 @@ internal sealed record SelectedFile(IndexedEntry Entry, string RelativePath)
 	public string Name => Entry.Name;
 
 	/// <summary>The archive the file lives in (its relative path, or its file name for a dumped archive).</summary>
-	public string ArchivePath { get; init; }
+	public string? ArchivePath { get; init; }
 }
 
 /// <summary>

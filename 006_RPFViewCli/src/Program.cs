@@ -291,8 +291,9 @@ public sealed partial class CliApp
         // Normalization comes first, so both '/' and '\' forms go through the checks below.
         string path = VirtualPaths.Normalize(input);
         // A full path must lie inside the game folder; any other full path is a usage error and
-        // never a path on its own.
-        if (Path.IsPathFullyQualified(path))
+        // never a path on its own. The input is tested as typed, since a full path on Linux is no
+        // longer one once its '/' became '\'.
+        if (Path.IsPathFullyQualified(input.Trim().Trim('"')))
             return VirtualPaths.GetRelative(path, game.Folder)
                    ?? throw new CliException($"'{input}' is not inside the game folder ({game.Folder}).");
         // Each leading ".\" is dropped (".\.\a" becomes "a"), so relative paths typed from a shell
@@ -345,7 +346,7 @@ public sealed partial class CliApp
         string format = FormatOf(name, data);
         // Textures, models and other resources have no text form; the message points to info,
         // which describes them.
-        if (kind is PreviewKind.Texture or PreviewKind.Model or PreviewKind.Resource)
+        if (kind is PreviewKind.TextureDictionary or PreviewKind.Model or PreviewKind.Archive)
             return new Decoded(null, null, format,
                                $"a {FileTypes.Describe(name, false).ToLowerInvariant()} has no text ('rpfview-cli info' describes it).");
         // The content types are tried from the most specific; anything else is reported as having
@@ -387,7 +388,7 @@ public sealed partial class CliApp
         }
         return format switch
         {
-            MetaFormat.Rsc => "rsc-meta",
+            MetaFormat.ResourceMeta => "rsc-meta",
             MetaFormat.Pso => "pso",
             MetaFormat.Rbf => "rbf",
             MetaFormat.Text => "text",
@@ -437,14 +438,16 @@ public sealed partial class CliApp
         // same files.
         var types = options.Types.Count > 0 ? new HashSet<string>(options.Types, StringComparer.OrdinalIgnoreCase) : null;
         // The trailing separator keeps a folder that merely starts with the game folder's name
-        // (for example "GTAV2") from matching.
-        string prefix = game.Folder + "\\";
+        // (for example "GTAV2") from matching. Disk paths off Windows use '/', so both sides are
+        // compared with '\'.
+        string prefix = game.Folder.Replace('/', '\\') + "\\";
         var result = new List<SelectedFile>();
         foreach (var entry in index.Entries)
         {
-            if (entry.IsDirectory || !entry.VirtualPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            string virtualPath = entry.VirtualPath.Replace('/', '\\');
+            if (entry.IsDirectory || !virtualPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 continue;
-            string relative = entry.VirtualPath[prefix.Length..];
+            string relative = virtualPath[prefix.Length..];
             // The mods folder holds changed copies of game files; leaving it out by default keeps
             // results to the original game.
             if (!options.IncludeMods && relative.StartsWith("mods\\", StringComparison.OrdinalIgnoreCase))
@@ -479,7 +482,7 @@ public sealed partial class CliApp
         // Quotes left by a shell are removed and '/' becomes '\', the separator the index uses.
         string path = pattern.Trim().Trim('"').Replace('/', '\\');
         // A full path outside the game folder is kept as it is, so it simply matches nothing.
-        if (Path.IsPathFullyQualified(path) && VirtualPaths.GetRelative(path, game.Folder) is { } relative)
+        if (Path.IsPathFullyQualified(pattern.Trim().Trim('"')) && VirtualPaths.GetRelative(path, game.Folder) is { } relative)
             return relative;
         while (path.StartsWith(".\\", StringComparison.Ordinal))
             path = path[2..];
@@ -853,7 +856,7 @@ public sealed partial class CliApp
                     if (result.HasChanges && !_options.ListOnly)
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                        File.WriteAllBytes(target, result.Optimized!);
+                        File.WriteAllBytes(target, result.Data!);
                     }
                     lock (outcomes)
                         outcomes.Add(new YtdOutcome(file, result, target));
@@ -879,8 +882,8 @@ public sealed partial class CliApp
         foreach (var outcome in changed)
         {
             var optimization = outcome.Result;
-            // Textures marked skipped are shown apart, with their problem, as kept.
-            var resized = optimization.Textures.Where(t => t.Method != TextureShrinkMethod.Skipped).ToList();
+            // Textures with a problem are not resized; they are shown apart, with their problem, as kept.
+            var resized = optimization.Textures.Where(t => t.Method != TextureShrinkMethod.None).ToList();
             string detail = string.Join(", ", resized.Select(t => $"{t.Name} {t.Width}x{t.Height} -> {t.NewWidth}x{t.NewHeight}"));
             Emit(new JsonRecord(_options.ListOnly ? "plan" : "optimized")
                     .Add("path", outcome.File.Path).Add("relativePath", outcome.File.RelativePath)
@@ -889,7 +892,7 @@ public sealed partial class CliApp
                  $"{outcome.File.RelativePath}\t{TextureOptimizer.FormatMiB(optimization.PhysicalSize)} -> {(_options.ListOnly ? "about " : "")}{TextureOptimizer.FormatMiB(optimization.OptimizedPhysicalSize)}\t{detail}");
             // Each texture that could not be shrunk is reported, so the user knows why the file is
             // still above the limit.
-            foreach (var texture in optimization.Textures.Where(t => t.Method == TextureShrinkMethod.Skipped))
+            foreach (var texture in optimization.Textures.Where(t => t.Problem is not null))
                 Note($"Kept: {outcome.File.RelativePath}: {texture.Name} ({texture.Width}x{texture.Height}): {texture.Problem}");
         }
         // A file with no changes and no problem had no texture above --max.
@@ -970,7 +973,7 @@ public sealed partial class CliApp
             string full = Path.GetFullPath(argument);
             if (File.Exists(full))
             {
-                if (!FileTypes.IsTextureDictionary(full))
+                if (FileTypes.GetExtension(full) != ".ytd")
                     throw new UsageException($"optimize-ytd: '{argument}' is not a texture dictionary (.ytd).");
                 if (seen.Add(full))
                     result.Add(new YtdInput(full, Path.GetFileName(full)));
@@ -990,7 +993,7 @@ public sealed partial class CliApp
                     // The checks keep out non-dictionaries the case-insensitive "*.ytd" search
                     // found, the tool's own outputs below the search folder, and files already
                     // named by another input.
-                    if (!FileTypes.IsTextureDictionary(file)
+                    if (FileTypes.GetExtension(file) != ".ytd"
                         || (output is not null && IsSameOrInside(file, output))
                         || !seen.Add(file))
                         continue;
