@@ -1,0 +1,226 @@
+using System.Buffers.Binary;
+using System.Text.Json;
+using RPFView.Cli;
+using RPFView.Core.Hashing;
+using RPFView.Textures;
+
+namespace RPFView.Tests.Cli;
+
+/// <summary>Every command of rpfview-cli, run in process on the game folder <see cref="CliGameFolder"/> builds.</summary>
+public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
+{
+    private CliGameFolder.Result Run(params string[] args) => game.Run(args);
+    private CliGameFolder.Result RunOnGame(params string[] args) => game.Run([.. args, .. game.G]);
+    private string Out(string name) => Path.Combine(game.Root, "out-" + name);
+    private static string Disk(params string[] parts) => Path.Combine(parts);
+
+    [Fact]
+    public void Help_ListsTheCommands_AndNoArgumentsIsAUsageError()
+    {
+        var help = Run("help");
+        Assert.Equal(CliApp.ExitOk, help.Code);
+        Assert.Contains("rpfview-cli names [export <file> | import <file>...]", help.Out);
+        Assert.Equal(CliApp.ExitUsage, Run().Code);
+    }
+
+    [Fact]
+    public void Version_ShowsTheProjectVersion()
+    {
+        var result = Run("--version");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Matches(@"^rpfview-cli \d+\.\d+\.\d+\n$", result.Out);
+    }
+
+    [Fact]
+    public void Find_ListsMatchingFiles_AlsoInNestedArchives()
+    {
+        var result = RunOnGame("find", "*.meta", "*.gxt2");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Equal(
+            $"x64a.rpf\\common\\data\\ai\\weapons.meta\t{CliGameFolder.WeaponsMeta.Length}\n" +
+            $"x64a.rpf\\data\\loadouts.meta\t{game.Loadouts.Length}\n" +
+            $"x64a.rpf\\lang.rpf\\american.gxt2\t{game.Gxt2.Length}\n", result.Out);
+    }
+
+    [Fact]
+    public void Extract_WritesTheFileBelowItsGamePath()
+    {
+        var result = RunOnGame("extract", "american.gxt2", "--out", Out("extract"));
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Equal(game.Gxt2, File.ReadAllBytes(Disk(Out("extract"), "x64a.rpf", "lang.rpf", "american.gxt2")));
+    }
+
+    [Fact]
+    public void ExtractWeaponMetas_TakesTheWeaponAndLoadoutMetadataOnly()
+    {
+        var result = RunOnGame("extract-weapon-metas", "--out", Out("weapons"));
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        var files = Directory.GetFiles(Out("weapons"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Out("weapons"), f));
+        Assert.Equal([Disk("x64a.rpf", "common", "data", "ai", "weapons.meta"), Disk("x64a.rpf", "data", "loadouts.meta")], files.Order());
+    }
+
+    [Fact]
+    public void Convert_WritesXml_AddingXmlOnlyToBinaryMetadataNames()
+    {
+        var result = RunOnGame("convert", "weapons.meta", "test.rbf", "--out", Out("convert"));
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Contains("WEAPON_PISTOL", File.ReadAllText(Disk(Out("convert"), "x64a.rpf", "common", "data", "ai", "weapons.meta")));
+        Assert.Contains("<root", File.ReadAllText(Disk(Out("convert"), "x64a.rpf", "data", "test.rbf.xml")));
+    }
+
+    [Fact]
+    public void Grep_PrintsPathLineAndText()
+    {
+        var result = RunOnGame("grep", "weapon_pistol", "-i");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Equal("x64a.rpf\\common\\data\\ai\\weapons.meta:2:<Name>WEAPON_PISTOL</Name>\n", result.Out);
+    }
+
+    [Fact]
+    public void ExportTextures_DdsKeepsEveryMip_PngTakesOne_AndModelsGiveTheirOwn()
+    {
+        Assert.Equal(CliApp.ExitOk, RunOnGame("export-textures", "test_prop.ytd", "box.ybn", "--out", Out("dds")).Code);
+        var dds = File.ReadAllBytes(Disk(Out("dds"), "x64a.rpf", "props", "test_prop.ytd", "test_diffuse.dds"));
+        Assert.Equal(5u, BinaryPrimitives.ReadUInt32LittleEndian(dds.AsSpan(28)));
+        Assert.Single(Directory.GetFiles(Disk(Out("dds"), "x64a.rpf", "props", "box.ybn"), "*.dds"));
+
+        var png = RunOnGame("export-textures", "*.ytd", "--format", "png", "--mip", "1", "--texture", "test_*", "--out", Out("png"));
+        Assert.Equal(CliApp.ExitOk, png.Code);
+        var image = File.ReadAllBytes(Disk(Out("png"), "x64a.rpf", "props", "test_prop.ytd", "test_diffuse.png"));
+        Assert.Equal(32u, BinaryPrimitives.ReadUInt32BigEndian(image.AsSpan(16)));
+
+        var list = RunOnGame("export-textures", "*.ytd", "--list");
+        Assert.Equal("x64a.rpf\\props\\test_prop.ytd\ttest_diffuse\t64x64\tA8R8G8B8\t5\n", list.Out);
+    }
+
+    [Fact]
+    public void ExportModel_FindsTexturesNextToTheModel_UnlessTextureSearchIsOff()
+    {
+        var result = RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--lod", "low", "--out", Out("obj"));
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        string folder = Disk(Out("obj"), "x64a.rpf", "props", "test_prop");
+        Assert.Contains("f ", File.ReadAllText(Path.Combine(folder, "test_prop.obj")));
+        Assert.Single(Directory.GetFiles(folder, "*.png"));
+
+        Assert.Equal(CliApp.ExitOk, RunOnGame("export-model", "test_prop.ydr", "--no-texture-search", "--out", Out("glb")).Code);
+        Assert.Equal("glTF"u8.ToArray(), File.ReadAllBytes(Disk(Out("glb"), "x64a.rpf", "props", "test_prop.glb"))[..4]);
+        Assert.Equal(CliApp.ExitOk, RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--no-texture-search", "--out", Out("bare")).Code);
+        Assert.Empty(Directory.GetFiles(Disk(Out("bare"), "x64a.rpf", "props", "test_prop"), "*.png"));
+    }
+
+    [Fact]
+    public void TextDump_FindsALabelByItsHash_AsCsv()
+    {
+        var result = RunOnGame("text-dump", "--language", "american", "--label", "CLI_HELLO", "--csv");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        var lines = result.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal("hash,label,text,table,path", lines[0]);
+        Assert.Matches($@"^0x{Jenkins.Hash("CLI_HELLO"):X8},[^,]*,Hello there,,x64a\.rpf\\lang\.rpf\\american\.gxt2$", Assert.Single(lines[1..]));
+    }
+
+    [Fact]
+    public void Index_CountsArchivesAndTheArchivesInside()
+    {
+        var result = RunOnGame("index", "--no-cache");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Contains("Archives: 1, with 1 archives inside them", result.Out);
+        Assert.Contains("Archives that could not be read: 0", result.Out);
+    }
+
+    [Fact]
+    public void Ls_ListsTheGameFolderAndANestedArchive()
+    {
+        var root = RunOnGame("ls");
+        Assert.Equal("file\t2\tGTA5.exe\narchive\t" + new FileInfo(Path.Combine(game.Game, "x64a.rpf")).Length + "\tx64a.rpf\n", root.Out);
+        var nested = RunOnGame("ls", "x64a.rpf/lang.rpf");
+        Assert.Equal(CliApp.ExitOk, nested.Code);
+        Assert.Equal($"file\t{game.Gxt2.Length}\tamerican.gxt2\n", nested.Out);
+    }
+
+    [Fact]
+    public void Cat_WritesTheBytes_OrWithDecodeTheText()
+    {
+        var raw = RunOnGame("cat", "x64a.rpf\\data\\loadouts.meta");
+        Assert.Equal(CliApp.ExitOk, raw.Code);
+        Assert.Equal(game.Loadouts, raw.Binary);
+        var text = RunOnGame("cat", Path.Combine(game.Game, "x64a.rpf", "data", "test.rbf"), "--decode");
+        Assert.Equal(CliApp.ExitOk, text.Code);
+        Assert.Contains("<root", text.Out);
+    }
+
+    [Fact]
+    public void Info_DescribesATextureDictionary()
+    {
+        var result = RunOnGame("info", "x64a.rpf\\props\\test_prop.ytd", "--json");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        var info = JsonDocument.Parse(result.Out).RootElement;
+        Assert.True(info.GetProperty("resource").GetBoolean());
+        Assert.Equal("x64a.rpf", info.GetProperty("archive").GetString());
+        Assert.Equal("test_diffuse", info.GetProperty("textures")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public void OptimizeYtd_HalvesTexturesAboveMax_IntoTheOutputFolder_AndTakesOnlyYtd()
+    {
+        string stream = Path.Combine(game.Root, "stream");
+        Directory.CreateDirectory(stream);
+        File.WriteAllBytes(Path.Combine(stream, "big.ytd"), game.Ytd);
+        File.WriteAllBytes(Path.Combine(game.Root, "old.wtd"), game.Ytd);
+        Assert.Equal(CliApp.ExitUsage, Run("optimize-ytd", Path.Combine(game.Root, "old.wtd"), "--list").Code);
+        var result = Run("optimize-ytd", stream, "--max", "16", "--out", Out("optimized"));
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        var texture = TextureDictionary.FromRsc7(File.ReadAllBytes(Path.Combine(Out("optimized"), "big.ytd"))).Textures.Single();
+        Assert.Equal((16, 16), (texture.Width, texture.Height));
+    }
+
+    [Fact]
+    public void Hash_GivesHexUnsignedAndSigned()
+    {
+        var result = Run("hash", "adder");
+        Assert.Equal("adder\t0xB779A091\t3078201489\t-1216765807\n", result.Out);
+    }
+
+    [Fact]
+    public void Unhash_ReadsTheNamesFile()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(game.HashNamesFile)!);
+        File.AppendAllLines(game.HashNamesFile, ["cli_unhash_probe"]);
+        var result = Run("unhash", $"hash_{Jenkins.Hash("cli_unhash_probe"):X8}");
+        Assert.Equal(CliApp.ExitOk, result.Code);
+        Assert.Equal($"0x{Jenkins.Hash("cli_unhash_probe"):X8}\tcli_unhash_probe\n", result.Out);
+    }
+
+    [Fact]
+    public void Names_ImportsIntoTheNamesFile_AndExports()
+    {
+        string list = Path.Combine(game.Root, "new-names.txt");
+        File.WriteAllLines(list, ["cli_imported_name"]);
+        var import = Run("names", "import", list, "--set", "meta");
+        Assert.Equal(CliApp.ExitOk, import.Code);
+        Assert.Contains("cli_imported_name", File.ReadAllLines(game.HashNamesFile));
+
+        string exported = Path.Combine(game.Root, "exported-names.txt");
+        Assert.Equal(CliApp.ExitOk, Run("names", "export", exported).Code);
+        Assert.Contains("cli_imported_name", File.ReadAllLines(exported));
+        Assert.Equal(CliApp.ExitOk, Run("names", "--json").Code);
+        Assert.Equal(CliApp.ExitUsage, Run("names", "--set", "gta4").Code);
+    }
+
+    [Theory]
+    [InlineData(CliApp.ExitUsage, "frobnicate")]
+    [InlineData(CliApp.ExitUsage, "extract", "*.meta", "{game-options}")]
+    [InlineData(CliApp.ExitFailed, "extract", "*.meta", "--out", "{game}/out", "{game-options}", "must not be inside the game folder")]
+    [InlineData(CliApp.ExitFailed, "cat", "x64a.rpf/nothing.txt", "{game-options}", "was not found")]
+    [InlineData(CliApp.ExitUsage, "find", "*.meta", "--game-type", "gta6", "{game-options}")]
+    [InlineData(CliApp.ExitFailed, "find", "*.meta", "--game-type", "rdr2", "{game-options}")]
+    public void Errors_GiveTheirExitCodes(int code, params string[] args)
+    {
+        string? message = args[^1].Contains(' ') ? args[^1] : null;
+        var expanded = args.Take(message is null ? args.Length : args.Length - 1)
+            .SelectMany(a => a == "{game-options}" ? game.G : [a.Replace("{game}", game.Game)]).ToArray();
+        var result = Run(expanded);
+        Assert.Equal(code, result.Code);
+        if (message is not null)
+            Assert.Contains(message, result.Err);
+    }
+}
