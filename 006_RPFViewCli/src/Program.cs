@@ -258,7 +258,7 @@ public sealed partial class CliApp
                     case RpfBinaryFileEntry { IsArchive: true } nested:
                         // The nested archive is opened through its owner, while the top archive
                         // stays the one the result disposes.
-                        var nestedArchive = owner.OpenNested(nested);
+                        var nestedArchive = owner!.OpenNested(nested);
                         return new Located
                         {
                             Kind = LocatedKind.Archive, RelativePath = game.Relative(nested.FullPath), FullPath = nested.FullPath,
@@ -610,7 +610,7 @@ public sealed partial class CliApp
             throw new FileNotFoundException("not found in its archive (the file index may be out of date: run the command with --no-cache).");
         // The file is extracted through its owner, which is the nested archive when the entry lies
         // in one.
-        return owner.ExtractFile(entry);
+        return owner!.ExtractFile(entry);
     }
 
     /// <summary>Whether an exception means a file or archive could not be read (reported, not a crash).</summary>

@@ -14,11 +14,16 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     private string Out(string name) => Path.Combine(game.Root, "out-" + name);
     private static string Disk(params string[] parts) => Path.Combine(parts);
 
+    private static CliGameFolder.Result Ok(CliGameFolder.Result result)
+    {
+        Assert.True(result.Code == CliApp.ExitOk, result.Err);
+        return result;
+    }
+
     [Fact]
     public void Help_ListsTheCommands_AndNoArgumentsIsAUsageError()
     {
-        var help = Run("help");
-        Assert.Equal(CliApp.ExitOk, help.Code);
+        var help = Ok(Run("help"));
         Assert.Contains("rpfview-cli names [export <file> | import <file>...]", help.Out);
         Assert.Equal(CliApp.ExitUsage, Run().Code);
     }
@@ -26,16 +31,14 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void Version_ShowsTheProjectVersion()
     {
-        var result = Run("--version");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(Run("--version"));
         Assert.Matches(@"^rpfview-cli \d+\.\d+\.\d+\n$", result.Out);
     }
 
     [Fact]
     public void Find_ListsMatchingFiles_AlsoInNestedArchives()
     {
-        var result = RunOnGame("find", "*.meta", "*.gxt2");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("find", "*.meta", "*.gxt2"));
         Assert.Equal(
             $"x64a.rpf\\common\\data\\ai\\weapons.meta\t{CliGameFolder.WeaponsMeta.Length}\n" +
             $"x64a.rpf\\data\\loadouts.meta\t{game.Loadouts.Length}\n" +
@@ -45,16 +48,14 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void Extract_WritesTheFileBelowItsGamePath()
     {
-        var result = RunOnGame("extract", "american.gxt2", "--out", Out("extract"));
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("extract", "american.gxt2", "--out", Out("extract")));
         Assert.Equal(game.Gxt2, File.ReadAllBytes(Disk(Out("extract"), "x64a.rpf", "lang.rpf", "american.gxt2")));
     }
 
     [Fact]
     public void ExtractWeaponMetas_TakesTheWeaponAndLoadoutMetadataOnly()
     {
-        var result = RunOnGame("extract-weapon-metas", "--out", Out("weapons"));
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("extract-weapon-metas", "--out", Out("weapons")));
         var files = Directory.GetFiles(Out("weapons"), "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(Out("weapons"), f));
         Assert.Equal([Disk("x64a.rpf", "common", "data", "ai", "weapons.meta"), Disk("x64a.rpf", "data", "loadouts.meta")], files.Order());
     }
@@ -62,8 +63,7 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void Convert_WritesXml_AddingXmlOnlyToBinaryMetadataNames()
     {
-        var result = RunOnGame("convert", "weapons.meta", "test.rbf", "--out", Out("convert"));
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("convert", "weapons.meta", "test.rbf", "--out", Out("convert")));
         Assert.Contains("WEAPON_PISTOL", File.ReadAllText(Disk(Out("convert"), "x64a.rpf", "common", "data", "ai", "weapons.meta")));
         Assert.Contains("<root", File.ReadAllText(Disk(Out("convert"), "x64a.rpf", "data", "test.rbf.xml")));
     }
@@ -71,21 +71,19 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void Grep_PrintsPathLineAndText()
     {
-        var result = RunOnGame("grep", "weapon_pistol", "-i");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("grep", "weapon_pistol", "-i"));
         Assert.Equal("x64a.rpf\\common\\data\\ai\\weapons.meta:2:<Name>WEAPON_PISTOL</Name>\n", result.Out);
     }
 
     [Fact]
     public void ExportTextures_DdsKeepsEveryMip_PngTakesOne_AndModelsGiveTheirOwn()
     {
-        Assert.Equal(CliApp.ExitOk, RunOnGame("export-textures", "test_prop.ytd", "box.ybn", "--out", Out("dds")).Code);
+        Ok(RunOnGame("export-textures", "test_prop.ytd", "box.ybn", "--out", Out("dds")));
         var dds = File.ReadAllBytes(Disk(Out("dds"), "x64a.rpf", "props", "test_prop.ytd", "test_diffuse.dds"));
         Assert.Equal(5u, BinaryPrimitives.ReadUInt32LittleEndian(dds.AsSpan(28)));
         Assert.Single(Directory.GetFiles(Disk(Out("dds"), "x64a.rpf", "props", "box.ybn"), "*.dds"));
 
-        var png = RunOnGame("export-textures", "*.ytd", "--format", "png", "--mip", "1", "--texture", "test_*", "--out", Out("png"));
-        Assert.Equal(CliApp.ExitOk, png.Code);
+        var png = Ok(RunOnGame("export-textures", "*.ytd", "--format", "png", "--mip", "1", "--texture", "test_*", "--out", Out("png")));
         var image = File.ReadAllBytes(Disk(Out("png"), "x64a.rpf", "props", "test_prop.ytd", "test_diffuse.png"));
         Assert.Equal(32u, BinaryPrimitives.ReadUInt32BigEndian(image.AsSpan(16)));
 
@@ -96,23 +94,21 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void ExportModel_FindsTexturesNextToTheModel_UnlessTextureSearchIsOff()
     {
-        var result = RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--lod", "low", "--out", Out("obj"));
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--lod", "low", "--out", Out("obj")));
         string folder = Disk(Out("obj"), "x64a.rpf", "props", "test_prop");
         Assert.Contains("f ", File.ReadAllText(Path.Combine(folder, "test_prop.obj")));
         Assert.Single(Directory.GetFiles(folder, "*.png"));
 
-        Assert.Equal(CliApp.ExitOk, RunOnGame("export-model", "test_prop.ydr", "--no-texture-search", "--out", Out("glb")).Code);
+        Ok(RunOnGame("export-model", "test_prop.ydr", "--no-texture-search", "--out", Out("glb")));
         Assert.Equal("glTF"u8.ToArray(), File.ReadAllBytes(Disk(Out("glb"), "x64a.rpf", "props", "test_prop.glb"))[..4]);
-        Assert.Equal(CliApp.ExitOk, RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--no-texture-search", "--out", Out("bare")).Code);
+        Ok(RunOnGame("export-model", "test_prop.ydr", "--format", "obj", "--no-texture-search", "--out", Out("bare")));
         Assert.Empty(Directory.GetFiles(Disk(Out("bare"), "x64a.rpf", "props", "test_prop"), "*.png"));
     }
 
     [Fact]
     public void TextDump_FindsALabelByItsHash_AsCsv()
     {
-        var result = RunOnGame("text-dump", "--language", "american", "--label", "CLI_HELLO", "--csv");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("text-dump", "--language", "american", "--label", "CLI_HELLO", "--csv"));
         var lines = result.Out.Split('\n', StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal("hash,label,text,table,path", lines[0]);
         Assert.Matches($@"^0x{Jenkins.Hash("CLI_HELLO"):X8},[^,]*,Hello there,,x64a\.rpf\\lang\.rpf\\american\.gxt2$", Assert.Single(lines[1..]));
@@ -121,8 +117,7 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     [Fact]
     public void Index_CountsArchivesAndTheArchivesInside()
     {
-        var result = RunOnGame("index", "--no-cache");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("index", "--no-cache"));
         Assert.Contains("Archives: 1, with 1 archives inside them", result.Out);
         Assert.Contains("Archives that could not be read: 0", result.Out);
     }
@@ -132,27 +127,23 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     {
         var root = RunOnGame("ls");
         Assert.Equal("file\t2\tGTA5.exe\narchive\t" + new FileInfo(Path.Combine(game.Game, "x64a.rpf")).Length + "\tx64a.rpf\n", root.Out);
-        var nested = RunOnGame("ls", "x64a.rpf/lang.rpf");
-        Assert.Equal(CliApp.ExitOk, nested.Code);
+        var nested = Ok(RunOnGame("ls", "x64a.rpf/lang.rpf"));
         Assert.Equal($"file\t{game.Gxt2.Length}\tamerican.gxt2\n", nested.Out);
     }
 
     [Fact]
     public void Cat_WritesTheBytes_OrWithDecodeTheText()
     {
-        var raw = RunOnGame("cat", "x64a.rpf\\data\\loadouts.meta");
-        Assert.Equal(CliApp.ExitOk, raw.Code);
+        var raw = Ok(RunOnGame("cat", "x64a.rpf\\data\\loadouts.meta"));
         Assert.Equal(game.Loadouts, raw.Binary);
-        var text = RunOnGame("cat", Path.Combine(game.Game, "x64a.rpf", "data", "test.rbf"), "--decode");
-        Assert.Equal(CliApp.ExitOk, text.Code);
+        var text = Ok(RunOnGame("cat", Path.Combine(game.Game, "x64a.rpf", "data", "test.rbf"), "--decode"));
         Assert.Contains("<root", text.Out);
     }
 
     [Fact]
     public void Info_DescribesATextureDictionary()
     {
-        var result = RunOnGame("info", "x64a.rpf\\props\\test_prop.ytd", "--json");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(RunOnGame("info", "x64a.rpf\\props\\test_prop.ytd", "--json"));
         var info = JsonDocument.Parse(result.Out).RootElement;
         Assert.True(info.GetProperty("resource").GetBoolean());
         Assert.Equal("x64a.rpf", info.GetProperty("archive").GetString());
@@ -167,8 +158,7 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
         File.WriteAllBytes(Path.Combine(stream, "big.ytd"), game.Ytd);
         File.WriteAllBytes(Path.Combine(game.Root, "old.wtd"), game.Ytd);
         Assert.Equal(CliApp.ExitUsage, Run("optimize-ytd", Path.Combine(game.Root, "old.wtd"), "--list").Code);
-        var result = Run("optimize-ytd", stream, "--max", "16", "--out", Out("optimized"));
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(Run("optimize-ytd", stream, "--max", "16", "--out", Out("optimized")));
         var texture = TextureDictionary.FromRsc7(File.ReadAllBytes(Path.Combine(Out("optimized"), "big.ytd"))).Textures.Single();
         Assert.Equal((16, 16), (texture.Width, texture.Height));
     }
@@ -185,8 +175,7 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     {
         Directory.CreateDirectory(Path.GetDirectoryName(game.HashNamesFile)!);
         File.AppendAllLines(game.HashNamesFile, ["cli_unhash_probe"]);
-        var result = Run("unhash", $"hash_{Jenkins.Hash("cli_unhash_probe"):X8}");
-        Assert.Equal(CliApp.ExitOk, result.Code);
+        var result = Ok(Run("unhash", $"hash_{Jenkins.Hash("cli_unhash_probe"):X8}"));
         Assert.Equal($"0x{Jenkins.Hash("cli_unhash_probe"):X8}\tcli_unhash_probe\n", result.Out);
     }
 
@@ -195,14 +184,13 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
     {
         string list = Path.Combine(game.Root, "new-names.txt");
         File.WriteAllLines(list, ["cli_imported_name"]);
-        var import = Run("names", "import", list, "--set", "meta");
-        Assert.Equal(CliApp.ExitOk, import.Code);
+        var import = Ok(Run("names", "import", list, "--set", "meta"));
         Assert.Contains("cli_imported_name", File.ReadAllLines(game.HashNamesFile));
 
         string exported = Path.Combine(game.Root, "exported-names.txt");
-        Assert.Equal(CliApp.ExitOk, Run("names", "export", exported).Code);
+        Ok(Run("names", "export", exported));
         Assert.Contains("cli_imported_name", File.ReadAllLines(exported));
-        Assert.Equal(CliApp.ExitOk, Run("names", "--json").Code);
+        Ok(Run("names", "--json"));
         Assert.Equal(CliApp.ExitUsage, Run("names", "--set", "gta4").Code);
     }
 
