@@ -90,16 +90,16 @@ internal sealed class CliOptions
 	/// <summary>--include-mods: also search the game's mods folder.</summary>
 	public bool IncludeMods { get; private set; }
 
-	/// <summary>--list: print what <c>extract</c> would write, writing nothing.</summary>
+	/// <summary>--list: print what the command would write, writing nothing.</summary>
 	public bool ListOnly { get; private set; }
 
 	/// <summary>--overwrite: replace files already on disk.</summary>
 	public bool Overwrite { get; private set; }
 
-	/// <summary>--recursive: continue into embedded archives and resources.</summary>
+	/// <summary>--recursive: ls lists the folders and archives inside, too.</summary>
 	public bool Recursive { get; private set; }
 
-	/// <summary>--decode: RSC 7 decompression. Off: resources stay byte-identical to the game's.</summary>
+	/// <summary>--decode: cat writes the file's text (binary metadata as XML) instead of its bytes.</summary>
 	public bool Decode { get; private set; }
 
 	/// <summary>--ignore-case: match case-insensitively, like grep -i.</summary>
@@ -117,19 +117,19 @@ internal sealed class CliOptions
 	/// <summary>--to: the destination of a conversion.</summary>
 	public string? To { get; private set; }
 
-	/// <summary>--format: the image format of a dump (png, tga, bmp or dds).</summary>
+	/// <summary>--format: the output format (export-textures: dds or png; export-model: glb or obj).</summary>
 	public string? Format { get; private set; }
 
-	/// <summary>--mip: the mip level of a dump (0 is the largest).</summary>
+	/// <summary>--mip: the mip level a PNG export saves (0 is the largest).</summary>
 	public int? Mip { get; private set; }
 
-	/// <summary>--texture: the dump dictionaries to keep only.</summary>
+	/// <summary>--texture: the names of the textures to export.</summary>
 	public List<string> TexturePatterns { get; } = new();
 
-	/// <summary>--lod: which LOD the dump shows (hd, medium, low or vlow).</summary>
+	/// <summary>--lod: the level of detail a model is exported at (0-3, or high, medium, low or verylow).</summary>
 	public string? Lod { get; private set; }
 
-	/// <summary>--no-texture-search: don't fall back to the rest of the archive for a dictionary.</summary>
+	/// <summary>--no-texture-search: export a model with its own textures only, without looking them up in the game.</summary>
 	public bool NoTextureSearch { get; private set; }
 
 	/// <summary>--language: which language the text table is read in.</summary>
@@ -141,13 +141,13 @@ internal sealed class CliOptions
 	/// <summary>--csv: text tables as CSV.</summary>
 	public bool Csv { get; private set; }
 
-	/// <summary>--set: the item set a visual scan dumps (props, world or ipls).</summary>
+	/// <summary>--set: the name set of <c>names</c> (meta or rdr2).</summary>
 	public string? Set { get; private set; }
 
-	/// <summary>--max: the largest side a dumped texture is exported at, in pixels.</summary>
+	/// <summary>--max: the longest texture side optimize-ytd keeps, in pixels.</summary>
 	public int? MaxSize { get; private set; }
 
-	/// <summary>--min-mib: the smallest archive a visual scan opens, in MiB.</summary>
+	/// <summary>--min-mib: the graphics memory below which optimize-ytd leaves a file out, in MiB.</summary>
 	public double? MinMib { get; private set; }
 
 	/// <summary>The command words and archive/folder paths: what the command acts on.</summary>
@@ -159,7 +159,7 @@ internal sealed class CliOptions
 	/// <summary>--path: paths to match - exact files, or folders and their files.</summary>
 	public List<string> Paths { get; } = new();
 
-	/// <summary>--type: file types to match, by extension or torque/toc type.</summary>
+	/// <summary>--type: file types to match, by extension.</summary>
 	public List<string> Types { get; } = new();
 
 	/// <summary>
