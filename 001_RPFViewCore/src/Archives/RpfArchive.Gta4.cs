@@ -120,26 +120,7 @@ namespace RPFView.Core.Archives
                 }
             }
 
-            if (entries[0] is not RpfDirectoryEntry root)
-                throw new InvalidDataException($"'{Name}' does not start with a root directory.");
-
-            for (var i = 0; i < count; i++)
-            {
-                if (entries[i] is not RpfDirectoryEntry directory || childCount[i] == 0)
-                    continue;
-                long first = firstChild[i], end = first + childCount[i];
-                if (first <= i || end > count)
-                    throw new InvalidDataException($"'{Name}' has a damaged directory entry for '{directory.Name}'.");
-                for (long child = first; child < end; child++)
-                {
-                    if (entries[child].Parent is not null)
-                        throw new InvalidDataException($"'{Name}' lists '{entries[child].Name}' in two directories.");
-                    LinkInitial(directory, entries[child]);
-                }
-            }
-
-            SortChildren(root);
-            _root = root;
+            LinkTable(entries, i => (firstChild[i], childCount[i]));
 
             string ReadName(uint nameOffset)
             {

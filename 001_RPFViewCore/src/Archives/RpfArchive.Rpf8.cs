@@ -82,26 +82,7 @@ namespace RPFView.Core.Archives
                         info.IsEncrypted ? 1u : 0u, (uint)info.Offset) { Rpf8 = info };
             }
 
-            if (entries[0] is not RpfDirectoryEntry root)
-                throw new InvalidDataException($"'{Name}' does not start with a root directory.");
-
-            for (var i = 0; i < count; i++)
-            {
-                if (entries[i] is not RpfDirectoryEntry directory)
-                    continue;
-                long first = infos[i].VirtualFlags, end = first + infos[i].PhysicalFlags;
-                if (end > first && (first <= i || end > count))
-                    throw new InvalidDataException($"'{Name}' has a damaged directory record for '{directory.Name}'.");
-                for (long child = first; child < end; child++)
-                {
-                    if (entries[child].Parent is not null)
-                        throw new InvalidDataException($"'{Name}' lists '{entries[child].Name}' in two directories.");
-                    LinkInitial(directory, entries[child]);
-                }
-            }
-
-            SortChildren(root);
-            _root = root;
+            LinkTable(entries, i => (infos[i].VirtualFlags, infos[i].PhysicalFlags));
         }
 
         /// <summary>Copies an RPF8 entry: its payload decompressed, after an RSC8 header for a resource.</summary>

@@ -415,6 +415,37 @@ namespace RPFView.Core.Archives
             parent.ChildList.Add(child);
         }
 
+        /// <summary>
+        /// Links each directory of a parsed table to its children, which follow it in the table (breadth-first, which
+        /// also rules out cycles), sorts them, and makes entry 0 the root.
+        /// </summary>
+        private void LinkTable(RpfEntry[] entries, Func<int, (long First, long Count)> children)
+        {
+            if (entries[0] is not RpfDirectoryEntry root)
+                throw new InvalidDataException($"'{Name}' does not start with a root directory.");
+
+            for (var i = 0; i < entries.Length; i++)
+            {
+                if (entries[i] is not RpfDirectoryEntry directory)
+                    continue;
+                (long first, long count) = children(i);
+                if (count == 0)
+                    continue;
+                long end = first + count;
+                if (first <= i || end > entries.Length)
+                    throw new InvalidDataException($"'{Name}' has a damaged directory record for '{directory.Name}'.");
+                for (long child = first; child < end; child++)
+                {
+                    if (entries[child].Parent is not null)
+                        throw new InvalidDataException($"'{Name}' lists '{entries[child].Name}' in two directories.");
+                    LinkInitial(directory, entries[child]);
+                }
+            }
+
+            SortChildren(root);
+            _root = root;
+        }
+
         /// <summary>Sorts each directory's children by name where the table did not, so that lookups can bisect.</summary>
         private static void SortChildren(RpfDirectoryEntry root)
         {
