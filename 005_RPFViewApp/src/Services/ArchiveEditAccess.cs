@@ -64,7 +64,7 @@ public sealed class ArchiveEditAccess
 
     /// <summary>The mods copy this session's edits of <paramref name="archiveFile"/> go to, or null.</summary>
     public string? GetExistingRedirect(string archiveFile)
-        => _redirects.TryGetValue(VirtualPaths.Normalize(archiveFile), out var copy) && File.Exists(copy) ? copy : null;
+        => _redirects.TryGetValue(VirtualPaths.Normalize(archiveFile), out var copy) && File.Exists(VirtualPaths.ToDiskPath(copy)) ? copy : null;
 
     /// <summary>
     /// Where the mods copy of a game archive lies (the same relative path under
@@ -153,7 +153,7 @@ public sealed class ArchiveEditAccess
             return new EditAccessResult(archive, Redirected: false, CopyCreated: false);
         }
 
-        bool copyExists = File.Exists(copy);
+        bool copyExists = File.Exists(VirtualPaths.ToDiskPath(copy));
         string relativeCopy = VirtualPaths.GetRelative(copy, game!) ?? copy;
         int choice = _ask("Edit a game archive",
             copyExists
@@ -175,7 +175,7 @@ public sealed class ArchiveEditAccess
             try
             {
                 await _tasks.RunAsync($"Copying {name} to mods",
-                    t => ArchiveSessionManager.CopyFileAsync(archive, copy, t, t.Token)).ConfigureAwait(true);
+                    t => ArchiveSessionManager.CopyFileAsync(VirtualPaths.ToDiskPath(archive), VirtualPaths.ToDiskPath(copy), t, t.Token)).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {
