@@ -114,11 +114,11 @@ public sealed partial class KeyService : ObservableObject
                 var keys = await KeyProvisioning.SetUpAsync(new KeySetupRequest
                 {
                     GameFolder = gameFolder,
-                    MagicDat = keyData,
+                    MagicDat = keyData!,
                     CacheFolder = CacheFolder,
                     PreferredExecutable = Path.Combine(gameFolder, GameFolderLocator.ExecutableOf(game)),
-                    Progress = progress,
-                    Log = log,
+                    Progress = progress!,
+                    Log = log!,
                 }, ct).ConfigureAwait(true);
                 loaded = Gta(keys, "Keys set up from your game and verified.");
             }
