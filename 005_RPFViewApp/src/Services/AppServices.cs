@@ -23,7 +23,8 @@ public sealed class AppServices : IDisposable
         };
         Index = new GameIndexService(Tasks);
         EditAccess = new ArchiveEditAccess(settings, Tasks, dialogs.ShowMessage);
-        Textures = new TextureResolverService(Sessions, Index, () => EditAccess.GameFolder, 48, null, null);
+        // Textures of a game archive are looked up in its mods copy once edits went there.
+        Textures = new TextureResolverService(Sessions, Index, () => EditAccess.GameFolder, 48, null, EditAccess.GetExistingRedirect);
         ViewerHost = new ViewerHostService(Sessions, Textures, EditAccess, dialogs, ui);
         Preview = new PreviewService(Sessions, Textures);
         Export = new ExportService(Sessions, Textures);

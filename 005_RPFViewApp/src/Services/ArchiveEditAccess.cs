@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
+
 namespace RPFView.App.Services;
 
 /// <summary>
 /// The gate every archive edit passes before it starts: edits need Edit mode, and an archive of the
 /// game itself is changed only after the user agreed, or is first copied to the game's mods folder,
-/// where later edits of the original then go. All members are used on the UI thread.
+/// where later edits of the original then go. The members are used on the UI thread, except
+/// <see cref="GetExistingRedirect"/>.
 /// </summary>
 public sealed class ArchiveEditAccess
 {
@@ -12,8 +15,8 @@ public sealed class ArchiveEditAccess
     private readonly Func<string, string, MessageKind, string[], int> _ask;
     /// <summary>Archives the user agreed to edit in place during this session.</summary>
     private readonly HashSet<string> _approved = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Game archive → its mods copy, for the edits of this session.</summary>
-    private readonly Dictionary<string, string> _redirects = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Game archive → its mods copy, for the edits of this session; read from other threads too.</summary>
+    private readonly ConcurrentDictionary<string, string> _redirects = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Archive → the decision still being made for it, so a second edit waits for the first.</summary>
     private readonly Dictionary<string, Task<EditAccessResult?>> _pending = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _copying = new();
@@ -62,7 +65,7 @@ public sealed class ArchiveEditAccess
     /// <summary>The names of the archives being copied to mods.</summary>
     public IReadOnlyList<string> CopyingArchives => _copying.ToList();
 
-    /// <summary>The mods copy this session's edits of <paramref name="archiveFile"/> go to, or null.</summary>
+    /// <summary>The mods copy this session's edits of <paramref name="archiveFile"/> go to, or null. Safe on any thread.</summary>
     public string? GetExistingRedirect(string archiveFile)
         => _redirects.TryGetValue(VirtualPaths.Normalize(archiveFile), out var copy) && File.Exists(VirtualPaths.ToDiskPath(copy)) ? copy : null;
 
