@@ -16,6 +16,7 @@ public sealed class ViewerInfoBar : Border
     private readonly TextBlock _icon;
     private readonly TextBlock _message;
     private readonly Button _close;
+    private System.Windows.Threading.DispatcherTimer? _hideTimer;
 
     public ViewerInfoBar()
     {
@@ -69,8 +70,15 @@ public sealed class ViewerInfoBar : Border
     /// <summary>The current message text; empty when the bar is hidden.</summary>
     public string Message => Visibility != Visibility.Visible ? "" : _message.Text;
 
-    public void Show(ViewerMessageSeverity severity, string message, bool closable = true)
+    /// <param name="autoHide">Hide the bar again after a few seconds.</param>
+    public void Show(ViewerMessageSeverity severity, string message, bool closable = true, bool autoHide = false)
     {
+        _hideTimer?.Stop();
+        if (autoHide)
+        {
+            _hideTimer ??= new System.Windows.Threading.DispatcherTimer(TimeSpan.FromSeconds(6), System.Windows.Threading.DispatcherPriority.Normal, (_, _) => Hide(), Dispatcher);
+            _hideTimer.Start();
+        }
         _message.Text = message;
         _close.Visibility = closable ? Visibility.Visible : Visibility.Collapsed;
 
@@ -159,6 +167,7 @@ public sealed class ViewerInfoBar : Border
 
     public void Hide()
     {
+        _hideTimer?.Stop();
         Visibility = Visibility.Collapsed;
         _message.Text = "";
     }
