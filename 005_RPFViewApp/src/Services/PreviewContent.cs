@@ -1,3 +1,5 @@
+#nullable disable
+
 using RPFView.Textures;
 using RPFView.Models;
 
@@ -57,5 +59,5 @@ public sealed record HexPreviewContent(string Title, byte[] Data) : PreviewConte
 public sealed record MessagePreviewContent(
     string Title,
     string Message,
-    bool IsError,
+    bool Warning,
     string Glyph) : PreviewContent(Title);

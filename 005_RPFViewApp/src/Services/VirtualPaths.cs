@@ -1,3 +1,5 @@
+#nullable disable
+
 namespace RPFView.App.Services;
 
 /// <summary>Structured handling of '\'-separated paths, so that normalization, identity comparison,
@@ -50,6 +52,12 @@ public static class VirtualPaths
         if (s.Length == 2 && s[1] == ':') s += "\\";
         return s;
     }
+
+    /// <summary>The form of a path on disk that the file system takes: unchanged on Windows, with
+    /// '/' separators elsewhere. Only the part of a virtual path that lies on disk is passed here;
+    /// paths inside archives keep their '\'.</summary>
+    public static string ToDiskPath(string path)
+        => OperatingSystem.IsWindows() ? path : path.Replace('\\', '/');
 
     /// <summary>The last component of a path. If the path has no separator or no last component, it
     /// is returned unchanged.</summary>
