@@ -31,7 +31,7 @@ public interface IConflictCheckingViewerHost : IViewerHost
     /// <summary>
     /// The nullable tuple lets a path report no pair as null instead of a pair of values.
     /// </summary>
-    Task<(string, string)?> GetArchivePairAsync(string virtualPath, CancellationToken ct = default);
+    Task<(string Game, string Mods)?> GetArchivePairAsync(string virtualPath, CancellationToken ct = default);
 }
 
 internal interface IThemeAwareViewer

@@ -150,7 +150,7 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
                 ModelFileType.Drawable => "Drawable",
                 ModelFileType.DrawableDictionary => "Drawable dictionary",
                 ModelFileType.Fragment => "Fragment",
-                ModelFileType.Collisions => "Collisions",
+                ModelFileType.Bounds => "Collisions",
                 _ => model.Type.ToString(),
             };
             SubtitleText.Text = $"{kind} · {drawables.Count} drawable{(drawables.Count == 1 ? "" : "s")}"

@@ -110,6 +110,6 @@ internal sealed class FakeViewerHost : IConflictCheckingViewerHost
         Task.FromResult<string?>(null);
     public Task<string?> GetEditTargetAsync(string virtualPath, CancellationToken ct = default) =>
         Task.FromResult<string?>(null);
-    public Task<(string ArchivePath, string ArchiveVirtualPath)?> GetArchivePairAsync(string virtualPath, CancellationToken ct = default) =>
+    public Task<(string Game, string Mods)?> GetArchivePairAsync(string virtualPath, CancellationToken ct = default) =>
         Task.FromResult<(string, string)?>(null);
 }

@@ -207,13 +207,13 @@ public sealed class TextureEditingHarnessWindow : Window
                 TextureImportDialogContext replaceContext = new(
                     "Replace texture", "jbib_diff_003_a_uni  ←  my_shirt_print.png",
                     TextureImportOptions.Default, new[] { _viewer.Session.Entries[0].Original },
-                    TextureImportMode.Replace, true, false, "Replace");
+                    0, true, false, "Replace");
                 await SnapDialogAsync(new TextureImportOptionsDialog(replaceContext), folder,
                     dark ? "04_options_dark" : "04_options_light");
                 TextureImportDialogContext addContext = new(
                     "Add textures", "3 files: a.png, b.png, jbib_spec_003.dds",
                     TextureImportOptions.Default with { MatchReplaced = false }, new[] { _viewer.Session.Entries[2].Texture },
-                    TextureImportMode.Add, true, true, "Add");
+                    1, true, true, "Add");
                 await SnapDialogAsync(new TextureImportOptionsDialog(addContext), folder,
                     dark ? "05_add_options_dark" : "05_add_options_light");
                 await SnapDialogAsync(new TextureImportOptionsDialog(TextureImportDialogContext.ForDefaults(TextureImportOptions.Default)), folder,
