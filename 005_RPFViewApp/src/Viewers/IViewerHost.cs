@@ -15,7 +15,7 @@ public interface IViewerHost
     /// </summary>
     TextureResolver CreateTextureResolver(string modelVirtualPath);
     Task<HostImage> LoadImageFileAsync(string filePath, CancellationToken ct = default);
-    Task<string> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, CancellationToken ct = default);
+    Task<string?> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, CancellationToken ct = default);
 }
 
 /// <summary>
@@ -24,10 +24,10 @@ public interface IViewerHost
 /// </summary>
 public interface IConflictCheckingViewerHost : IViewerHost
 {
-    Task<string> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, string expectedContentStamp, CancellationToken ct = default);
-    Task<string> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, HostSaveOptions options, CancellationToken ct = default);
-    Task<string> GetContentStampAsync(string virtualPath, CancellationToken ct = default);
-    Task<string> GetEditTargetAsync(string virtualPath, CancellationToken ct = default);
+    Task<string?> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, string? expectedContentStamp, CancellationToken ct = default);
+    Task<string?> SaveTextureDictionaryAsync(string virtualPath, byte[] ytdBytes, HostSaveOptions options, CancellationToken ct = default);
+    Task<string?> GetContentStampAsync(string virtualPath, CancellationToken ct = default);
+    Task<string?> GetEditTargetAsync(string virtualPath, CancellationToken ct = default);
     /// <summary>
     /// The nullable tuple lets a path report no pair as null instead of a pair of values.
     /// </summary>

@@ -13,7 +13,7 @@ namespace RPFView.App.Viewers;
 /// <summary>
 /// A texture decoded to flat 32-bit BGRA pixels.
 /// </summary>
-internal sealed record DecodedImage(byte[] Bgra, int Width, int Height, int MipLevel, TextureValueRange? Stretched = null);
+internal sealed record DecodedImage(byte[] Bgra, int Width, int Height, int MipLevel = 0, TextureValueRange? Stretched = null);
 
 /// <summary>
 /// Decodes game textures to BGRA pixels and picks, scales and filters mips for display.
@@ -143,7 +143,7 @@ internal static class TextureImaging
     /// Decodes a mip to flat BGRA pixels.
     /// </summary>
     /// <param name="forViewing">When set and the default decoder is in use, decodes for viewing and reports the stretched value range.</param>
-    public static DecodedImage Decode(GameTexture texture, int level, bool forViewing = false)
+    public static DecodedImage Decode(GameTexture texture, int level = 0, bool forViewing = false)
     {
         if (!texture.HasData)
         {
