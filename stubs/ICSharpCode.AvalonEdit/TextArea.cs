@@ -136,9 +136,14 @@ public class TextArea : Control
             copied = section.EndOffset;
         }
         display.Append(text, copied, text.Length - copied);
-        _updatingBox = true;
-        Box.Text = display.ToString();
-        _updatingBox = false;
+        // A long document is costly to hand to the box, so an unchanged text is not handed again.
+        string shown = _shown.Count == 0 ? text : display.ToString();
+        if (!string.Equals(Box.Text, shown, StringComparison.Ordinal))
+        {
+            _updatingBox = true;
+            Box.Text = shown;
+            _updatingBox = false;
+        }
         Box.IsReadOnly = _readOnly || _shown.Count > 0;
         Box.CaretIndex = DocToDisplay(Math.Min(caret, text.Length));
         Redraw(force: true);
