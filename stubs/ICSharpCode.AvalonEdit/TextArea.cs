@@ -41,6 +41,9 @@ public class TextArea : Control
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
+        // The theme's TextBox style sets its own font and colour; the editor's are meant.
+        foreach (var property in new[] { FontSizeProperty, FontFamilyProperty, ForegroundProperty })
+            Box.SetBinding(property, new System.Windows.Data.Binding(property.Name) { Source = this });
         _root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _root.ColumnDefinitions.Add(new ColumnDefinition());
         Grid.SetColumn(_behind, 1);
