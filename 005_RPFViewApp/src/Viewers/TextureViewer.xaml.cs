@@ -204,7 +204,7 @@ public partial class TextureViewer : UserControl, IThemeAwareViewer, IUnsavedEdi
     {
         if (_suppressEvents) return;
         // Leaving a row ends its rename.
-        foreach (var row in _rows.Where(r => r.IsRenaming && r != SelectedRow))
+        foreach (var row in _rows.Where(r => r.IsRenaming && r != SelectedRow).ToList())
             CommitRename(row, commitDuplicate: false);
         ShowSelected();
         UpdateCommandStates();
