@@ -20,7 +20,7 @@ internal static class ClothingTextureResolver
         // The host resolver is optional. If creating it throws, lookups fall through to null
         // instead of failing the whole load.
         TextureResolver? hostResolver = null;
-        try { hostResolver = host.CreateTextureResolver(StudioPaths.SplitEntry(modelPath).Folder); }
+        try { hostResolver = host.CreateTextureResolver(modelPath); }
         catch (Exception) { }
         // Looked up once per resolver, not once per texture name.
         PedDrawableEntry? drawable = allClothing?.FindDrawable(modelPath);

@@ -1,3 +1,4 @@
+#nullable disable
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -129,7 +130,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
         else if (!samePath)
             done += $" The archive was copied, so the file was written to {writtenPath}.";
 
-        if (request.Target == TextureSaveTarget.Slot && !replacedExisting)
+        if (request.Target == TextureSaveTarget.ReplaceExisting && !replacedExisting)
             done += $" {StudioPaths.GetFileName(request.DictionaryPath)} did not contain “{request.TextureName}” before; it was added.";
 
         if (request.Target == TextureSaveTarget.NewDictionary)
@@ -372,7 +373,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
             // differs from the one taken before the export, or there was no file before. A file
             // that existed and was never touched keeps its old time, so it is left alone.
             bool removed = started && LastWriteOf(path) is { } after && after != before && TryDelete(path);
-            InfoBar.Show(ViewerMessageSeverity.Info, removed
+            InfoBar.Show(ViewerMessageSeverity.Informational, removed
                 ? $"The export was cancelled; the incomplete {StudioPaths.GetFileName(path)} was removed{(glb ? "" : " (texture files already written are kept)")}."
                 : "The export was cancelled.");
         }

@@ -13,7 +13,7 @@ namespace RPFView.App.Viewers.Studio;
 
 public partial class DrawableStudioWindow : Window, IThemeAwareViewer
 {
-    private async Task ApplyTextureTileAsync(TextureTileItem tile)
+    private async Task ApplyTileAsync(TextureTileItem tile)
     {
         // The slot is captured once so the awaits below keep working on the tile's target even if
         // the selection changes meanwhile.
@@ -71,7 +71,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
             }
 
             var replacement = TextureOverride.FromTexture(
-                variation is not null ? TextureOverrideKind.Variation : TextureOverrideKind.GameTexture,
+                variation is not null ? TextureOverrideKind.Variation : TextureOverrideKind.DictionaryTexture,
                 texture, tile.DictionaryPath, variation);
             if (variation is null)
             {
@@ -207,7 +207,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
         }
     }
 
-    private async Task<SaveTextureDialogOptions?> CreateSaveTextureOptionsAsync(StudioTextureSlot slot, TextureOverride ov)
+    private async Task<SaveTextureDialogOptions?> PrepareSaveOptionsAsync(StudioTextureSlot slot, TextureOverride ov)
     {
         var item = slot.Owner;
         if (item.Model is { IsRdr2: true })
@@ -225,7 +225,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
             if (replacePath == null && !slot.OriginalIsEmbedded)
             {
                 replacePath = await RunBusyAsync<string>("Finding the texture dictionary",
-                    (progress, cancellationToken) => FindDictionaryContainingAsync(item, catalog, slot.Name, progress, cancellationToken));
+                    (progress, cancellationToken) => FindDictionaryContainingAsync(catalog, item.Path, slot.Name, progress, cancellationToken));
             }
         }
         catch (OperationCanceledException)
@@ -355,7 +355,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
         {
             // The catalog is built off the UI thread. The finally ends the loading state even when
             // loading throws.
-            catalog = await Task.Run(() => PedFolders.Load(wardrobe.Folder, wardrobe.KindIds));
+            catalog = await Task.Run(() => wardrobe.BuildCatalog(ped));
         }
         finally
         {
@@ -365,8 +365,8 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
         if (_closed || version != _wardrobeVersion) return;
 
         SetPedMode(catalog);
-        // Drawables are counted as the sum of variations over every slot.
-        int drawables = catalog.Slots.Sum(slot => catalog.GetVariations(slot.Slot, slot.Index).Count);
+        // Drawables are counted as the sum of drawables over every slot.
+        int drawables = catalog.Slots.Sum(slot => catalog.GetDrawables(slot.Key).Count);
         SubtitleText.Text = string.Create(CultureInfo.CurrentCulture,
             $"{ped} · all DLC packs · {catalog.Collections.Count} collection{(catalog.Collections.Count == 1 ? "" : "s")} · {drawables:N0} drawables");
 

@@ -8,10 +8,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Markup;
 using HelixToolkit.Wpf;
-using RPFView.App.Themes;
 using RPFView.Models;
 using RPFView.Textures;
-using RPFView.UI.Components;
 
 namespace RPFView.App.Viewers.Studio
 {
@@ -20,7 +18,7 @@ namespace RPFView.App.Viewers.Studio
     /// variations, and saves the result as a new texture dictionary or as a replacement
     /// for the texture's own dictionary.
     /// </summary>
-    public partial class DrawableStudioWindow : Window, RPFView.Core.Studio.IThemeAwareViewer
+    public partial class DrawableStudioWindow : Window, IThemeAwareViewer
     {
         /// <summary>
         /// Switches the textures of one item to a catalogued variation. With onlySlot set, only
@@ -234,7 +232,7 @@ namespace RPFView.App.Viewers.Studio
                     && StudioPaths.AreEqual(shown.File.VirtualPath, drawable.File.VirtualPath))
                     continue;
                 // The selection is not moved by each component as it loads.
-                tasks.Add(ShowPedComponent(slot, drawable, selectAfter: false));
+                tasks.Add(ShowPedComponent(slot, drawable, select: false));
             }
             if (tasks.Count == 0)
             {

@@ -800,7 +800,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
         }
         else
         {
-            ViewerUtil.Forget(ApplyVariationAsync(item, next, applyMeshes: null), ReportUnexpected);
+            ViewerUtil.Forget(ApplyVariationAsync(item, next), ReportUnexpected);
         }
     }
 }

@@ -16,7 +16,7 @@ internal sealed class ModelPickerItem {
         // actually wants to search by.
         string? detail;
         if (PedNaming.ParseDrawable(file.Name) is { } drawable) {
-            PedSlot? slot = PedNaming.GetSlot(drawable.Slot);
+            PedSlotInfo? slot = PedNaming.GetSlot(drawable.Slot);
             // For example, index 7 with alternate 2 gives "<slot> · drawable 007 alt 2". Alternate
             // 0 adds nothing, and an unknown slot falls back to its raw name.
             detail = (slot?.DisplayName ?? drawable.Slot) + " · drawable "

@@ -30,6 +30,6 @@ internal sealed record PedTextureName(string Slot, int Index, char Letter, strin
     /// For example ("HEAD", 0, 'A', "WHI") gives "head_diff_000_a_whi"; a null or empty race drops
     /// the trailing "_race".
     /// </summary>
-    public static string Format(string slot, int index, char letter, string race) =>
+    public static string Format(string slot, int index, char letter, string race = "") =>
         string.Create(CultureInfo.InvariantCulture, $"{slot.ToLowerInvariant()}_diff_{index:D3}_{char.ToLowerInvariant(letter)}{(string.IsNullOrEmpty(race) ? "" : "_" + race.ToLowerInvariant())}");
 }

@@ -12,7 +12,6 @@ using WpfColor = System.Windows.Media.Color;
 using WpfPoint = System.Windows.Point;
 using WpfRectangle = System.Windows.Shapes.Rectangle;
 using WpfTextBox = System.Windows.Controls.TextBox;
-using GtaTextureDictionary = RPFView.Meta.Rendering.TextureDictionary;
 
 namespace RPFView.App.Viewers.Studio;
 
@@ -131,9 +130,9 @@ internal partial class SaveTextureDialog : Window, IComponentConnector
         formats.Add(new FormatChoice(
             "Automatic: DXT1 when opaque, DXT5 with transparency (recommended)", null, false));
         formats.Add(new FormatChoice(
-            "DXT1 / BC1: no alpha, smallest", TextureFormat.BC1, false));
+            "DXT1 / BC1: no alpha, smallest", TextureFormat.DXT1, false));
         formats.Add(new FormatChoice(
-            "DXT5 / BC3: with alpha", TextureFormat.BC3, false));
+            "DXT5 / BC3: with alpha", TextureFormat.DXT5, false));
         formats.Add(new FormatChoice(
             "BC7: best quality, larger", TextureFormat.BC7, false));
 
@@ -252,7 +251,7 @@ internal partial class SaveTextureDialog : Window, IComponentConnector
 
         string? availabilityNote = null;
         // This also matches the "same format" entry when the source itself is BC1.
-        if (_options.UsesAlpha && format == TextureFormat.BC1)
+        if (_options.UsesAlpha && format == TextureFormat.DXT1)
         {
             availabilityNote =
                 "This material uses the alpha channel (e.g. hair strands); DXT1 drops it, so transparent parts become solid.";
@@ -344,13 +343,13 @@ internal partial class SaveTextureDialog : Window, IComponentConnector
 
         Request = new TextureSaveRequest(
             Target: target,
-            Path: path,
+            DictionaryPath: path,
             TextureName: name,
             Format: choice is { KeepSource: true } ? null : choice?.Format,
-            KeepSource: choice?.KeepSource == true,
-            Mipmaps: MipmapsCheck.IsChecked == true,
-            TargetWidth: resizing ? targetWidth : null,
-            TargetHeight: resizing ? targetHeight : null);
+            KeepSourceFormat: choice?.KeepSource == true,
+            GenerateMipmaps: MipmapsCheck.IsChecked == true,
+            ResizeWidth: resizing ? targetWidth : null,
+            ResizeHeight: resizing ? targetHeight : null);
         // Setting DialogResult closes the window; Request is set only on this path.
         DialogResult = true;
     }

@@ -12,17 +12,6 @@ internal interface IShotRenderer : IDisposable
     Task<byte[]> RenderAsync(ShotRenderRequest request, CancellationToken ct);
 }
 
-/// <summary>
-/// This interface shares its name with ITextureAuthoring in the TextureEditing namespace. A file
-/// importing both namespaces must qualify which one it means.
-/// </summary>
-internal interface ITextureAuthoring
-{
-    GameTexture Encode(string name, byte[] bgra, int width, int height, TextureEncodeOptions options, CancellationToken ct);
-    GameTexture Convert(GameTexture source, TextureEncodeOptions options, CancellationToken ct);
-    byte[] Build(IReadOnlyList<GameTexture> textures, bool gen9);
-}
-
 internal enum PedShotAngle
 {
     Front = 0,

@@ -233,7 +233,7 @@ internal sealed class TextureOverride
     {
         return Texture != null
             ? ModelTextureLoader.CreateTextureMaterial(Texture, alpha)
-            : ModelTextureLoader.CreateImageMaterial(Image!.Bgra, Image.Width, Image.Height, alpha, doubleSided: true);
+            : ModelTextureLoader.CreateImageMaterial(Image!.Bgra, Image.Width, Image.Height, alpha);
     }
 
     public Task<ImageSource?> GetThumbnailAsync(int size, TextureAlphaMode alpha)
@@ -244,7 +244,7 @@ internal sealed class TextureOverride
             // mode. A failure is cached as null and is not retried.
             if (!_thumbnails.TryGetValue(alpha, out Task<ImageSource?>? task))
             {
-                task = Task.Run(() =>
+                task = Task.Run<ImageSource?>(() =>
                 {
                     try
                     {

@@ -1,5 +1,4 @@
 using RPFView.App.Services;
-using RPFView.App.Viewers.Textures;
 using RPFView.Textures;
 
 namespace RPFView.App.Viewers.Studio;

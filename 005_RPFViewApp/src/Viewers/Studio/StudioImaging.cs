@@ -211,7 +211,7 @@ internal static class StudioImaging
     }
 
     /// <summary>
-    /// Creates an ordinary uncompressed B32 game texture with a single mip from raster pixels; the
+    /// Creates an ordinary uncompressed A8R8G8B8 game texture with a single mip from raster pixels; the
     /// texture takes the passed array as its data without copying it.
     /// </summary>
     public static GameTexture CreateUncompressedTexture(string name, byte[] bgra, int width, int height)
@@ -232,8 +232,8 @@ internal static class StudioImaging
             Depth = 1,
             MipLevels = 1,
             Stride = width * 4,
-            Format = TextureFormat.B32,
-            RawFormat = TextureFormats.ToRaw(TextureFormat.B32),
+            Format = TextureFormat.A8R8G8B8,
+            RawFormat = TextureFormats.ToRaw(TextureFormat.A8R8G8B8),
             Data = bgra,
         };
     }

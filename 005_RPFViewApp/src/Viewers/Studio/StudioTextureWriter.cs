@@ -204,15 +204,14 @@ internal sealed class StudioTextureWriter
     /// Must match the formats in OfferedFormats, apart from its null auto entry.
     /// </summary>
     private static bool IsOfferedFormat(TextureFormat format)
-        => format is TextureFormat.DXT1 or TextureFormat.DXT5 or TextureFormat.BGRA8;
+        => format is TextureFormat.DXT1 or TextureFormat.DXT5 or TextureFormat.A8R8G8B8;
 
     /// <summary>
     /// Any usage not listed here is replaced with Diffuse when the texture is encoded.
     /// </summary>
     internal static bool IsColourUsage(TextureUsage usage)
-        => usage is TextureUsage.DiffuseRgbAlpha or TextureUsage.DiffuseRgbNormalAlpha
-            or TextureUsage.DiffuseRgbHeightAlpha or TextureUsage.DiffuseRgbSpecularAlpha
-            or TextureUsage.DiffuseRgbGlossAlpha or TextureUsage.Diffuse;
+        => usage is TextureUsage.Diffuse or TextureUsage.DiffuseMipSharpen or TextureUsage.DiffuseDetail
+            or TextureUsage.DiffuseDark or TextureUsage.DiffuseAlphaOpaque;
 
     /// <summary>
     /// True when the source already holds the mip chain the request would produce, so a compressed
@@ -241,7 +240,7 @@ internal sealed class StudioTextureWriter
         null,
         TextureFormat.DXT1,
         TextureFormat.DXT5,
-        TextureFormat.BGRA8
+        TextureFormat.A8R8G8B8
     };
 
     /// <summary>
@@ -285,9 +284,9 @@ internal sealed class StudioTextureWriter
         replacedExisting = false;
         var result = new List<GameTexture>();
 
-        // Only an embedded save into an existing dictionary copies siblings. Every other case
+        // Only a replacing save into an existing dictionary copies siblings. Every other case
         // writes the new texture alone.
-        if (target == TextureSaveTarget.Embedded && existing is not null)
+        if (target == TextureSaveTarget.ReplaceExisting && existing is not null)
         {
             foreach (GameTexture sibling in existing.Textures)
             {
