@@ -253,7 +253,7 @@ public partial class DrawableStudioWindow
         ExportButton.IsEnabled = !busy && _selectedItem is { CurrentDrawable: not null, Loader: not null };
         FitButton.IsEnabled = !SceneBounds().IsEmpty;
         AddModelButton.IsEnabled = !busy;
-        ResetAllButton.IsEnabled = !busy && _selectedItem is { } item && item.TextureSlots.Any(s => s.IsOverridden);
+        ResetAllButton.IsEnabled = !busy && _selectedItem is not null;
         UpdateTextureButtons();
     }
 
