@@ -1,5 +1,5 @@
 // TEMPORARY, so the app builds before the classes below arrive; each class goes when its issue brings the real one:
-// the windows and dialogs with issue 11 (the main window and its dialogs), RenderWorker with issue 13 (the studios).
+// the windows and dialogs with issue 11 (the main window and its dialogs).
 // None of them does anything: creating one throws.
 using System.Windows;
 using RPFView.App.Services;
@@ -59,16 +59,5 @@ namespace RPFView.App.Views
     public sealed class TextureOptimizerWindow : Window
     {
         public TextureOptimizerWindow(TextureOptimizerViewModel viewModel) => throw MainWindow.Pending();
-    }
-}
-
-namespace RPFView.App.Viewers.Studio
-{
-    public static class RenderWorker
-    {
-        /// <summary>No command line is a worker's until issue 13 brings the render workers.</summary>
-        public static bool IsWorkerCommandLine(string[] args) => false;
-
-        public static int Run(string[] args) => throw new NotSupportedException("Render workers come with issue 13.");
     }
 }

@@ -44,7 +44,7 @@ internal static class PedShotPlaceholder
         {
             // A mip of at most 128 px is enough to tell a two-colour checker.
             if (!texture.HasData) return false;
-            DecodedImage image = TextureImaging.Decode(texture, TextureImaging.PickMipAtMost(texture, 128), textureSize: false);
+            DecodedImage image = TextureImaging.Decode(texture, TextureImaging.PickMipAtMost(texture, 128), forViewing: false);
             return IsCheckerboard(image.Bgra, image.Width, image.Height);
         }
         catch (Exception) { return false; }

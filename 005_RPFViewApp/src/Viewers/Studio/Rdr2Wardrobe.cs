@@ -157,7 +157,7 @@ internal sealed class Rdr2Wardrobe
             var categories = (from i in shop
                               where i.Ped == ped && i.Online == online && i.Assets.Count > 0
                               let c = RPFView.Meta.ClothingShopItems.CategoryOf(i.Category)
-                              select (Key: c.Key, Title: c.Title, Order: c.Order, Item: new Rdr2ClothingItem(i, RPFView.Meta.ClothingShopItems.NameOf(i.Name) ?? HashNames.FormatHash(i.Name), c.Key, c.Title)))
+                              select (Key: c.Label, Title: c.Text, Order: c.Order, Item: new Rdr2ClothingItem(i, RPFView.Meta.ClothingShopItems.NameOf(i.Name) ?? HashNames.FormatHash(i.Name), c.Label, c.Text)))
                 .GroupBy(x => x.Key, StringComparer.Ordinal)
                 .Select(g => new Rdr2ClothingCategory(g.Key, g.First().Title, g.First().Order, [.. g.Select(x => x.Item).OrderBy(x => x.Name, StringComparer.Ordinal)]))
                 .OrderBy(c => c.Order).ThenBy(c => c.Title, StringComparer.Ordinal).ToList();
@@ -201,7 +201,7 @@ internal sealed class Rdr2Wardrobe
     /// A file's name as the game hashes it — Jenkins hash of the name without its extension, except a
     /// <c>hash_…</c> name, which is the hash its 8 hex digits spell.
     /// </summary>
-    internal static uint NameHashOf(string name, bool hasExtension)
+    internal static uint NameHashOf(string name, bool hasExtension = false)
     {
         var stem = hasExtension ? Path.GetFileNameWithoutExtension(name) : name;
         // A "hash_" stem is exactly 13 characters: the prefix and 8 hex digits. Any other length,
@@ -251,7 +251,7 @@ internal sealed class Rdr2Wardrobe
             // greater virtual path wins whatever order the scanner visits them in, so the result
             // does not depend on thread timing.
             files.AddOrUpdate((hash, ext), file.VirtualPath, (_, old) => string.CompareOrdinal(file.VirtualPath, old) > 0 ? file.VirtualPath : old);
-        }, null, progress, ct, keys: keys);
+        }, null, progress, ct, rdr2Keys: keys);
 
         // Without the shop list there is nothing to group, so the scan fails instead of returning
         // an empty wardrobe.
@@ -280,7 +280,7 @@ internal sealed class Rdr2Wardrobe
                     entries.AddOrUpdate(hash, file.VirtualPath, (_, old) => string.CompareOrdinal(file.VirtualPath, old) > 0 ? file.VirtualPath : old);
             }
             catch (Exception ex) when (ex is InvalidDataException or NotSupportedException or IOException or ArgumentException) { }
-        }, null, null, ct, keys: keys);
+        }, null, null, ct, rdr2Keys: keys);
         return new(items, files, entries);
     }
 

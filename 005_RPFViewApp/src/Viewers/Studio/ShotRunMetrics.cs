@@ -50,17 +50,17 @@ internal sealed class ShotRunMetrics
 
         TimeSpan elapsed = Stopwatch.GetElapsedTime(_startedAt);
         AppMetrics.Distribution("thumbnails.duration", elapsed.TotalSeconds,
-            unit: Sentry.MeasurementUnit.Duration.Second, tags: tags);
-        AppMetrics.Count("thumbnails.images", written, tags: tags);
+            unit: Sentry.MeasurementUnit.Duration.Second, tags);
+        AppMetrics.Count("thumbnails.images", written, tags);
         // Skipped when nothing was written, which avoids dividing by zero; for example 12,000 ms
         // over 400 images gives 30 ms per image.
         if (written > 0)
             AppMetrics.Distribution("thumbnails.time_per_image", elapsed.TotalMilliseconds / written,
-                unit: Sentry.MeasurementUnit.Duration.Millisecond, tags: tags);
+                unit: Sentry.MeasurementUnit.Duration.Millisecond, tags);
         if (failed > 0)
-            AppMetrics.Count("thumbnails.failed", failed, tags: tags);
+            AppMetrics.Count("thumbnails.failed", failed, tags);
         if (memoryPauses > 0)
-            AppMetrics.Count("thumbnails.memory_pauses", memoryPauses, tags: tags);
+            AppMetrics.Count("thumbnails.memory_pauses", memoryPauses, tags);
         AppMetrics.SampleMemory("thumbnails end");
 
         string pauses = memoryPauses > 0

@@ -53,7 +53,7 @@ internal static class ShotShading
     /// <see cref="ClothingMinPower"/> and <see cref="ClothingMaxPower"/>; a blended material
     /// uses <see cref="GlassPower"/>.
     /// </summary>
-    public static Material ForClothing(DecodedImage diffuse, TextureAlphaMode alpha, DecodedImage normal, DecodedImage specular)
+    public static Material ForClothing(DecodedImage diffuse, TextureAlphaMode alpha, DecodedImage normal, DecodedImage specular = null)
     {
         ArgumentNullException.ThrowIfNull(diffuse);
         var diffuseBgra = diffuse.Bgra;

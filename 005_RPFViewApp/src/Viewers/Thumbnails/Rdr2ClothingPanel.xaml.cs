@@ -99,7 +99,7 @@ internal partial class Rdr2ClothingPanel : UserControl
         }
 
         PresetCombo.SelectedIndex = 0;
-        PlaceholderHelp.Text = string.Join("\n", Rdr2ShotNamePattern.Placeholders.Select(p => $"{{{p.Name}}}  {p.Description} ({p.After})"))
+        PlaceholderHelp.Text = string.Join("\n", Rdr2ShotNamePattern.Placeholders.Select(p => $"{{{p.Name}}}  {p.Description} ({p.Example})"))
                                + "\n\n“/” starts a subfolder. “.png” is added. Item names are only stored as numbers in the game; RPFView knows "
                                + "about half of them, the others are named after their hash (“hash_…”). RedM scripts use {number}.";
         // Until here the controls' change events arrive while they are only partly set; Refresh

@@ -832,7 +832,7 @@ public partial class ThumbnailGeneratorWindow : Window
                     Matrix3D? orientation = plan.LayFlat
                         ? WeaponShotExporter.OrientationFor(meshes.Meshes) : null;
                     var bitmap = await PreviewPool.RunAsync(() => PedShotRenderer.Render(
-                        meshes.Meshes, size, look, up, orientation, shadows: 2,
+                        meshes.Meshes, size, look, up, orientation, supersample: 2,
                         lighting: ShotLighting.Weapon), ct);
                     string? note = noSuchTint ? "Tint not in the model · left out"
                         : bitmap is null ? "Nothing to draw"

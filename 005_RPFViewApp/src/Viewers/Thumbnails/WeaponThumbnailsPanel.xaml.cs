@@ -17,7 +17,7 @@ namespace RPFView.App.Viewers.Thumbnails;
 /// changes; <see cref="CanCreate"/> and <see cref="PreviewPlan"/> describe what a run would
 /// produce.
 /// </summary>
-partial class WeaponThumbnailsPanel : UserControl
+internal partial class WeaponThumbnailsPanel : UserControl
 {
     /// <summary>The weapon file-name pattern offered for GTA IV catalogues.</summary>
     internal const string Gta4DefaultWeaponText = "{dlc}/{weapon}";
@@ -87,7 +87,7 @@ partial class WeaponThumbnailsPanel : UserControl
         // The default component pattern follows the placement: components rendered alone have no
         // weapon to name.
         ComponentPatternBox.Text = last?.ComponentPattern ?? (o.ComponentsAlone ? "components/{component}" : "components/{weapon}/{component}");
-        PlaceholderHelp.Text = string.Join("\n", WeaponShotNamePattern.Placeholders.Select(p => $"{{{p.Name}}}  {p.Description} ({p.Example})")) + "\n\nNumbers take a digit count: {tint:00} → 03. “/” starts a subfolder. The file extension is added.";
+        PlaceholderHelp.Text = string.Join("\n", WeaponShotNamePattern.Placeholders.Select(p => $"{{{p.Name}}}  {p.Meaning} ({p.Example})")) + "\n\nNumbers take a digit count: {tint:00} → 03. “/” starts a subfolder. The file extension is added.";
         // Everything above ran with _ready false, so the control events raised while filling it
         // did not refresh; one refresh now covers it all.
         _ready = true;

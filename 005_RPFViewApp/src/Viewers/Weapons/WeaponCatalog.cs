@@ -1,5 +1,4 @@
 using System.Xml.Linq;
-using RPFView.App.Viewers.Meshes;
 using RPFView.App.Viewers.Studio;
 using RPFView.Core.Crypto;
 using RPFView.Core.Indexing;
@@ -144,24 +143,38 @@ internal sealed class WeaponCatalog
         // several threads. A top-level "mods" folder is skipped.
         GameFileScanner.Scan(gameFolder, keys, Patterns, f =>
         {
-            // GameData files feed only the load order; meta files also land in models and so are
-            // findable by name.
-            if (f.Kind is not (GameFileKind.Meta or GameFileKind.Ydr or GameFileKind.Ytd or GameFileKind.GameData)) return;
-            if (!f.TryReadBytes(out var data)) return;
-            // Inside an archive the entry's size is used; otherwise the length of the bytes read.
-            var src = new SourceFile(f.Path, f.RelativePath, f.Reader?.GetFileSize(f.Entry!) ?? data.LongLength);
+            // The patterns tell the kinds apart: the load-order files, the weapon data, and the
+            // models and dictionaries.
+            var isGameData = GameFileScanner.MatchesAny(f.Name, DlcLoadOrder.FilePatterns);
+            var isMeta = !isGameData && f.Name.EndsWith(".meta", StringComparison.OrdinalIgnoreCase);
+            // Only data files are read; an unreadable one is left out.
+            byte[]? data = null;
+            if ((isGameData || isMeta) && !TryRead(f, out data)) return;
+            var src = new SourceFile(f.VirtualPath, f.RelativePath, f.Size);
             lock (gate)
             {
-                if (f.Kind is GameFileKind.Meta or GameFileKind.Ydr or GameFileKind.Ytd) models.Add(src);
-                if (f.Kind == GameFileKind.Meta) metas.Add((src, data));
-                else if (f.Kind == GameFileKind.GameData)
-                    gameData.Add((f.RelativePath, data));
+                // GameData files feed only the load order; meta files also land in models and so
+                // are findable by name.
+                if (isGameData) gameData.Add((f.RelativePath, data!));
+                else models.Add(src);
+                if (isMeta) metas.Add((src, data!));
             }
-        }, skipTopDir: d => d.Equals("mods", StringComparison.OrdinalIgnoreCase), progress, ct);
+        }, skipFolder: d => d.Equals("mods", StringComparison.OrdinalIgnoreCase), progress, ct);
 
         // A cancel during the scan stops here, before any catalogue is built.
         ct.ThrowIfCancellationRequested();
         return new WeaponCatalog(metas, models, DlcLoadOrder.FromFiles(gameData));
+    }
+
+    /// <summary>A file's bytes; false when it cannot be read, so the scan goes on without it.</summary>
+    private static bool TryRead(GameFile file, out byte[]? data)
+    {
+        try { data = file.ReadAllBytes(); return true; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            data = null;
+            return false;
+        }
     }
 
     /// <summary>Whether a file's DLC is loaded at all.</summary>
@@ -264,15 +277,17 @@ internal sealed class WeaponCatalog
 
         GameFileScanner.Scan(gameFolder, GtaKeys.Empty, Gta4Patterns, f =>
         {
-            if (f.Kind is not (GameFileKind.Meta or GameFileKind.Wdr or GameFileKind.Wtd)) return;
-            if (!f.TryReadBytes(out var data)) return;
-            var src = new SourceFile(f.Path, f.RelativePath, f.Reader!.GetFileSize(f.Entry!));
+            // weaponinfo.xml is the weapon data; the rest are models and dictionaries.
+            var isInfo = f.Name.Equals("weaponinfo.xml", StringComparison.OrdinalIgnoreCase);
+            byte[]? data = null;
+            if (isInfo && !TryRead(f, out data)) return;
+            var src = new SourceFile(f.VirtualPath, f.RelativePath, f.Size);
             lock (gate)
             {
                 files.Add(src);
-                if (f.Kind == GameFileKind.Meta) infos.Add((src, data));
+                if (isInfo) infos.Add((src, data!));
             }
-        }, progress: progress, ct: ct, key: key);
+        }, progress: progress, ct: ct, gta4Key: key);
 
         ct.ThrowIfCancellationRequested();
         return ForGta4(infos, files);

@@ -1,5 +1,4 @@
 using RPFView.App.Viewers.Studio;
-using RPFView.Models.Ped;
 
 namespace RPFView.App.Viewers.Weapons;
 

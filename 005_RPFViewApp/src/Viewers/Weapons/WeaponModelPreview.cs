@@ -10,8 +10,8 @@ namespace RPFView.App.Viewers.Weapons;
 internal sealed record WeaponShotSubject(
     WeaponEntry Weapon,
     WeaponShotKind Kind,
-    WeaponSlot Slot,
-    WeaponPart Part,
+    WeaponSlot? Slot,
+    WeaponPart? Part,
     int Tint,
     bool Alone = false);
 

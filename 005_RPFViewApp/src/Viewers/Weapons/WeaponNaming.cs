@@ -196,7 +196,7 @@ internal static class WeaponNaming
     /// The slot and part on this weapon that hold the slide (or non-slide) counterpart
     /// of a camouflage, if there is one.
     /// </summary>
-    public static (WeaponSlot, WeaponPart)? MatchingCamo(WeaponEntry weapon, WeaponPart camo)
+    public static (WeaponSlot Slot, WeaponPart Part)? MatchingCamo(WeaponEntry weapon, WeaponPart camo)
     {
         // Only camouflage has a slide counterpart, so any other part gives null.
         if (camo.Kind != WeaponPartKind.Camo)

@@ -7,7 +7,7 @@ namespace RPFView.App.Viewers.Weapons;
 /// <summary>
 /// One frame on the sheet: a whole armed weapon, or one component on its own.
 /// </summary>
-internal sealed record WeaponShotJob(WeaponShotSubject Subject, WeaponLook Look);
+internal sealed record WeaponShotJob(WeaponShotSubject Subject, WeaponLook? Look);
 
 internal sealed class WeaponShotResult
 {
@@ -95,6 +95,71 @@ internal sealed class WeaponShotExporter
 		return maxX >= minX && maxZ - minZ > 2 * (maxX - minX)
 			? LayFlatOrientation
 			: null;
+	}
+
+	// -------------------------------------------------------------------
+	// Plan
+	// -------------------------------------------------------------------
+
+	/// <summary>
+	/// The frames a selection makes of these weapons, weapon by weapon: the weapon as it comes,
+	/// each tint row (the model may have fewer, so the count is an upper bound), each
+	/// component fitted or alone, each camo in the chosen livery colour, and each finish.
+	/// </summary>
+	public static IReadOnlyList<WeaponShotJob> Plan(IReadOnlyList<WeaponEntry> weapons, WeaponShotSelection selection)
+	{
+		ArgumentNullException.ThrowIfNull(weapons);
+		ArgumentNullException.ThrowIfNull(selection);
+
+		List<WeaponShotJob> jobs = [];
+		// A component shot alone looks the same whichever weapon offers it, so it is shot once.
+		HashSet<string> alone = new(StringComparer.OrdinalIgnoreCase);
+		foreach (WeaponEntry weapon in weapons)
+		{
+			WeaponLook look = WeaponLook.Default(weapon);
+			if (selection.Weapons)
+				jobs.Add(new WeaponShotJob(new WeaponShotSubject(weapon, WeaponShotKind.Weapon, null, null, 0), look));
+
+			if (selection.Tints)
+				for (int tint = 0; tint < weapon.TintCount; tint++)
+					jobs.Add(new WeaponShotJob(
+						new WeaponShotSubject(weapon, WeaponShotKind.Tint, null, null, tint),
+						WeaponLook.Default(weapon, tint)));
+
+			// A part offered by two slots is a camo or finish pulled in by either; it is shot once.
+			HashSet<WeaponPart> worn = [];
+			foreach (WeaponSlot slot in weapon.Slots)
+			{
+				foreach (WeaponPart part in slot.Parts)
+				{
+					switch (part.Kind)
+					{
+						case WeaponPartKind.Component when selection.Components && selection.ComponentsAlone:
+							if (alone.Add(part.Name))
+								jobs.Add(new WeaponShotJob(
+									new WeaponShotSubject(weapon, WeaponShotKind.Component, slot, part, 0, Alone: true), null));
+							break;
+						case WeaponPartKind.Component when selection.Components:
+							jobs.Add(new WeaponShotJob(
+								new WeaponShotSubject(weapon, WeaponShotKind.Component, slot, part, 0), look.With(slot, part)));
+							break;
+						// A slide camo is worn together with its pattern, which is shot already.
+						case WeaponPartKind.Camo when selection.Camos && worn.Add(part)
+							&& !(part.Name.EndsWith("_SLIDE", StringComparison.OrdinalIgnoreCase)
+								&& WeaponNaming.MatchingCamo(weapon, part) is not null):
+							jobs.Add(new WeaponShotJob(
+								new WeaponShotSubject(weapon, WeaponShotKind.Camo, slot, part, 0),
+								look.With(part) with { LiveryColour = selection.LiveryColour }));
+							break;
+						case WeaponPartKind.Finish when selection.Finishes && worn.Add(part):
+							jobs.Add(new WeaponShotJob(
+								new WeaponShotSubject(weapon, WeaponShotKind.Finish, slot, part, 0), look.With(part)));
+							break;
+					}
+				}
+			}
+		}
+		return jobs;
 	}
 
 	// -------------------------------------------------------------------

@@ -22,7 +22,7 @@ namespace RPFView.App.Viewers.Weapons;
 /// Poses weapons from the game - components, factory camos, tints and liveries - and saves the
 /// picture.
 /// </summary>
-public partial class WeaponStudioWindow : Window
+public partial class WeaponStudioWindow : Window, IThemeAwareViewer
 {
     private const int PreviewSize = 768;
 
@@ -58,6 +58,10 @@ public partial class WeaponStudioWindow : Window
         _host = host ?? throw new ArgumentNullException(nameof(host));
         _dictionaries = new StudioDictionaryCache(host, null, 96);
         InitializeComponent();
+        // The viewer keys resolve from the host's theme, or from the fallback without one, and the
+        // checker behind the picture follows light and dark.
+        ViewerTheme.Attach(this);
+        Resources["CheckerBrush"] = ViewerTheme.CreateCheckerBrush(ViewerTheme.IsDark(this));
 
         foreach ((WeaponShotAngle angle, string label) in Angles)
             AngleCombo.Items.Add(new ComboBoxItem { Content = label, Tag = angle });
@@ -565,6 +569,9 @@ public partial class WeaponStudioWindow : Window
 
         return string.Join(" · ", parts);
     }
+
+    void IThemeAwareViewer.OnThemeChanged() =>
+        Resources["CheckerBrush"] = ViewerTheme.CreateCheckerBrush(ViewerTheme.IsDark(this));
 
     private void ShowEmpty(string text)
     {
