@@ -201,7 +201,7 @@ internal sealed class Rdr2Wardrobe
     /// A file's name as the game hashes it — Jenkins hash of the name without its extension, except a
     /// <c>hash_…</c> name, which is the hash its 8 hex digits spell.
     /// </summary>
-    internal static uint NameHashOf(string name, bool hasExtension)
+    internal static uint NameHashOf(string name, bool hasExtension = false)
     {
         var stem = hasExtension ? Path.GetFileNameWithoutExtension(name) : name;
         // A "hash_" stem is exactly 13 characters: the prefix and 8 hex digits. Any other length,
