@@ -1,9 +1,12 @@
+using System.Collections.Concurrent;
+
 namespace RPFView.App.Services;
 
 /// <summary>
 /// The gate every archive edit passes before it starts: edits need Edit mode, and an archive of the
 /// game itself is changed only after the user agreed, or is first copied to the game's mods folder,
-/// where later edits of the original then go. All members are used on the UI thread.
+/// where later edits of the original then go. The members are used on the UI thread, except
+/// <see cref="GetExistingRedirect"/>.
 /// </summary>
 public sealed class ArchiveEditAccess
 {
@@ -12,8 +15,8 @@ public sealed class ArchiveEditAccess
     private readonly Func<string, string, MessageKind, string[], int> _ask;
     /// <summary>Archives the user agreed to edit in place during this session.</summary>
     private readonly HashSet<string> _approved = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Game archive → its mods copy, for the edits of this session.</summary>
-    private readonly Dictionary<string, string> _redirects = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Game archive → its mods copy, for the edits of this session; read from other threads too.</summary>
+    private readonly ConcurrentDictionary<string, string> _redirects = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>Archive → the decision still being made for it, so a second edit waits for the first.</summary>
     private readonly Dictionary<string, Task<EditAccessResult?>> _pending = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> _copying = new();
@@ -62,9 +65,9 @@ public sealed class ArchiveEditAccess
     /// <summary>The names of the archives being copied to mods.</summary>
     public IReadOnlyList<string> CopyingArchives => _copying.ToList();
 
-    /// <summary>The mods copy this session's edits of <paramref name="archiveFile"/> go to, or null.</summary>
+    /// <summary>The mods copy this session's edits of <paramref name="archiveFile"/> go to, or null. Safe on any thread.</summary>
     public string? GetExistingRedirect(string archiveFile)
-        => _redirects.TryGetValue(VirtualPaths.Normalize(archiveFile), out var copy) && File.Exists(copy) ? copy : null;
+        => _redirects.TryGetValue(VirtualPaths.Normalize(archiveFile), out var copy) && File.Exists(VirtualPaths.ToDiskPath(copy)) ? copy : null;
 
     /// <summary>
     /// Where the mods copy of a game archive lies (the same relative path under
@@ -153,7 +156,7 @@ public sealed class ArchiveEditAccess
             return new EditAccessResult(archive, Redirected: false, CopyCreated: false);
         }
 
-        bool copyExists = File.Exists(copy);
+        bool copyExists = File.Exists(VirtualPaths.ToDiskPath(copy));
         string relativeCopy = VirtualPaths.GetRelative(copy, game!) ?? copy;
         int choice = _ask("Edit a game archive",
             copyExists
@@ -175,7 +178,7 @@ public sealed class ArchiveEditAccess
             try
             {
                 await _tasks.RunAsync($"Copying {name} to mods",
-                    t => ArchiveSessionManager.CopyFileAsync(archive, copy, t, t.Token)).ConfigureAwait(true);
+                    t => ArchiveSessionManager.CopyFileAsync(VirtualPaths.ToDiskPath(archive), VirtualPaths.ToDiskPath(copy), t, t.Token)).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {
