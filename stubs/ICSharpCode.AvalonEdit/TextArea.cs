@@ -41,6 +41,9 @@ public class TextArea : Control
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
+        // The theme's TextBox style sets its own font and colour; the editor's are meant.
+        foreach (var property in new[] { FontSizeProperty, FontFamilyProperty, ForegroundProperty })
+            Box.SetBinding(property, new System.Windows.Data.Binding(property.Name) { Source = this });
         _root.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _root.ColumnDefinitions.Add(new ColumnDefinition());
         Grid.SetColumn(_behind, 1);
@@ -136,9 +139,14 @@ public class TextArea : Control
             copied = section.EndOffset;
         }
         display.Append(text, copied, text.Length - copied);
-        _updatingBox = true;
-        Box.Text = display.ToString();
-        _updatingBox = false;
+        // A long document is costly to hand to the box, so an unchanged text is not handed again.
+        string shown = _shown.Count == 0 ? text : display.ToString();
+        if (!string.Equals(Box.Text, shown, StringComparison.Ordinal))
+        {
+            _updatingBox = true;
+            Box.Text = shown;
+            _updatingBox = false;
+        }
         Box.IsReadOnly = _readOnly || _shown.Count > 0;
         Box.CaretIndex = DocToDisplay(Math.Min(caret, text.Length));
         Redraw(force: true);

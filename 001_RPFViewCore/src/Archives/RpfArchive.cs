@@ -114,7 +114,7 @@ namespace RPFView.Core.Archives
         /// <summary>The encryption marker of the header (<see cref="RpfEncryption.Rdr2"/>/<see cref="RpfEncryption.Gta4"/> for those formats).</summary>
         public RpfEncryption Encryption { get; private set; }
 
-        internal RpfArchiveFormat Format { get; private set; }
+        public RpfArchiveFormat Format { get; private set; }
 
         /// <summary>Whether this is a GTA IV archive (RPF2, RPF3 or IMG3).</summary>
         public bool IsGta4 => Format is RpfArchiveFormat.Rpf2 or RpfArchiveFormat.Rpf3 or RpfArchiveFormat.Img3;
@@ -413,6 +413,37 @@ namespace RPFView.Core.Archives
         {
             child.SetParentInitial(parent);
             parent.ChildList.Add(child);
+        }
+
+        /// <summary>
+        /// Links each directory of a parsed table to its children, which follow it in the table (breadth-first, which
+        /// also rules out cycles), sorts them, and makes entry 0 the root.
+        /// </summary>
+        private void LinkTable(RpfEntry[] entries, Func<int, (long First, long Count)> children)
+        {
+            if (entries[0] is not RpfDirectoryEntry root)
+                throw new InvalidDataException($"'{Name}' does not start with a root directory.");
+
+            for (var i = 0; i < entries.Length; i++)
+            {
+                if (entries[i] is not RpfDirectoryEntry directory)
+                    continue;
+                (long first, long count) = children(i);
+                if (count == 0)
+                    continue;
+                long end = first + count;
+                if (first <= i || end > entries.Length)
+                    throw new InvalidDataException($"'{Name}' has a damaged directory record for '{directory.Name}'.");
+                for (long child = first; child < end; child++)
+                {
+                    if (entries[child].Parent is not null)
+                        throw new InvalidDataException($"'{Name}' lists '{entries[child].Name}' in two directories.");
+                    LinkInitial(directory, entries[child]);
+                }
+            }
+
+            SortChildren(root);
+            _root = root;
         }
 
         /// <summary>Sorts each directory's children by name where the table did not, so that lookups can bisect.</summary>
