@@ -162,6 +162,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // Our own creations (EnsureEditableAsync) refresh inline; this covers the rest.
     async void OnModsCopyCreated(object? sender, string copyPath)
     {
+        if (GameFolder is { } game && VirtualPaths.GetRelative(copyPath, VirtualPaths.Combine(game, "mods")) is { Length: > 0 } relative)
+            StudioPathMoved?.Invoke(this, (VirtualPaths.Combine(game, relative), copyPath));
         if (_handlingOwnEditAccess)
             return;
         try
@@ -192,7 +194,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                     ? $"{fileName} was written to the mods copy {archiveName} (pending until saved – File → Save all)."
                     : $"{fileName} was written to {archiveName} (pending until saved – File → Save all).");
                 if (e.RedirectedToMods)
+                {
+                    if (e.RequestedPath is { } requested && ArchiveSessionManager.TrySplitArchivePath(requested, out string sourceArchive, out _, out _, out _))
+                        StudioPathMoved?.Invoke(this, (sourceArchive, archivePath));
                     await FollowModsRedirectAsync(e.RequestedPath, archivePath);
+                }
                 return;
             }
             SetStatus($"Saved {fileName}.");
@@ -512,6 +518,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var undo = new EditUndoInfo($"rename of '{oldName}'", current, [oldName]);
         if (await RunEditAsync("Rename", () => _sessions.RenameAsync(VirtualPaths.Combine(current, oldName), clean, default, undo)))
         {
+            StudioPathMoved?.Invoke(this, (VirtualPaths.Combine(current, oldName), VirtualPaths.Combine(current, clean)));
             SetStatus($"Renamed '{oldName}' to '{clean}' (pending until saved).");
             ShowUndoNotice($"Renamed '{oldName}' to '{clean}'.");
             CaptureEdit("rename");

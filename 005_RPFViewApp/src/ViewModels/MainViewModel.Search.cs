@@ -150,6 +150,9 @@ public sealed partial class MainViewModel
     /// Raised to open Drawable Studio with the given model virtual paths (e.g. "platform:/common/x.rpf/x.ydr"); the host shows it.
     /// </summary>
     public event EventHandler<DrawableStudioRequest>? DrawableStudioRequested;
+
+    /// <summary>Raised when an archive or entry moved (renamed, or copied to mods), so open studios follow it.</summary>
+    public event EventHandler<(string From, string To)>? StudioPathMoved;
     #endregion
 
     /// <summary>The host's viewer panel.</summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using RPFView.App.Services;
 using RPFView.App.ViewModels;
+using RPFView.App.Viewers;
 using RPFView.App.Viewers.Studio;
 using RPFView.App.Viewers.Thumbnails;
 using RPFView.App.Viewers.Weapons;
@@ -22,6 +24,11 @@ public partial class MainWindow
         _viewModel.AllClothingStudioRequested += OnAllClothingStudioRequested;
         _viewModel.WeaponStudioRequested += OnWeaponStudioRequested;
         _viewModel.ThumbnailGeneratorRequested += OnThumbnailGeneratorRequested;
+        _viewModel.StudioPathMoved += (_, moved) =>
+        {
+            foreach (var studio in _drawableStudios.ToList())
+                studio.RelocateAsync(moved.From, moved.To).Forget(ex => AppLog.Warn("The studio could not follow a moved archive.", ex));
+        };
     }
 
     private DrawableStudioWindow NewDrawableStudio()
