@@ -633,7 +633,11 @@ public sealed partial class CliApp
             if (game == CliGame.Rdr2)
                 HashNames.Rdr2Files.LoadFile(AppPaths.Rdr2NamesFile);
             if (game == CliGame.Gta4)
+            {
                 Gta4FileNames.LoadFromGame(folder, CancellationToken.None);
+                // The collision material names, read before the first GTA IV model.
+                ModelReader.Gta4MaterialNames = ModelReader.ParseGta4MaterialNames(File.ReadLines(Path.Combine(folder, "common", "data", "materials.dat")));
+            }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using RPFView.Core.Crypto;
 using RPFView.Core.Hashing;
+using RPFView.Models;
 
 namespace RPFView.App.Services;
 
@@ -217,6 +218,8 @@ public sealed partial class KeyService : ObservableObject
                 int count = Gta4FileNames.LoadFromGame(gameFolder, ct);
                 _gta4NamesFolder = gameFolder;
                 AppLog.Info($"Loaded {count:N0} GTA IV file names from {gameFolder}.");
+                // The collision material names, read before the first GTA IV model.
+                ModelReader.Gta4MaterialNames = ModelReader.ParseGta4MaterialNames(File.ReadLines(Path.Combine(gameFolder, "common", "data", "materials.dat")));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {
