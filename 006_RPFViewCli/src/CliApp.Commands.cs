@@ -732,7 +732,7 @@ public sealed partial class CliApp
             int count = HashLookup.Count(set);
             Emit(new JsonRecord("names").Add("set", setName).Add("count", count)
                                         .Add("schemaNames", MetaNames.SchemaNameCount).Add("file", file),
-                 $"{count} name(s) in the {setName} set ({file}), {MetaNames.SchemaNameCount} built-in schema name(s).");
+                 $"{count} name(s) in the {setName} set ({file}), {MetaNames.SchemaNameCount} schema name(s).");
         }
         return ExitOk;
     }

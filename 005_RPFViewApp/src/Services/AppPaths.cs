@@ -31,7 +31,8 @@ public static class AppPaths
     /// <returns>the number of files copied.</returns>
     public static int MigrateLegacyData()
     {
-        // Older versions kept the settings, the names and the keys in the roaming folder.
+        // The code names no old local folder besides the roaming one, so the names and keys are
+        // looked for there as well.
         return LegacyDataMigration.Run(LocalFolder, RoamingFolder, RoamingFolder);
     }
 

@@ -63,6 +63,8 @@ public sealed class AppDataTests : IDisposable
             AppLog.Forward = null;
         }
 
+        // The test data folder stands in for the user's (TestDataFolder).
+        Assert.StartsWith(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, AppLog.Folder);
         string log = Directory.GetFiles(AppLog.Folder, "log-*.txt").Select(File.ReadAllText).Single(t => t.Contains(marker));
         Assert.Contains("WARNING test " + marker, log);
         Assert.Contains("boom " + marker, log);
