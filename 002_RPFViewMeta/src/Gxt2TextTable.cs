@@ -70,21 +70,26 @@ public static class Gxt2TextTable
         {
             // With no name for a hash, it is printed as eight hex digits, e.g. 0x1A2B for
             // hash_00001A2B.
-            sb.Append(labelName?.Invoke(entry.LabelHash) ?? $"hash_{entry.LabelHash:X8}")
-                .Append(" = ");
-            foreach (var c in entry.Text)
-            {
-                // Newlines are escaped and carriage returns dropped so each entry stays on one
-                // line.
-                switch (c)
-                {
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': break;
-                    default: sb.Append(c); break;
-                }
-            }
-            sb.AppendLine();
+            AppendLine(sb, labelName?.Invoke(entry.LabelHash) ?? $"hash_{entry.LabelHash:X8}", entry.Text);
         }
         return sb.ToString();
+    }
+
+    /// <summary>Appends one <c>label = text</c> line (also used for GTA IV text).</summary>
+    internal static void AppendLine(StringBuilder sb, string label, string text)
+    {
+        sb.Append(label).Append(" = ");
+        foreach (var c in text)
+        {
+            // Newlines are escaped and carriage returns dropped so each entry stays on one
+            // line.
+            switch (c)
+            {
+                case '\n': sb.Append("\\n"); break;
+                case '\r': break;
+                default: sb.Append(c); break;
+            }
+        }
+        sb.AppendLine();
     }
 }

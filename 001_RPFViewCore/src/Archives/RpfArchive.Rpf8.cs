@@ -17,7 +17,9 @@ namespace RPFView.Core.Archives
     /// at offset 12 the table's encryption marker, 0 for a plain table; the table follows the header;</item>
     /// <item>entry 0 is the root directory; a directory's third word holds its first child's index (low half) and
     /// its child count (high half), and children follow their directory, as in RPF7;</item>
-    /// <item>extension ids index <see cref="Rpf8Extensions"/> (an order of this reader's choosing);</item>
+    /// <item>which extension each file extension id stands for is not known, so a file's name ends in <c>.ext_XX</c>
+    /// (XX its id in hex) rather than in a guessed extension, and a nested archive is not known as one by its
+    /// name (<see cref="OpenNested"/> still opens it);</item>
     /// <item>compressor 0 is stored, 1 raw deflate, 2 Oodle;</item>
     /// <item>a resource's 16-byte stored header is given out as an RSC8 header made from the entry's flags.</item>
     /// </list>
@@ -28,13 +30,6 @@ namespace RPFView.Core.Archives
     {
         private const uint Rpf8Magic = 0x52504638;
         private const int Rpf8EntrySize = 24;
-
-        /// <summary>The extension of each extension id; an id past the end is named ".ext_XX".</summary>
-        private static readonly string[] Rpf8Extensions =
-        {
-            "", ".rpf", ".ytd", ".ydr", ".ydd", ".yft", ".ybn", ".ymap", ".ytyp", ".ymt", ".ymf", ".ycd", ".yed",
-            ".yld", ".ypt", ".ynv", ".ynd", ".yvr", ".ywr", ".ysc", ".awc", ".rel", ".gxt2", ".meta", ".xml", ".dat",
-        };
 
         partial void ParseRpf8(uint magic, ref bool handled)
         {
@@ -73,7 +68,7 @@ namespace RPFView.Core.Archives
                     continue;
                 }
 
-                name += info.ExtensionId < Rpf8Extensions.Length ? Rpf8Extensions[info.ExtensionId] : $".ext_{info.ExtensionId:X2}";
+                name += $".ext_{info.ExtensionId:X2}";
                 if (info.PayloadLength < 0 || info.Offset + info.OnDiskSize > _source.Length)
                     throw new InvalidDataException($"'{Name}' has a damaged entry for '{name}'.");
                 entries[i] = info.IsResource

@@ -384,14 +384,7 @@ namespace RPFView.Core.Archives
             }
 
             if (!handled)
-            {
-                throw magic switch
-                {
-                    // "RPF2"/"RPF3" in either byte order, and IMG3.
-                    0x32465052 or 0x33465052 or 0x52504632 or 0x52504633 or 0xA94E2A52 => new NotSupportedException($"'{Name}' is a GTA IV archive, which cannot be read yet."),
-                    _ => new InvalidDataException($"'{Name}' is not an RPF archive (unknown header 0x{magic:X8})."),
-                };
-            }
+                throw new InvalidDataException($"'{Name}' is not an RPF archive (unknown header 0x{magic:X8}).");
 
             RebuildEntries();
         }

@@ -11,9 +11,14 @@ namespace RPFView.Core.Crypto;
 /// </summary>
 public static class KeyProvisioning
 {
-    /// <summary>The key cache used when no other folder is given.</summary>
-    public static string DefaultKeyCacheFolder { get; } =
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RPFView", "keys");
+    /// <summary>
+    /// The key cache used when no other folder is given: the app's key cache folder (AppPaths.KeyCacheFolder),
+    /// the temporary folder standing in where the system has no local data folder.
+    /// </summary>
+    public static string DefaultKeyCacheFolder { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify)
+            is { Length: > 0 } local ? local : Path.GetTempPath(),
+        "RPFView", "keys");
 
     /// <summary>The standard top-level GTA V archives, relative to the game folder, that the keys are checked with.</summary>
     public static IReadOnlyList<string> VerificationArchives { get; } =
@@ -27,9 +32,9 @@ public static class KeyProvisioning
 
     private const int Sha1Length = 20;
 
-    // The layout of the key data file this code reads: the raw key files concatenated, NG keys (27472 bytes),
-    // NG decrypt tables (278528 bytes), hash LUT (256 bytes), optionally preceded by the 20-byte SHA-1 of the
-    // AES key the executable holds.
+    // Nothing in the code fixes the layout of the key data file, so this code reads the plainest one: the raw key
+    // files concatenated, NG keys (27472 bytes), NG decrypt tables (278528 bytes), hash LUT (256 bytes), optionally
+    // preceded by the 20-byte SHA-1 of the AES key the executable holds.
     private const int MagicDatLength = GtaKeys.NgKeysFileLength + GtaKeys.NgTablesFileLength + GtaKeys.HashLutLength;
 
     /// <summary>

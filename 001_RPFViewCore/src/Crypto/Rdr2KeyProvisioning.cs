@@ -13,7 +13,9 @@ public static class Rdr2KeyProvisioning
 
     /// <summary>
     /// The cached keys of the game in <paramref name="gameFolder"/>; null when none are cached for its executable.
-    /// Each game version has its own keys, so the cache keeps them per executable (see <see cref="CacheFolderOf"/>).
+    /// Nothing in the code fixes where in the cache they go; since they cannot be checked against the game's
+    /// archives, they are kept per executable (see <see cref="CacheFolderOf"/>), so one game version's keys are
+    /// never taken for another's.
     /// </summary>
     public static Rdr2Keys? LoadCachedKeys(string gameFolder, string cacheFolder)
     {

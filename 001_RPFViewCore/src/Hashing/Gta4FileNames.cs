@@ -38,7 +38,7 @@ public static class Gta4FileNames
                     added += Add(entry.Name);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
-                or NotSupportedException or RpfKeysRequiredException)
+                or RpfKeysRequiredException)
             {
                 // The archive's names stay unknown.
             }

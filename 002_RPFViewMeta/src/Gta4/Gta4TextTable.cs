@@ -77,20 +77,7 @@ public static class Gta4TextTable
         {
             sb.Append('[').Append(section.Name).AppendLine("]");
             foreach (var entry in section.Entries)
-            {
-                sb.Append(keyName?.Invoke(entry.KeyHash) ?? $"hash_{entry.KeyHash:X8}").Append(" = ");
-                foreach (var c in entry.Text)
-                {
-                    // Newlines are escaped and carriage returns dropped so each entry stays on one line.
-                    switch (c)
-                    {
-                        case '\n': sb.Append("\\n"); break;
-                        case '\r': break;
-                        default: sb.Append(c); break;
-                    }
-                }
-                sb.AppendLine();
-            }
+                Gxt2TextTable.AppendLine(sb, keyName?.Invoke(entry.KeyHash) ?? $"hash_{entry.KeyHash:X8}", entry.Text);
         }
         return sb.ToString();
     }

@@ -82,6 +82,23 @@ public sealed class RpfArchiveTests : IDisposable
     }
 
     [Fact]
+    public void ResourceOf16MiBOrMore_KeepsItsSizeInItsStoredHeader()
+    {
+        // The record's 24-bit size saturates at 0xFFFFFF; the real size is then spread over the stored header.
+        byte[] big = ResourceFile.BuildRsc7(2, RandomNumberGenerator.GetBytes(17 << 20), [1]);
+        using var archive = RpfArchive.Open(MakeArchive("big.rpf"), GtaKeys.Empty);
+        archive.AddFile(archive.Root, "big.ydr", big, overwrite: false);
+        archive.Save(false, null, default);
+        // A second save copies the stored resource.
+        archive.Rename(archive.FindEntry("top.dat", out _)!, "top2.dat");
+        archive.Save(false, null, default);
+
+        var entry = (RpfResourceFileEntry)archive.FindEntry("big.ydr", out _)!;
+        Assert.Equal(big.Length, entry.Size);
+        Assert.Equal(big, archive.ExtractFile(entry));
+    }
+
+    [Fact]
     public void RenameAndDelete_AreUndoneBySnapshot_AndSaved()
     {
         using var archive = RpfArchive.Open(MakeArchive("edit.rpf"), GtaKeys.Empty);
@@ -130,22 +147,8 @@ public sealed class RpfArchiveTests : IDisposable
         byte[] file = File.ReadAllBytes(MakeArchive("aes.rpf"));
         using var aes = Aes.Create();
         aes.Key = key;
-        uint count = BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(4));
-        int tocLength = (int)(count * 16 + BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(8)));
-        // Mark noise.bin (stored plain) encrypted and encrypt its whole blocks, then the table.
-        for (var i = 0; i < count; i++)
-        {
-            Span<byte> record = file.AsSpan(16 + i * 16, 16);
-            if (BinaryPrimitives.ReadUInt32LittleEndian(record[8..]) == _noise.Length)
-            {
-                int offset = (int)(BinaryPrimitives.ReadUInt64LittleEndian(record) >> 40) * 512;
-                Span<byte> data = file.AsSpan(offset, _noise.Length & ~15);
-                aes.EncryptEcb(data, data, PaddingMode.None);
-                BinaryPrimitives.WriteUInt32LittleEndian(record[12..], 1);
-            }
-        }
-        Span<byte> toc = file.AsSpan(16, tocLength & ~15);
-        aes.EncryptEcb(toc, toc, PaddingMode.None);
+        BlockTransform encrypt = block => aes.EncryptEcb(block, block, PaddingMode.None);
+        Encrypt(file, encrypt, encrypt);
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), (uint)RpfEncryption.Aes);
         string path = PathOf("encrypted.rpf");
         File.WriteAllBytes(path, file);
@@ -182,13 +185,9 @@ public sealed class RpfArchiveTests : IDisposable
         byte[][] keys = [.. Enumerable.Range(0, 101).Select(_ => new byte[272])];
         keys[unchecked(Jenkins.Hash("ng.rpf") + (uint)file.Length + 61) % 101].AsSpan().Fill(0x5A);
 
-        int tocLength = (int)(BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(4)) * 16 + BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(8)));
-        for (var block = 16; block + 16 <= 16 + tocLength; block += 16)
-        {
-            byte[] plain = file[block..(block + 16)];
-            for (var i = 0; i < 16; i++)
-                file[block + perm[i]] = (byte)(plain[i] ^ 0x5A);
-        }
+        // An entry's key is chosen by its name and its uncompressed size.
+        keys[unchecked(Jenkins.Hash("noise.bin") + (uint)_noise.Length + 61) % 101].AsSpan().Fill(0xA5);
+        Encrypt(file, Ng(0xA5), Ng(0x5A));
         BinaryPrimitives.WriteUInt32LittleEndian(file.AsSpan(12), (uint)RpfEncryption.Ng);
         string path = PathOf("ng.rpf");
         File.WriteAllBytes(path, file);
@@ -196,6 +195,32 @@ public sealed class RpfArchiveTests : IDisposable
         using var archive = RpfArchive.Open(path, new GtaKeys(null, keys, tables));
         Assert.Equal(RpfEncryption.Ng, archive.Encryption);
         Assert.Equal(_noise, Read(archive, "data\\noise.bin"));
+
+        BlockTransform Ng(byte xor) => data =>
+        {
+            for (var block = 0; block + 16 <= data.Length; block += 16)
+            {
+                byte[] plain = data.Slice(block, 16).ToArray();
+                for (var i = 0; i < 16; i++)
+                    data[block + perm[i]] = (byte)(plain[i] ^ xor);
+            }
+        };
+    }
+
+    /// <summary>Marks data\noise.bin (stored plain) encrypted and encrypts its whole blocks, then the table of contents.</summary>
+    private void Encrypt(byte[] file, BlockTransform noise, BlockTransform table)
+    {
+        uint count = BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(4));
+        for (var i = 0; i < count; i++)
+        {
+            Span<byte> record = file.AsSpan(16 + i * 16, 16);
+            if (BinaryPrimitives.ReadUInt32LittleEndian(record[8..]) == _noise.Length)
+            {
+                noise(file.AsSpan((int)(BinaryPrimitives.ReadUInt64LittleEndian(record) >> 40) * 512, _noise.Length & ~15));
+                BinaryPrimitives.WriteUInt32LittleEndian(record[12..], 1);
+            }
+        }
+        table(file.AsSpan(16, (int)(count * 16 + BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(8))) & ~15));
     }
 
     private string WriteWith(byte[] file, RpfEncryption encryption)

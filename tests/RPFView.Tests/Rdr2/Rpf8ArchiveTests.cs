@@ -62,8 +62,9 @@ public sealed class Rpf8ArchiveTests : IDisposable
     private readonly byte[] _text = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("<Item>rdr2</Item>\n", 50)));
 
     /// <summary>
-    /// Root: folder rdr2test_folder (a resource .ytd, a deflated .xml, an Oodle .ymt), a stored .dat with an unknown
-    /// name, and a nested archive holding one stored file.
+    /// Root: folder rdr2test_folder (a resource, a deflated file, an Oodle-compressed file), a stored file with an
+    /// unknown name, and a nested archive holding one stored file. The names known through HashNames.Rdr2Files
+    /// resolve; the extension ids are arbitrary.
     /// </summary>
     private string MakeArchive()
     {
@@ -89,22 +90,23 @@ public sealed class Rpf8ArchiveTests : IDisposable
         using var archive = RpfArchive.Open(MakeArchive(), GtaKeys.Empty);
         Assert.True(archive.IsReadOnly);
         Assert.Equal(
-            ["", "hash_12345678.rpf", "hash_DEADBEEF.dat", "rdr2test_folder",
-                @"rdr2test_folder\hash_0000FACE.ymt", @"rdr2test_folder\hash_00C0FFEE.xml", @"rdr2test_folder\rdr2test_texture.ytd"],
+            ["", "hash_12345678.ext_01", "hash_DEADBEEF.ext_19", "rdr2test_folder",
+                @"rdr2test_folder\hash_0000FACE.ext_09", @"rdr2test_folder\hash_00C0FFEE.ext_18", @"rdr2test_folder\rdr2test_texture.ext_02"],
             archive.Entries.Select(e => e.Path));
 
-        byte[] stored = archive.ExtractFile((RpfFileEntry)archive.FindEntry("hash_DEADBEEF.dat", out _)!);
+        byte[] stored = archive.ExtractFile((RpfFileEntry)archive.FindEntry("hash_DEADBEEF.ext_19", out _)!);
         Assert.Equal(new byte[] { 1, 2, 3, 4, 5 }, stored);
-        Assert.Equal(_text, archive.ExtractFile((RpfFileEntry)archive.FindEntry(@"rdr2test_folder\hash_00C0FFEE.xml", out _)!));
+        Assert.Equal(_text, archive.ExtractFile((RpfFileEntry)archive.FindEntry(@"rdr2test_folder\hash_00C0FFEE.ext_18", out _)!));
 
-        var texture = (RpfResourceFileEntry)archive.FindEntry(@"rdr2test_folder\rdr2test_texture.ytd", out _)!;
+        var texture = (RpfResourceFileEntry)archive.FindEntry(@"rdr2test_folder\rdr2test_texture.ext_02", out _)!;
         Assert.Equal((2, 16 + 96L), (texture.Version, texture.Size));
         var resource = archive.ExtractResource(texture);
         Assert.Equal((2, 7), (resource.Version, (int)resource.GraphicsData[31]));
         Assert.Equal(Enumerable.Range(0, 64).Select(i => (byte)i), resource.SystemData);
 
-        var inner = (RpfFileEntry)archive.FindEntry(@"hash_12345678.rpf\hash_000000A1.dat", out RpfArchive? owner)!;
-        Assert.Equal(new byte[] { 5, 6, 7 }, owner!.ExtractFile(inner));
+        // Extension ids are not known, so the nested archive is opened by its entry, not found by its name.
+        RpfArchive nested = archive.OpenNested((RpfBinaryFileEntry)archive.FindEntry("hash_12345678.ext_01", out _)!);
+        Assert.Equal(new byte[] { 5, 6, 7 }, nested.ExtractFile((RpfFileEntry)nested.FindEntry("hash_000000A1.ext_19", out _)!));
         Assert.Throws<NotSupportedException>(() => archive.AddFile(archive.Root, "new.dat", [1], overwrite: false));
     }
 
@@ -112,7 +114,7 @@ public sealed class Rpf8ArchiveTests : IDisposable
     public void OodleEntry_WithoutTheGameLibrary_SaysItWasNotFound()
     {
         using var archive = RpfArchive.Open(MakeArchive(), GtaKeys.Empty);
-        var packed = (RpfFileEntry)archive.FindEntry(@"rdr2test_folder\hash_0000FACE.ymt", out _)!;
+        var packed = (RpfFileEntry)archive.FindEntry(@"rdr2test_folder\hash_0000FACE.ext_09", out _)!;
         var error = Assert.Throws<InvalidDataException>(() => archive.ExtractFile(packed));
         Assert.Contains("oo2core_5_win64.dll was not found next to 'test.rpf'", error.Message);
     }
