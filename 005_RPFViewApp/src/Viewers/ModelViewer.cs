@@ -76,33 +76,12 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
 
         InitializeComponent();
 
-        // The scene is Z-up. The grid normal, UpDirection and ResetCamera all assume it.
-        Viewport.Camera = new PerspectiveCamera
-        {
-            Position = new Point3D(6, 8, 5),
-            LookDirection = new Vector3D(-6, -8, -5),
-            UpDirection = new Vector3D(0, 0, 1),
-            FieldOfView = 45,
-            NearPlaneDistance = 0.01,
-        };
-        // Left or right drag rotates. Middle drag or Shift+left drag pans.
-        Viewport.RotateGesture = new MouseGesture(MouseAction.LeftClick);
-        Viewport.RotateGesture2 = new MouseGesture(MouseAction.RightClick);
-        Viewport.PanGesture = new MouseGesture(MouseAction.MiddleClick);
-        Viewport.PanGesture2 = new MouseGesture(MouseAction.LeftClick, ModifierKeys.Shift);
+        SetUpCamera(Viewport);
 
         Viewport.CameraChanged += (_, _) => UpdateHeadLight();
         ViewportPivot.Attach(Viewport, VisibleBounds, _modelVisual, _wire);
 
-        _lightsVisual.Content = new Model3DGroup
-        {
-            Children =
-            {
-                new AmbientLight(Color.FromRgb(0x48, 0x48, 0x48)),
-                _headLight,
-                new DirectionalLight(Color.FromRgb(0x30, 0x30, 0x30), new Vector3D(0.3, 0.4, -1)),
-            },
-        };
+        _lightsVisual.Content = CreateLights(_headLight);
         _modelVisual.Content = _meshGroup;
 
         Viewport.Children.Add(_lightsVisual);
@@ -122,6 +101,36 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
         UpdateStats();
         UpdateCommandStates();
     }
+
+    /// <summary>The Z-up camera and the mouse gestures of a model view (Drawable Studio's too).</summary>
+    internal static void SetUpCamera(HelixViewport3D viewport)
+    {
+        // The scene is Z-up. The grid normal, UpDirection and ResetCamera all assume it.
+        viewport.Camera = new PerspectiveCamera
+        {
+            Position = new Point3D(6, 8, 5),
+            LookDirection = new Vector3D(-6, -8, -5),
+            UpDirection = new Vector3D(0, 0, 1),
+            FieldOfView = 45,
+            NearPlaneDistance = 0.01,
+        };
+        // Left or right drag rotates. Middle drag or Shift+left drag pans.
+        viewport.RotateGesture = new MouseGesture(MouseAction.LeftClick);
+        viewport.RotateGesture2 = new MouseGesture(MouseAction.RightClick);
+        viewport.PanGesture = new MouseGesture(MouseAction.MiddleClick);
+        viewport.PanGesture2 = new MouseGesture(MouseAction.LeftClick, ModifierKeys.Shift);
+    }
+
+    /// <summary>A fixed ambient light, the head light and a weak fill light.</summary>
+    internal static Model3DGroup CreateLights(DirectionalLight headLight) => new()
+    {
+        Children =
+        {
+            new AmbientLight(Color.FromRgb(0x48, 0x48, 0x48)),
+            headLight,
+            new DirectionalLight(Color.FromRgb(0x30, 0x30, 0x30), new Vector3D(0.3, 0.4, -1)),
+        },
+    };
 
     public void ShowModel(ModelFile model, TextureResolver textureResolver, string title)
     {
@@ -568,6 +577,29 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
         return bounds.IsEmpty ? _sceneBounds : bounds;
     }
 
+    /// <summary>Sizes the grid in round steps to about 2.5 times the bounds and puts it under them.</summary>
+    internal static void FitGrid(GridLinesVisual3D grid, Rect3D bounds)
+    {
+        // extent is never below 0.1, so flat or empty-sized models still get a usable grid
+        // step.
+        double extent = Math.Max(Math.Max(bounds.SizeX, bounds.SizeY), Math.Max(bounds.SizeZ, 0.1));
+        double minor = ModelSceneBuilder.NiceStep(extent / 8.0);
+        // The grid spans about 2.5 × extent, rounded up to whole major cells of five minor
+        // steps. Example: extent 4 with a minor step of 0.5 gives ceil(10 / 2.5) × 2.5 = 10.
+        double size = Math.Ceiling(extent * 2.5 / (minor * 5.0)) * minor * 5.0;
+        grid.MinorDistance = minor;
+        grid.MajorDistance = minor * 5.0;
+        grid.Width = size;
+        grid.Length = size;
+        grid.Thickness = Math.Max(minor * 0.02, size * 0.0008);
+        // The centre snaps to multiples of the minor step so lines fall on round coordinates.
+        // Z is the bottom of the bounds, so the grid sits under the model.
+        grid.Center = new Point3D(
+            Math.Round((bounds.X + bounds.SizeX / 2) / minor) * minor,
+            Math.Round((bounds.Y + bounds.SizeY / 2) / minor) * minor,
+            bounds.Z);
+    }
+
     private void UpdateHelpers()
     {
         var bounds = _sceneBounds;
@@ -575,24 +607,7 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
 
         if (haveBounds && GridToggle.IsChecked == true)
         {
-            // extent is never below 0.1, so flat or empty-sized models still get a usable grid
-            // step.
-            double extent = Math.Max(Math.Max(bounds.SizeX, bounds.SizeY), Math.Max(bounds.SizeZ, 0.1));
-            double minor = ModelSceneBuilder.NiceStep(extent / 8.0);
-            // The grid spans about 2.5 × extent, rounded up to whole major cells of five minor
-            // steps. Example: extent 4 with a minor step of 0.5 gives ceil(10 / 2.5) × 2.5 = 10.
-            double size = Math.Ceiling(extent * 2.5 / (minor * 5.0)) * minor * 5.0;
-            _grid.MinorDistance = minor;
-            _grid.MajorDistance = minor * 5.0;
-            _grid.Width = size;
-            _grid.Length = size;
-            _grid.Thickness = Math.Max(minor * 0.02, size * 0.0008);
-            // The centre snaps to multiples of the minor step so lines fall on round coordinates.
-            // Z is the bottom of the bounds, so the grid sits under the model.
-            _grid.Center = new Point3D(
-                Math.Round((bounds.X + bounds.SizeX / 2) / minor) * minor,
-                Math.Round((bounds.Y + bounds.SizeY / 2) / minor) * minor,
-                bounds.Z);
+            FitGrid(_grid, bounds);
             SetChild(_grid, true);
         }
         else
@@ -730,16 +745,22 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
             return;
         }
         _pendingCameraBounds = null;
+        PlaceCamera(Viewport, bounds, ShowsPed);
+        UpdateHeadLight();
+    }
 
+    /// <summary>Looks at <paramref name="bounds"/> from the saved or standard direction (the ped one for peds).</summary>
+    internal static void PlaceCamera(HelixViewport3D viewport, Rect3D bounds, bool ped)
+    {
         var center = new Point3D(bounds.X + bounds.SizeX / 2, bounds.Y + bounds.SizeY / 2, bounds.Z + bounds.SizeZ / 2);
         double radius = System.Math.Max(0.01,
             0.5 * System.Math.Sqrt(bounds.SizeX * bounds.SizeX + bounds.SizeY * bounds.SizeY + bounds.SizeZ * bounds.SizeZ));
 
-        if (Viewport.Camera is PerspectiveCamera camera)
+        if (viewport.Camera is PerspectiveCamera camera)
         {
             // The camera sits three radii back along the saved or standard direction. Example:
             // radius 2 puts it 6 units from the centre, with a near plane of 0.004.
-            var view = ModelDefaultView.LookDirection(ShowsPed);
+            var view = ModelDefaultView.LookDirection(ped);
             view.Normalize();
             view *= radius * 3.0;
             camera.UpDirection = new Vector3D(0, 0, 1);
@@ -750,10 +771,8 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
         }
 
         // Any exception is ignored because the camera placed above already frames the bounds.
-        try { Viewport.ZoomExtents(bounds, animationTime: 0); }
+        try { viewport.ZoomExtents(bounds, animationTime: 0); }
         catch (Exception) { }
-
-        UpdateHeadLight();
     }
 
     private void ApplyPendingCamera()
@@ -1229,7 +1248,7 @@ public partial class ModelViewer : UserControl, IThemeAwareViewer
         InfoBar.Show(ViewerMessageSeverity.Error, "Unexpected error: " + ViewerUtil.Describe(ex), autoHide: true);
     }
 
-    private static SolidColorBrush Frozen(Color color)
+    internal static SolidColorBrush Frozen(Color color)
     {
         var brush = new SolidColorBrush(color);
         brush.Freeze();

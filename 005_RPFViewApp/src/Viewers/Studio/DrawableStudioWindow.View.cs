@@ -26,34 +26,13 @@ public partial class DrawableStudioWindow
     /// <summary>The camera, gestures, lights and helpers, set up as the model viewer does.</summary>
     private void InitializeScene()
     {
-        // The scene is Z-up.
-        Viewport.Camera = new PerspectiveCamera
-        {
-            Position = new Point3D(6, 8, 5),
-            LookDirection = new Vector3D(-6, -8, -5),
-            UpDirection = new Vector3D(0, 0, 1),
-            FieldOfView = 45,
-            NearPlaneDistance = 0.01,
-        };
-        // Left or right drag rotates. Middle drag or Shift+left drag pans.
-        Viewport.RotateGesture = new MouseGesture(MouseAction.LeftClick);
-        Viewport.RotateGesture2 = new MouseGesture(MouseAction.RightClick);
-        Viewport.PanGesture = new MouseGesture(MouseAction.MiddleClick);
-        Viewport.PanGesture2 = new MouseGesture(MouseAction.LeftClick, ModifierKeys.Shift);
+        ModelViewer.SetUpCamera(Viewport);
         Viewport.CameraChanged += (_, _) => UpdateHeadLight();
         ViewportPivot.Attach(Viewport, SceneBounds, _sceneVisual, _wire);
 
         _headLight.Color = Color.FromRgb(0xA8, 0xA8, 0xA8);
         _headLight.Direction = new Vector3D(-1, -1, -1);
-        _lightsVisual.Content = new Model3DGroup
-        {
-            Children =
-            {
-                new AmbientLight(Color.FromRgb(0x48, 0x48, 0x48)),
-                _headLight,
-                new DirectionalLight(Color.FromRgb(0x30, 0x30, 0x30), new Vector3D(0.3, 0.4, -1)),
-            },
-        };
+        _lightsVisual.Content = ModelViewer.CreateLights(_headLight);
         // Blended meshes are drawn last, so what is behind them is already there.
         _sceneVisual.Content = new Model3DGroup { Children = { _opaqueGroup, _cutoutGroup, _blendGroup } };
         _bounds.Thickness = 1.5;
@@ -170,20 +149,8 @@ public partial class DrawableStudioWindow
         bool haveBounds = !bounds.IsEmpty;
         if (haveBounds && GridToggle.IsChecked == true)
         {
-            // The same grid as the model viewer: a round step, about 2.5 times the scene's size,
-            // under the scene.
-            double extent = Math.Max(Math.Max(bounds.SizeX, bounds.SizeY), Math.Max(bounds.SizeZ, 0.1));
-            double minor = ModelSceneBuilder.NiceStep(extent / 8.0);
-            double size = Math.Ceiling(extent * 2.5 / (minor * 5.0)) * minor * 5.0;
-            _grid.MinorDistance = minor;
-            _grid.MajorDistance = minor * 5.0;
-            _grid.Width = size;
-            _grid.Length = size;
-            _grid.Thickness = Math.Max(minor * 0.02, size * 0.0008);
-            _grid.Center = new Point3D(
-                Math.Round((bounds.X + bounds.SizeX / 2) / minor) * minor,
-                Math.Round((bounds.Y + bounds.SizeY / 2) / minor) * minor,
-                bounds.Z);
+            // The same grid as the model viewer's.
+            ModelViewer.FitGrid(_grid, bounds);
             SetChild(_grid, true);
         }
         else
@@ -291,24 +258,8 @@ public partial class DrawableStudioWindow
             return;
         }
         _pendingCameraBounds = null;
-
-        var center = new Point3D(bounds.X + bounds.SizeX / 2, bounds.Y + bounds.SizeY / 2, bounds.Z + bounds.SizeZ / 2);
-        double radius = Math.Max(0.01,
-            0.5 * Math.Sqrt(bounds.SizeX * bounds.SizeX + bounds.SizeY * bounds.SizeY + bounds.SizeZ * bounds.SizeZ));
-        if (Viewport.Camera is PerspectiveCamera camera)
-        {
-            // The studio mostly shows peds, so it looks from the ped angle when any ped part is shown.
-            var view = ModelDefaultView.LookDirection(_items.Any(i => i.IsPedComponent));
-            view.Normalize();
-            view *= radius * 3.0;
-            camera.UpDirection = new Vector3D(0, 0, 1);
-            camera.LookDirection = view;
-            camera.Position = center - view;
-            camera.NearPlaneDistance = Math.Max(0.001, radius * 0.002);
-            camera.FarPlaneDistance = double.PositiveInfinity;
-        }
-        try { Viewport.ZoomExtents(bounds, animationTime: 0); }
-        catch (Exception) { }
+        // The studio mostly shows peds, so it looks from the ped angle when any ped part is shown.
+        ModelViewer.PlaceCamera(Viewport, bounds, _items.Any(i => i.IsPedComponent));
         UpdateHeadLight();
     }
 
@@ -383,26 +334,19 @@ public partial class DrawableStudioWindow
         switch (BackgroundCombo.SelectedIndex)
         {
             case 1:
-                ViewportHost.Background = Frozen(Color.FromRgb(0x1E, 0x1E, 0x1E));
+                ViewportHost.Background = ModelViewer.Frozen(Color.FromRgb(0x1E, 0x1E, 0x1E));
                 break;
             case 2:
-                ViewportHost.Background = Frozen(Color.FromRgb(0x6E, 0x6E, 0x6E));
+                ViewportHost.Background = ModelViewer.Frozen(Color.FromRgb(0x6E, 0x6E, 0x6E));
                 break;
             case 3:
-                ViewportHost.Background = Frozen(Color.FromRgb(0xE8, 0xE8, 0xE8));
+                ViewportHost.Background = ModelViewer.Frozen(Color.FromRgb(0xE8, 0xE8, 0xE8));
                 break;
             default:
                 ViewportHost.SetResourceReference(Border.BackgroundProperty, "SolidBackgroundFillColorSecondaryBrush");
                 break;
         }
         UpdateWireColor();
-    }
-
-    private static SolidColorBrush Frozen(Color color)
-    {
-        var brush = new SolidColorBrush(color);
-        brush.Freeze();
-        return brush;
     }
 
     private bool HasDarkBackground() => BackgroundCombo.SelectedIndex switch
@@ -417,7 +361,7 @@ public partial class DrawableStudioWindow
         bool dark = HasDarkBackground();
         _wire.Color = dark ? Color.FromRgb(0x9C, 0xC8, 0xFF) : Color.FromRgb(0x1A, 0x4C, 0x9A);
         _bounds.Color = dark ? Color.FromRgb(0xFF, 0xC8, 0x3C) : Color.FromRgb(0xC0, 0x6A, 0x00);
-        _grid.Fill = Frozen(dark ? Color.FromArgb(0x60, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x50, 0x00, 0x00, 0x00));
+        _grid.Fill = ModelViewer.Frozen(dark ? Color.FromArgb(0x60, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x50, 0x00, 0x00, 0x00));
         Viewport.CoordinateSystemLabelForeground = dark ? Brushes.WhiteSmoke : Brushes.Black;
     }
 
