@@ -87,7 +87,7 @@ public sealed partial class PreviewViewModel : ObservableObject
     public bool HasUnsavedEdits => EditsSource?.HasUnsavedEdits == true;
 
     /// <summary>
-    /// Requires a host, a non-empty path, and a model that is neither IsGta4 nor Swf.
+    /// Requires a host, a non-empty path, and a model that is neither IsGta4 nor a collision (Bounds).
     /// </summary>
     public bool CanOpenInDrawableStudio => Host is not null && Content is ModelPreviewContent { VirtualPath: { Length: > 0 } path, Model: { IsGta4: false, Type: not ModelFileType.Bounds } model };
 
