@@ -39,7 +39,8 @@ namespace RPFView.Core.Archives
         private uint _gta4HeaderWord;
         private uint _gta4EncryptedWord;
 
-        partial void ParseGta4(uint magic, ref bool handled)
+        /// <summary>Reads a GTA IV table when the header is one; false for any other header.</summary>
+        private bool TryParseGta4(uint magic)
         {
             if (magic is Rpf2Magic or Rpf3Magic)
             {
@@ -56,14 +57,14 @@ namespace RPFView.Core.Archives
                 _source.ReadExactly(0, head);
                 Gta4KeyOrThrow().Decrypt(head);
                 if (BinaryPrimitives.ReadUInt32LittleEndian(head) != Img3Magic)
-                    return;
+                    return false;
                 ParseImg3(encrypted: true);
             }
             else
             {
-                return;
+                return false;
             }
-            handled = true;
+            return true;
         }
 
         private Gta4Key Gta4KeyOrThrow() => _gta4Key
@@ -187,14 +188,13 @@ namespace RPFView.Core.Archives
             ? new RpfResourceFileEntry(this, name, (uint)info.StoredLength, info.ResourceFlags, 0, (uint)info.Offset) { Gta4 = info }
             : new RpfBinaryFileEntry(this, name, info.IsCompressed ? (uint)info.StoredLength : 0, (uint)info.Size, 0, (uint)info.Offset) { Gta4 = info };
 
-        partial void CopyGta4Entry(RpfFileEntry entry, Stream output, long size, ref bool handled)
+        /// <summary>Copies a stored GTA IV entry, inflated where it is compressed.</summary>
+        private void CopyGta4Entry(RpfFileEntry entry, Stream output, long size)
         {
-            if (entry.Gta4 is not { } info)
-                return;
+            Gta4EntryInfo info = entry.Gta4;
             using Stream stored = new StoredDataStream(_source, info.Offset, info.StoredLength, null);
             using Stream data = info.IsCompressed ? new ZLibStream(stored, CompressionMode.Decompress) : stored;
             CopyExactly(data, output, size);
-            handled = true;
         }
     }
 }

@@ -20,7 +20,8 @@ namespace RPFView.Core.Archives
         /// <summary>Where a file was written and what the table says of it.</summary>
         private readonly record struct Gta4Written(long Offset, long Stored, long Size, bool Compressed, uint Type, uint Flags);
 
-        partial void WriteGta4(Stream output, IProgress<double>? progress, CancellationToken ct, ref bool written)
+        /// <summary>Writes the whole GTA IV archive with its edits, in its own format.</summary>
+        private void WriteGta4(Stream output, IProgress<double>? progress, CancellationToken ct)
         {
             bool img = Format == RpfArchiveFormat.Img3;
 
@@ -157,7 +158,6 @@ namespace RPFView.Core.Archives
             output.SetLength(end);
             output.Position = end;
             progress?.Report(1);
-            written = true;
         }
 
         /// <summary>Writes one file at the stream's position: a stored one as it is, a new one compressed where it helps.</summary>

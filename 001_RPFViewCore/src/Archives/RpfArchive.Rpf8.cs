@@ -31,11 +31,8 @@ namespace RPFView.Core.Archives
         private const uint Rpf8Magic = 0x52504638;
         private const int Rpf8EntrySize = 24;
 
-        partial void ParseRpf8(uint magic, ref bool handled)
+        private void ParseRpf8()
         {
-            if (magic != Rpf8Magic)
-                return;
-            handled = true;
             Format = RpfArchiveFormat.Rpf8;
             Encryption = RpfEncryption.Rdr2;
 
@@ -81,9 +78,8 @@ namespace RPFView.Core.Archives
         }
 
         /// <summary>Copies an RPF8 entry: its payload decompressed, after an RSC8 header for a resource.</summary>
-        partial void CopyRpf8Entry(RpfFileEntry entry, Stream output, long size, ref bool handled)
+        private void CopyRpf8Entry(RpfFileEntry entry, Stream output, long size)
         {
-            handled = true;
             Rpf8EntryInfo info = entry.Rpf8;
             if (info.IsEncrypted)
                 throw KeysRequired(entry.Name);

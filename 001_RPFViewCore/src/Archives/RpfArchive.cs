@@ -10,9 +10,8 @@ namespace RPFView.Core.Archives
 {
     /// <summary>An open RPF archive: its entry tree, reading, editing and saving.</summary>
     /// <remarks>
-    /// The container format is chosen by the header magic in <see cref="Parse"/>. RPF7 lives in
-    /// <c>RpfArchive.Rpf7.cs</c>; the other formats plug in through the partial hooks declared at the end of
-    /// this file (a hook that is not implemented leaves <c>handled</c> false).
+    /// The container format is chosen by the header magic in <see cref="Parse"/>. Each format lives in a file of its
+    /// own: <c>RpfArchive.Rpf7.cs</c>, <c>RpfArchive.Rpf8.cs</c> and <c>RpfArchive.Gta4.cs</c>.
     /// </remarks>
     public sealed partial class RpfArchive : IDisposable
     {
@@ -228,13 +227,10 @@ namespace RPFView.Core.Archives
                 return;
             }
 
-            bool handled = false;
             if (Format == RpfArchiveFormat.Rpf8)
-                CopyRpf8Entry(entry, output, size, ref handled);
+                CopyRpf8Entry(entry, output, size);
             else
-                CopyGta4Entry(entry, output, size, ref handled);
-            if (!handled)
-                throw new NotSupportedException($"Reading entries of {Format} archives is not supported.");
+                CopyGta4Entry(entry, output, size);
         }
 
         /// <summary>Copies exactly <paramref name="count"/> bytes; a source that ends early is damaged data.</summary>
@@ -284,16 +280,9 @@ namespace RPFView.Core.Archives
                 using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
                 {
                     if (IsGta4)
-                    {
-                        bool written = false;
-                        WriteGta4(output, progress, ct, ref written);
-                        if (!written)
-                            throw new NotSupportedException("Saving GTA IV archives is not supported.");
-                    }
+                        WriteGta4(output, progress, ct);
                     else
-                    {
                         new RpfWriter(output, progress, ct).WriteTopLevel(this);
-                    }
                     output.Flush(flushToDisk: true);
                 }
 
@@ -370,20 +359,11 @@ namespace RPFView.Core.Archives
             _source.ReadExactly(0, head);
             uint magic = BinaryPrimitives.ReadUInt32LittleEndian(head);
 
-            bool handled = false;
             if (magic == RpfFormat.Magic)
-            {
                 ParseRpf7();
-                handled = true;
-            }
-            else
-            {
-                ParseRpf8(magic, ref handled);
-                if (!handled)
-                    ParseGta4(magic, ref handled);
-            }
-
-            if (!handled)
+            else if (magic == Rpf8Magic)
+                ParseRpf8();
+            else if (!TryParseGta4(magic))
                 throw new InvalidDataException($"'{Name}' is not an RPF archive (unknown header 0x{magic:X8}).");
 
             RebuildEntries();
@@ -470,19 +450,5 @@ namespace RPFView.Core.Archives
                 return new SubDataSource(_source, entry.StoredOffset, entry.StoredUncompressedSize);
             return new MemoryDataSource(ExtractFile(entry));
         }
-
-        // Hooks of the other formats (RpfArchive.Rpf8.cs, RpfArchive.Gta4.cs). A parse hook that recognises the
-        // magic sets _root, Format and Encryption and links the tree with LinkInitial; Parse then rebuilds Entries.
-        partial void ParseRpf8(uint magic, ref bool handled);
-
-        partial void ParseGta4(uint magic, ref bool handled);
-
-        /// <summary>Copies exactly <paramref name="size"/> bytes (the entry's Size) of a stored, not pending, entry.</summary>
-        partial void CopyRpf8Entry(RpfFileEntry entry, Stream output, long size, ref bool handled);
-
-        partial void CopyGta4Entry(RpfFileEntry entry, Stream output, long size, ref bool handled);
-
-        /// <summary>Writes the whole GTA IV archive with its edits, in its own format.</summary>
-        partial void WriteGta4(Stream output, IProgress<double>? progress, CancellationToken ct, ref bool written);
     }
 }
