@@ -501,7 +501,7 @@ public sealed partial class CliApp
         while ((separator = relative.IndexOf('\\', separator + 1)) > 0)
         {
             string archivePath = relative[..separator];
-            string archiveName = Path.GetFileName(archivePath);
+            string archiveName = VirtualPaths.GetName(archivePath);
             if (!FileTypes.IsArchive(archiveName))
                 continue;
             foreach (string pattern in patterns)
@@ -862,7 +862,7 @@ public sealed partial class CliApp
                         outcomes.Add(new YtdOutcome(file, result, target));
                 }
             }
-            catch (Exception ex) when (IsReadError(ex) || ex is ArgumentOutOfRangeException or FormatException or EndOfStreamException)
+            catch (Exception ex) when (IsReadError(ex) || ex is ArgumentOutOfRangeException or FormatException or EndOfStreamException or ResourceFormatException)
             {
                 lock (failed)
                     failed.Add((file, ex.Message));

@@ -43,6 +43,9 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
             $"x64a.rpf\\common\\data\\ai\\weapons.meta\t{CliGameFolder.WeaponsMeta.Length}\n" +
             $"x64a.rpf\\data\\loadouts.meta\t{game.Loadouts.Length}\n" +
             $"x64a.rpf\\lang.rpf\\american.gxt2\t{game.Gxt2.Length}\n", result.Out);
+
+        var nested = Ok(RunOnGame("find", "*", "--in", "lang.rpf"));
+        Assert.Equal($"x64a.rpf\\lang.rpf\\american.gxt2\t{game.Gxt2.Length}\n", nested.Out);
     }
 
     [Fact]
@@ -161,6 +164,21 @@ public sealed class CliTests(CliGameFolder game) : IClassFixture<CliGameFolder>
         var result = Ok(Run("optimize-ytd", stream, "--max", "16", "--out", Out("optimized")));
         var texture = TextureDictionary.FromRsc7(File.ReadAllBytes(Path.Combine(Out("optimized"), "big.ytd"))).Textures.Single();
         Assert.Equal((16, 16), (texture.Width, texture.Height));
+    }
+
+    [Fact]
+    public void OptimizeYtd_ReportsAFileThatIsNotAResource_AndTheOthers()
+    {
+        string stream = Path.Combine(game.Root, "mixed");
+        Directory.CreateDirectory(stream);
+        File.WriteAllBytes(Path.Combine(stream, "big.ytd"), game.Ytd);
+        File.WriteAllBytes(Path.Combine(stream, "notytd.ytd"), new byte[64]);
+        var result = Run("optimize-ytd", stream, "--max", "16", "--out", Out("mixed"));
+        Assert.Equal(CliApp.ExitFailed, result.Code);
+        Assert.StartsWith("big.ytd\t", result.Out);
+        Assert.Contains("Failed: notytd.ytd: ", result.Err);
+        Assert.Contains("1 of 2 file(s) optimized", result.Err);
+        Assert.Contains(" 1 failed.", result.Err);
     }
 
     [Fact]
