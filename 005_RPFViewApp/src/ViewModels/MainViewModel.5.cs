@@ -217,7 +217,7 @@ namespace RPFView.App.ViewModels
         }
 
         [ObservableProperty]
-        public partial IReadOnlyList<string> FavoriteFolderNames { get; private set; }
+        public partial IReadOnlyList<string> FavoriteFolderNames { get; private set; } = [];
 
         private IReadOnlyList<string> FavoriteFolderNamesOf(GameEdition game) =>
             FavoriteFolders.Group(_settings.Current.Favorites.Where(f => f.Game == game), f => f.Folder,

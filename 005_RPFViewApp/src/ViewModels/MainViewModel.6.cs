@@ -100,6 +100,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             if (!Keys.HasNgKeys)
             {
                 await Keys.TryLoadAtStartupAsync(folder, _settings.Current.KeyFolderOverride).ConfigureAwait(true);
+                // KeysChanged is not raised when no keys were found, so the load's status is shown here.
+                ShowKeyStatus(force: false);
             }
 
             if (Keys.HasNgKeys)

@@ -27,8 +27,8 @@ public partial class HexViewer : UserControl
         UpdateCommandStates();
     }
 
-    /// <summary>Shows <paramref name="data"/>; <paramref name="notice"/> (such as "only the first 16 MB are shown") goes in the info bar.</summary>
-    public void ShowData(byte[] data, string title, string? notice = null)
+    /// <summary>Shows <paramref name="data"/>; the preview pane's header shows its notice (such as "only the first 16 MB are shown").</summary>
+    public void ShowData(byte[] data, string title)
     {
         _data = data ?? [];
         TitleText.Text = string.IsNullOrWhiteSpace(title) ? "Binary" : title;
@@ -37,10 +37,7 @@ public partial class HexViewer : UserControl
         HexList.ItemsSource = new HexLines(_data);
         if (HexList.Items.Count > 0)
             HexList.ScrollIntoView(HexList.Items[0]);
-        if (!string.IsNullOrEmpty(notice))
-            InfoBar.Show(ViewerMessageSeverity.Informational, notice);
-        else
-            InfoBar.Hide();
+        InfoBar.Hide();
         StatusText.Text = "";
         UpdateCommandStates();
     }

@@ -32,14 +32,11 @@ public partial class MainWindow
             case TextPreviewContent text:
                 _textViewer ??= new TextViewer();
                 _textViewer.ShowText(text.Text, text.Syntax, text.Title, text.SuggestedFileName);
-                // Why the raw text is shown instead of the converted XML.
-                if (!string.IsNullOrEmpty(text.Notice))
-                    _textViewer.InfoBar.Show(ViewerMessageSeverity.Warning, text.Notice);
                 Present(_textViewer);
                 break;
             case HexPreviewContent hex:
                 _hexViewer ??= new HexViewer();
-                _hexViewer.ShowData(hex.Data, hex.Title, hex.Notice);
+                _hexViewer.ShowData(hex.Data, hex.Title);
                 Present(_hexViewer);
                 break;
             default:

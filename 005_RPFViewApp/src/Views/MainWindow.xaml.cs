@@ -284,6 +284,14 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>The click has already toggled the star; after the command it shows again whether the
+    /// location is a favorite, also when the "Add to favorites" dialog was cancelled.</summary>
+    private void OnFavoriteStarClick(object sender, RoutedEventArgs e)
+    {
+        _viewModel.ToggleCurrentFavoriteCommand.Execute(null);
+        FavoriteStar.SetCurrentValue(ToggleButton.IsCheckedProperty, _viewModel.IsCurrentFavorite);
+    }
+
     private void OnFavoritesMenuOpened(object sender, RoutedEventArgs e)
     {
         if (!ReferenceEquals(e.OriginalSource, FavoritesMenu))
