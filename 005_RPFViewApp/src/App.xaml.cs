@@ -41,6 +41,11 @@ public partial class App : System.Windows.Application
     internal const string SoftwareRenderingSwitch = "--software-rendering";
 
     /// <summary>
+    /// Command-line switch that opens a viewer harness instead of the main window.
+    /// </summary>
+    internal const string ViewerDebugSwitch = "--viewer-debug";
+
+    /// <summary>
     /// unchecked lets values above int.MaxValue be stored as the signed int that Exception.HResult
     /// returns.
     /// </summary>
@@ -81,6 +86,12 @@ public partial class App : System.Windows.Application
         UserMilestones.Initialize(settings, dispatcherSync);
         Viewers.ModelDefaultView.Initialize(settings);
 
+        // A viewer harness opens instead of the main window.
+        if (TryShowViewerDebug(e.Args))
+        {
+            return;
+        }
+
         if (_services.Updates.CanCheckAtStartup)
         {
             // Keep the app open while the startup window checks for updates;
@@ -94,6 +105,58 @@ public partial class App : System.Windows.Application
         {
             Shutdown(1);
         }
+    }
+
+    /// <summary>
+    /// Opens the harness that follows <see cref="ViewerDebugSwitch"/>: <c>textures</c>,
+    /// <c>studio &lt;model path&gt; [&lt;step&gt;...]</c>, <c>model</c>, <c>text</c> or <c>hex</c>. Returns false
+    /// when the arguments name none, so that an unknown value is ignored like any other argument.
+    /// </summary>
+    private static bool TryShowViewerDebug(string[] args)
+    {
+        int index = Array.FindIndex(args, a => a.Equals(ViewerDebugSwitch, StringComparison.OrdinalIgnoreCase));
+        string what = index >= 0 && index + 1 < args.Length ? args[index + 1].ToLowerInvariant() : "";
+        if (what == "textures")
+        {
+            new Viewers.TextureEditing.Harness.TextureEditingHarnessWindow().Show();
+            return true;
+        }
+        if (what == "studio" && index + 2 < args.Length)
+        {
+            var studio = Viewers.Studio.Harness.StudioHarness.Open(args[index + 2], 1360, 860);
+            Viewers.ViewerUtil.Forget(Viewers.Studio.Harness.StudioHarness.RunAsync(studio, args.Skip(index + 3)),
+                ex => AppLog.Error("The studio harness script failed.", ex));
+            return true;
+        }
+
+        // The model, text and hex viewers show the synthetic data as the main window's preview pane does.
+        System.Windows.Controls.Control? viewer = null;
+        if (what == "model")
+        {
+            // The synthetic textures hold no pixels; the synthetic decoder draws their patterns.
+            Viewers.TextureImaging.Decoder = Viewers.Harness.SyntheticData.Decode;
+            var model = new Viewers.ModelViewer();
+            model.ShowModel(Viewers.Harness.SyntheticData.Model(), Viewers.Harness.SyntheticData.Resolve, "synthetic.ydd");
+            viewer = model;
+        }
+        else if (what == "text")
+        {
+            var text = new Viewers.TextViewer();
+            text.ShowText(Viewers.Harness.SyntheticData.Xml(5000), "XML", "synthetic.xml", "synthetic.xml");
+            viewer = text;
+        }
+        else if (what == "hex")
+        {
+            var hex = new Viewers.HexViewer();
+            hex.ShowData(Viewers.Harness.SyntheticData.Bytes(4 << 20), "synthetic.bin");
+            viewer = hex;
+        }
+        if (viewer is null)
+        {
+            return false;
+        }
+        new Window { Title = $"RPFView {what} viewer harness", Width = 1360, Height = 860, Content = viewer }.Show();
+        return true;
     }
 
     private async Task StartAfterUpdateCheckAsync(string[] args)
