@@ -244,11 +244,6 @@ namespace RPFView.Core.Archives
             }
             foreach (EntryState state in snapshot.Entries)
             {
-                if (state.Entry.IsDetached)
-                {
-                    reason = $"'{state.Name}' is no longer part of '{Name}'";
-                    return false;
-                }
                 try
                 {
                     state.Pending?.CheckSourceUnchanged();

@@ -55,7 +55,7 @@ namespace RPFView.Core.Archives
                 ReadOnlySpan<byte> record = table.AsSpan(i * Rpf8EntrySize, Rpf8EntrySize);
                 var info = infos[i] = new Rpf8EntryInfo(BinaryPrimitives.ReadUInt64LittleEndian(record),
                     BinaryPrimitives.ReadUInt64LittleEndian(record.Slice(8)), BinaryPrimitives.ReadUInt64LittleEndian(record.Slice(16)));
-                string name = HashNames.Rdr2Files.TryGetName(info.Hash, out string? known) ? known : HashNames.FormatHash(info.Hash);
+                string name = HashNames.Rdr2Files.Resolve(info.Hash);
                 if (info.IsDirectory)
                 {
                     entries[i] = new RpfDirectoryEntry(this, i == 0 ? string.Empty : name, (int)Math.Min(info.PhysicalFlags, count))

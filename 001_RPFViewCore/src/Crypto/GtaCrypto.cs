@@ -61,7 +61,8 @@ internal static class GtaCrypto
         {
             var t = tables.AsSpan(round * GtaKeys.NgTablesPerRound * 256, GtaKeys.NgTablesPerRound * 256);
             int k = round * 4;
-            if (round is < 2 or > 14)
+            // Rounds 0, 1 and the last are type A; the 14 between them are type B.
+            if (round is < 2 or GtaKeys.NgRounds - 1)
             {
                 // Type A: each word from its own four bytes.
                 for (var w = 0; w < 4; w++)

@@ -131,10 +131,11 @@ public sealed class RpfArchiveTests : IDisposable
         Assert.False(archive.HasChangedOnDisk());
         using (var other = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
             other.SetLength(other.Length + 512);
+        long changed = new FileInfo(path).Length;
 
         Assert.True(archive.HasChangedOnDisk());
         Assert.Throws<RpfArchiveChangedException>(() => archive.Save(false, null, default));
-        Assert.Equal(new FileInfo(path).Length, File.ReadAllBytes(path).Length);
+        Assert.Equal(changed, new FileInfo(path).Length);
         archive.DiscardChanges();
         Assert.False(archive.IsDirty);
         Assert.Null(archive.Root.FindChild("mine.txt"));
@@ -176,8 +177,8 @@ public sealed class RpfArchiveTests : IDisposable
     public void NgArchive_IsReadWithTheKeyChosenByNameAndLength()
     {
         // Tables that make type-A rounds the identity and type-B rounds a byte permutation (out[i] = in[Perm[i]],
-        // of order 4), and one key of 0x5A bytes: 17 rounds then decrypt as Perm applied 13 times (= once) and one
-        // XOR with 0x5A, so a block is encrypted by XOR and the inverse permutation.
+        // of order 4), and one key of 0x5A bytes: 17 rounds then decrypt as Perm applied 14 times (= twice, its own
+        // inverse) and one XOR with 0x5A, so a block is encrypted by XOR and Perm applied twice.
         int[] perm = [0, 13, 10, 7, 4, 1, 14, 11, 8, 5, 2, 15, 12, 9, 6, 3];
         uint[][][] tables = [.. Enumerable.Range(0, 17).Select(_ => Enumerable.Range(0, 16)
             .Select(t => Enumerable.Range(0, 256).Select(b => (uint)b << (8 * (t % 4))).ToArray()).ToArray())];
@@ -202,7 +203,7 @@ public sealed class RpfArchiveTests : IDisposable
             {
                 byte[] plain = data.Slice(block, 16).ToArray();
                 for (var i = 0; i < 16; i++)
-                    data[block + perm[i]] = (byte)(plain[i] ^ xor);
+                    data[block + perm[perm[i]]] = (byte)(plain[i] ^ xor);
             }
         };
     }
