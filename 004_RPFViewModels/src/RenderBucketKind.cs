@@ -11,10 +11,4 @@ public static class RenderBucketKind
 
     /// <summary>Alpha-blended geometry (glass, alpha shaders).</summary>
     public const byte Alpha = 1;
-
-    /// <summary>Decals drawn over other surfaces.</summary>
-    public const byte Decal = 2;
-
-    /// <summary>Alpha-tested cutouts.</summary>
-    public const byte Cutout = 3;
 }

@@ -70,7 +70,7 @@ public sealed partial class CliApp
             var decoded = Decode(file.Name, data, ct);
             // The decoded file's suggested name, in the file's folder: a binary metadata file gets
             // .xml added to its name; text files keep theirs.
-            string folder = Path.GetDirectoryName(file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)) ?? "";
+            string folder = Path.GetDirectoryName(VirtualPaths.ToDiskPath(file.RelativePath)) ?? "";
             string target = Path.GetFullPath(Path.Combine(output, folder, decoded.FileName ?? file.Name));
             // As in extract, a name with ".." that leads outside the output folder is never
             // written.
@@ -355,7 +355,7 @@ public sealed partial class CliApp
                 continue;
             }
             // One folder per file, named like it: out\...\vehicles.rpf\adder.ytd\adder_badges.dds.
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar),
+            string target = Path.GetFullPath(Path.Combine(output, VirtualPaths.ToDiskPath(file.RelativePath),
                                                           VirtualPaths.ToSafeFileName(texture.Name) + "." + format));
             string error;
             if (!IsSameOrInside(target, output))
@@ -417,7 +417,7 @@ public sealed partial class CliApp
         // Without texture search the exporters fall back to the model's embedded textures.
         TextureResolver resolver = textures?.CreateResolver(file.Entry.VirtualPath) ?? (_ => null);
         string modelBase = Path.GetFileNameWithoutExtension(file.Name);
-        string folder = Path.GetDirectoryName(file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)) ?? "";
+        string folder = Path.GetDirectoryName(VirtualPaths.ToDiskPath(file.RelativePath)) ?? "";
         int number = 0;
         foreach (var drawable in model.Drawables)
         {
@@ -705,7 +705,7 @@ public sealed partial class CliApp
         var files = _options.Arguments.Skip(1).ToList();
         if (action is not (null or "export" or "import"))
             throw new UsageException($"names: unknown action '{_options.Arguments[0]}'; use export <file> or import <file>....");
-        if (action is null && files.Count > 0 || action == "export" && files.Count != 1)
+        if (action == "export" && files.Count != 1)
             throw new UsageException("names: export takes one file, e.g. rpfview-cli names export names.txt.");
         if (action == "import" && files.Count == 0)
             throw new UsageException("names: import takes one or more text files with one name per line.");

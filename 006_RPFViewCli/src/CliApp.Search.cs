@@ -119,7 +119,7 @@ public sealed partial class CliApp
         // output folder and is skipped as failed, never written.
         foreach (var file in selected)
         {
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)));
+            string target = Path.GetFullPath(Path.Combine(output, VirtualPaths.ToDiskPath(file.RelativePath)));
             if (!IsSameOrInside(target, output))
                 failed.Add((file, "the name leads outside the output folder; skipped."));
             else if (File.Exists(target) && !_options.Overwrite)
@@ -131,7 +131,7 @@ public sealed partial class CliApp
         {
             // The target is computed the same way as in the check above, which already placed it
             // inside the output folder.
-            string target = Path.GetFullPath(Path.Combine(output, file.RelativePath.Replace('\\', Path.DirectorySeparatorChar)));
+            string target = Path.GetFullPath(Path.Combine(output, VirtualPaths.ToDiskPath(file.RelativePath)));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Writes of different files happen in parallel; each target path is unique, since the
             // paths come from unique index entries.

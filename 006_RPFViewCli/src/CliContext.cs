@@ -29,7 +29,7 @@ internal sealed record CliGameContext(CliGame Game, string Folder, GtaKeys Keys,
 	public string Relative(string fullPath) => VirtualPaths.GetRelative(fullPath, Folder) ?? fullPath;
 
 	/// <summary>The full path for a relative one; the game folder itself for an empty path.</summary>
-	public string Full(string relative) => relative.Length == 0 ? Folder : Path.Combine(Folder, relative.Replace('\\', Path.DirectorySeparatorChar));
+	public string Full(string relative) => relative.Length == 0 ? Folder : Path.Combine(Folder, VirtualPaths.ToDiskPath(relative));
 }
 
 /// <summary>

@@ -63,9 +63,9 @@ public static class Gta4TextTable
 
     /// <summary>
     /// Renders the file as INI-style text: a <c>[TABLE]</c> line per table, then <c>KEY = text</c>
-    /// lines. <paramref name="keyName"/> maps a key hash to its name; unknown hashes stay as hex.
+    /// lines, each key as its hash in hex.
     /// </summary>
-    public static string ToText(ReadOnlySpan<byte> data, string? fileName = null, Func<uint, string?>? keyName = null)
+    public static string ToText(ReadOnlySpan<byte> data, string? fileName = null)
     {
         var sections = Read(data);
         var sb = new StringBuilder();
@@ -77,7 +77,7 @@ public static class Gta4TextTable
         {
             sb.Append('[').Append(section.Name).AppendLine("]");
             foreach (var entry in section.Entries)
-                Gxt2TextTable.AppendLine(sb, keyName?.Invoke(entry.KeyHash) ?? $"hash_{entry.KeyHash:X8}", entry.Text);
+                Gxt2TextTable.AppendLine(sb, $"hash_{entry.KeyHash:X8}", entry.Text);
         }
         return sb.ToString();
     }

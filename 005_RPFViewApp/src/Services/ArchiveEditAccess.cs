@@ -115,9 +115,6 @@ public sealed class ArchiveEditAccess
 
     private async Task<EditAccessResult?> DecideAsync(string archive)
     {
-        if (GetExistingRedirect(archive) is { } redirect)
-            return new EditAccessResult(redirect, Redirected: true, CopyCreated: false);
-
         if (!EditMode)
         {
             if (_ask("Edit mode", "Archives can only be changed in Edit mode. Turn Edit mode on?",
@@ -125,6 +122,9 @@ public sealed class ArchiveEditAccess
                 return null;
             EditMode = true;
         }
+
+        if (GetExistingRedirect(archive) is { } redirect)
+            return new EditAccessResult(redirect, Redirected: true, CopyCreated: false);
 
         if (_approved.Contains(archive))
             return new EditAccessResult(archive, Redirected: false, CopyCreated: false);

@@ -51,6 +51,8 @@ public sealed partial class GameIndexService : ObservableObject
         {
             var index = await _tasks.RunAsync("Building search index",
                 t => GameIndex.BuildAsync(folder, keys, rdr2Keys, gta4Key, t, t.Token), ct: build.Token).ConfigureAwait(true);
+            // A build cancelled after its last check (by Reset) installs nothing.
+            build.Token.ThrowIfCancellationRequested();
             if (_build == build)
                 Use(index);
         }

@@ -223,7 +223,7 @@ public sealed partial class KeyService : ObservableObject
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
             {
-                AppLog.Warn("The GTA IV file names could not be loaded.", ex);
+                AppLog.Warn("The GTA IV file or material names could not be loaded.", ex);
             }
         }
 
@@ -255,7 +255,6 @@ public sealed partial class KeyService : ObservableObject
         State = loaded.State;
         StatusText = loaded.Status;
         AppLog.Info("Keys: " + loaded.Status);
-        OnPropertyChanged(nameof(HasNgKeys));
         if (!changed) return;
         if (_context is null || SynchronizationContext.Current == _context)
             KeysChanged?.Invoke(this, EventArgs.Empty);

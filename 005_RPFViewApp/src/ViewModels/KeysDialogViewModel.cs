@@ -71,8 +71,6 @@ public sealed partial class KeysDialogViewModel : ObservableObject
     /// <summary>The keys' state, as the status bar says it.</summary>
     public string KeyStatus => _keys.StatusText;
 
-    public bool HasKeys => _keys.HasNgKeys;
-
     /// <summary>GTA V's set-up reads the key data file the user has; the other games need only the game.</summary>
     public bool NeedsKeyData => GameEditions.IsGtaV(_game);
 
@@ -297,7 +295,5 @@ public sealed partial class KeysDialogViewModel : ObservableObject
     {
         if (e.PropertyName is nameof(KeyService.StatusText))
             OnPropertyChanged(nameof(KeyStatus));
-        else if (e.PropertyName is nameof(KeyService.HasNgKeys))
-            OnPropertyChanged(nameof(HasKeys));
     }
 }

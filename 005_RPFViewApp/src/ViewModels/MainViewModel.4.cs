@@ -379,10 +379,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         IReadOnlyList<string> conflicts;
         try
         {
-            // The source scan touches the file system, so it runs off the UI thread.
+            // Listing the target may open archives, so it runs off the UI thread.
             conflicts = await Task.Run(() => _sessions.FindExistingNames(target, names));
         }
-        catch (Exception ex) // e.g. an inaccessible folder picked
+        catch (Exception ex) // e.g. an archive that cannot be read
         {
             UsageStatistics.ErrorShown("import", ex);
             _dialogs.ShowError("Import", DescribeEditError(ex));

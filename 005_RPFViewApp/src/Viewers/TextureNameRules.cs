@@ -41,16 +41,16 @@ internal static class TextureNameRules
 
     public static bool IsDds(string path) => string.Equals(Path.GetExtension(path), ".dds", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>The first .rpf named in <paramref name="virtualPath"/> (the archive on disk), or null outside an archive.</summary>
+    /// <summary>The first archive named in <paramref name="virtualPath"/> (the archive on disk), or null outside an archive.</summary>
     public static string? OutermostArchiveName(string virtualPath) => ArchiveNames(virtualPath).FirstOrDefault();
 
-    /// <summary>The last .rpf holding the file <paramref name="virtualPath"/> names, or null outside an archive.</summary>
+    /// <summary>The last archive holding the file <paramref name="virtualPath"/> names, or null outside an archive.</summary>
     public static string? ContainingArchiveName(string virtualPath) => ArchiveNames(virtualPath).LastOrDefault();
 
     private static IEnumerable<string> ArchiveNames(string virtualPath)
     {
         string[] segments = (virtualPath ?? "").Split('\\', '/', StringSplitOptions.RemoveEmptyEntries);
         // The last segment is the file itself.
-        return segments.Take(segments.Length - 1).Where(s => s.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase));
+        return segments.Take(segments.Length - 1).Where(RPFView.App.Services.FileTypes.IsArchive);
     }
 }

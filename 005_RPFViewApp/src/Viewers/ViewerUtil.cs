@@ -86,14 +86,9 @@ internal static class ViewerUtil
         };
     }
 
-    /// <summary>A file name from <paramref name="name"/>: invalid characters become '_', the ends are trimmed, and an empty result gives <paramref name="fallback"/>.</summary>
+    /// <summary>A file name from <paramref name="name"/> (<see cref="RPFView.App.Services.VirtualPaths.ToSafeFileName"/>); a blank name gives <paramref name="fallback"/>.</summary>
     public static string SanitizeFileName(string name, string fallback = "")
-    {
-        var invalid = Path.GetInvalidFileNameChars();
-        var chars = (name ?? "").Select(c => Array.IndexOf(invalid, c) >= 0 ? '_' : c).ToArray();
-        var result = new string(chars).Trim();
-        return result.Length == 0 ? fallback : result;
-    }
+        => string.IsNullOrWhiteSpace(name) ? fallback : RPFView.App.Services.VirtualPaths.ToSafeFileName(name);
 
     /// <summary>Unique path in <paramref name="folder"/>, appending " (2)", " (3)"… if the name is taken or was just written.</summary>
     public static string UniquePath(string folder, string fileName, ISet<string> used)

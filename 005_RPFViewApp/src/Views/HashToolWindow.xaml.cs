@@ -21,18 +21,10 @@ public partial class HashToolWindow : Window
 
     private static void Copy(string text)
     {
-        if (string.IsNullOrEmpty(text))
+        // A failure (the clipboard held by another program) is left to the user to copy again.
+        if (!string.IsNullOrEmpty(text))
         {
-            return;
-        }
-
-        try
-        {
-            Clipboard.SetText(text);
-        }
-        catch (System.Runtime.InteropServices.ExternalException)
-        {
-            // The clipboard is held by another program; the user can copy again.
+            Viewers.ViewerUtil.CopyTextToClipboard(text);
         }
     }
 }

@@ -14,7 +14,7 @@ public partial class MainWindow
     private TextViewer? _textViewer;
     private HexViewer? _hexViewer;
 
-    partial void ShowInViewer(PreviewContent? content)
+    private void ShowInViewer(PreviewContent? content)
     {
         switch (content)
         {

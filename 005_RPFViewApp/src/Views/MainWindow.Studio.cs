@@ -18,7 +18,7 @@ public partial class MainWindow
     private readonly List<DrawableStudioWindow> _drawableStudios = [];
     private ThumbnailGeneratorWindow? _thumbnailGenerator;
 
-    partial void AttachStudioRequests()
+    private void AttachStudioRequests()
     {
         _viewModel.DrawableStudioRequested += OnDrawableStudioRequested;
         _viewModel.AllClothingStudioRequested += OnAllClothingStudioRequested;
@@ -61,7 +61,7 @@ public partial class MainWindow
         {
             DrawableStudioWindow open = _drawableStudios[^1];
             open.Activate();
-            _ = open.AddModelsAsync(request.Models);
+            open.AddModelsAsync(request.Models).Forget(ex => AppLog.Warn("The models could not be added to the studio.", ex));
             return;
         }
 
@@ -69,7 +69,7 @@ public partial class MainWindow
         studio.ShowAndOpen(request.Models[0], this);
         if (request.Models.Count > 1)
         {
-            _ = studio.AddModelsAsync(request.Models.Skip(1).ToList());
+            studio.AddModelsAsync(request.Models.Skip(1).ToList()).Forget(ex => AppLog.Warn("The models could not be added to the studio.", ex));
         }
     }
 

@@ -71,12 +71,6 @@ public partial class MainWindow : Window
         Loaded += async (_, _) => await _viewModel.InitializeAsync(_args);
     }
 
-    /// <summary>The studio and thumbnail windows (MainWindow.Studio.cs).</summary>
-    partial void AttachStudioRequests();
-
-    /// <summary>Puts texture, model, text and hex content in its viewer (MainWindow.Preview.cs).</summary>
-    partial void ShowInViewer(PreviewContent? content);
-
     // ------------------------------------------------------------------ closing
 
     protected override void OnClosing(CancelEventArgs e)

@@ -48,8 +48,7 @@ public partial class MessageDialog : Window
             var button = new Button
             {
                 Content = buttons[i],
-                MinWidth = 80,
-                Padding = new Thickness(12, 4, 12, 4),
+                Style = (Style)dialog.FindResource(i == 0 ? "PrimaryButton" : "ActionButton"),
                 Margin = new Thickness(8, 0, 0, 0),
                 // The first button is the one Enter presses.
                 IsDefault = i == 0,

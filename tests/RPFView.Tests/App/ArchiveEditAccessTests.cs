@@ -45,6 +45,11 @@ public sealed class ArchiveEditAccessTests : IDisposable
         Assert.Equal(new EditAccessResult(copy, Redirected: true, CopyCreated: false), second);
         Assert.Single(_questions);
         Assert.False(access.IsCopying);
+
+        // The copy too is edited only in Edit mode.
+        access.EditMode = false;
+        _answer = 1;
+        Assert.Null(await access.EnsureEditableAsync(_archive));
     }
 
     [Fact]
@@ -66,13 +71,8 @@ public sealed class ArchiveEditAccessTests : IDisposable
     public async Task ModsCopyNotOffered_OnlyConfirmsTheOriginal()
     {
         _settings.Current.OfferModsCopy = false;
-        _settings.Save();
-        var reloaded = new SettingsService(_settings.FilePath);
-        reloaded.Load();
-        var access = new ArchiveEditAccess(reloaded, new TaskManager(new SynchronizationContext()),
-            (_, _, _, buttons) => { _questions.Add(buttons); return 0; }) { EditMode = true };
 
-        var result = await access.EnsureEditableAsync(_archive);
+        var result = await Access().EnsureEditableAsync(_archive);
 
         Assert.False(result!.Redirected);
         Assert.Equal(["Edit the original", "Cancel"], _questions.Single());

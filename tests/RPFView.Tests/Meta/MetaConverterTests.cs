@@ -145,11 +145,11 @@ public class MetaConverterTests
         var gxt = Gta4Gxt(("MAIN", [(0x11u, "Main text")]), ("MISSION", [(0x22u, "First"), (0x33u, "Second")]));
 
         var sections = Gta4TextTable.Read(gxt);
-        var text = Gta4TextTable.ToText(gxt, "american.gxt", h => h == 0x22 ? "M_FIRST" : null);
+        var text = Gta4TextTable.ToText(gxt, "american.gxt");
 
         Assert.Equal(["MAIN", "MISSION"], sections.Select(s => s.Name));
         Assert.Equal(new Gta4TextEntry(0x33, "Second"), sections[1].Entries[1]);
-        Assert.Contains("[MISSION]\nM_FIRST = First\nhash_00000033 = Second", text.ReplaceLineEndings("\n"));
+        Assert.Contains("[MISSION]\nhash_00000022 = First\nhash_00000033 = Second", text.ReplaceLineEndings("\n"));
     }
 
     [Fact]

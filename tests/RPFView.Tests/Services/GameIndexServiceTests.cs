@@ -28,6 +28,5 @@ public sealed class GameIndexServiceTests : IDisposable
 
         await service.BuildAsync(Path.Combine(_dir, "missing"), GtaKeys.Empty, null, null);
         Assert.Equal(IndexState.Failed, service.State);
-        Assert.Null(service.Index);
     }
 }

@@ -48,7 +48,6 @@ internal partial class ThumbnailPreviewGrid : UserControl, IThemeAwareViewer
 
         // Drawings of the old tiles stop; the new tiles start theirs as they come into view.
         Stop();
-        _drawCts = new CancellationTokenSource();
         _tiles = tiles;
 
         SummaryText.Text = summary;
