@@ -216,7 +216,8 @@ internal sealed class MetaXmlWriter
     {
         Indent();
         // XML comments may not contain a double hyphen, so pairs are split with a space.
-        var clean = XmlChars.Clean(text).Replace("--", "- -", StringComparison.Ordinal);
+        var clean = XmlChars.Clean(text).Replace("--", "- -", StringComparison.Ordinal)
+            .Replace("--", "- -", StringComparison.Ordinal);
         if (clean.EndsWith('-')) clean += " ";
         _sb.Append("<!-- ").Append(clean).Append(" -->\n");
         CheckSize();

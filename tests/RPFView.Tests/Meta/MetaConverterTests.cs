@@ -27,6 +27,7 @@ public class MetaConverterTests
         w.Write((byte)0xFF); w.Write((byte)0xFF);
         Name(3, 0x50, "pos"); w.Write(1f); w.Write(2f); w.Write(3f);
         Name(4, 0x40, "scale"); w.Write(1.5f);
+        w.Write((byte)0xFD); w.Write((byte)0xFF); w.Write(5); w.Write("a---b"u8);
         w.Write((byte)0xFF); w.Write((byte)0xFF);
 
         var xml = MetaConverter.ToXml("test.rbf", rbf.ToArray());
@@ -36,6 +37,7 @@ public class MetaConverterTests
         Assert.Contains("<empty />", xml);
         Assert.Contains("<pos x=\"1\" y=\"2\" z=\"3\" />", xml);
         Assert.Contains("<scale value=\"1.5\" />", xml);
+        Assert.Equal("text: a- - -b", System.Xml.Linq.XDocument.Parse(xml).Root!.Nodes().OfType<System.Xml.Linq.XComment>().Single().Value.Trim());
     }
 
     [Fact]
