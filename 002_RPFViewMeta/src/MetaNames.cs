@@ -79,6 +79,7 @@ public static class MetaNames
 
     public static bool TryGetName(uint hash, [NotNullWhen(true)] out string? name)
     {
+        EnsureBuiltInNamesLoaded();
         if (Internal.NameStore.TryResolveSchema(hash, out var resolved))
         {
             name = resolved;
