@@ -34,7 +34,7 @@ public sealed class GameTexture
         // The new name is validated before its hash is computed so the copy never carries an
         // invalid name.
         TextureDictionaryWriter.ValidateName(name, nameof(name));
-        // IsGta4 is not copied, so the renamed texture has it false.
+        // IsGta4 is copied along with the other format flags.
         return new GameTexture
         {
             Name = name,
@@ -48,6 +48,7 @@ public sealed class GameTexture
             RawFormat = RawFormat,
             IsGen9 = IsGen9,
             IsRdr2 = IsRdr2,
+            IsGta4 = IsGta4,
             Data = Data,
             IsDataTruncated = IsDataTruncated,
             Metadata = Metadata
@@ -56,7 +57,7 @@ public sealed class GameTexture
 
     public GameTexture WithMetadata(TextureMetadata metadata)
     {
-        // Data is shared with the original, not copied; IsGta4 is not copied here either.
+        // Data is shared with the original, not copied; IsGta4 is copied with the other format flags.
         return new GameTexture
         {
             Name = Name,
@@ -70,6 +71,7 @@ public sealed class GameTexture
             RawFormat = RawFormat,
             IsGen9 = IsGen9,
             IsRdr2 = IsRdr2,
+            IsGta4 = IsGta4,
             Data = Data,
             IsDataTruncated = IsDataTruncated,
             Metadata = metadata

@@ -33,6 +33,21 @@ public class TextureEditingTests
     }
 
     [Fact]
+    public void RenamedGta4TextureKeepsItsPaddedPitch()
+    {
+        var dxt = TextureEncoder.Encode("wall", new byte[64 * 64 * 4], 64, 64,
+            new TextureEncodeOptions { Format = TextureFormat.DXT1, GenerateMipmaps = false });
+        var padded = new GameTexture { Name = "wall", Width = 64, Height = 64, Format = TextureFormat.DXT1, Stride = 512, IsGta4 = true, Data = dxt.Data };
+        var read = TextureDictionary.FromRsc7(TextureDictionaryWriter.BuildGta4([padded]));
+        var session = new TextureEditSession(read.Textures, TextureAuthoringService.Instance) { IsGta4 = true };
+
+        session.Rename(session.Entries[0], "wall_dirty");
+
+        var saved = TextureDictionary.FromRsc7(session.Build()).Textures.Single();
+        Assert.Equal(("wall_dirty", 512), (saved.Name, saved.Stride));
+    }
+
+    [Fact]
     public void NamesClashIgnoringCaseAndBadNamesAreRefused()
     {
         var session = new TextureEditSession([Texture("jbib_diff_000", 1), Texture("jbib_normal_000", 2)], TextureAuthoringService.Instance);
