@@ -385,6 +385,10 @@ public sealed class ArchiveSessionManager : IDisposable
         }
         try
         {
+            if (session.IsDirty)
+            {
+                return false;
+            }
             lock (_gate)
             {
                 _sessions.Remove(key);
@@ -963,6 +967,12 @@ public sealed class ArchiveSessionManager : IDisposable
                 }
 
                 session.Lock.EnterWriteLock();
+                while (session.IsClosed)
+                {
+                    session.Lock.ExitWriteLock();
+                    session = GetOrOpenSession(archiveFile);
+                    session.Lock.EnterWriteLock();
+                }
                 try
                 {
                     // Snapshots are only recorded when undo information is given. Otherwise
