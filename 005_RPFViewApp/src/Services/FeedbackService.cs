@@ -121,7 +121,7 @@ public sealed class FeedbackService
         var questions = new JsonArray();
         for (int i = 0; i < answers.Length; i++)
         {
-            (string Id, string Question)? q = survey?.Questions.ElementAtOrDefault(i);
+            (string Id, string Question)? q = survey is not null && i < survey.Questions.Count ? survey.Questions[i] : null;
             if (q is not null)
             {
                 questions.Add(new JsonObject { ["id"] = q.Value.Id, ["question"] = q.Value.Question });
