@@ -206,7 +206,7 @@ namespace RPFView.App.Services
             // here, even when the source or channel was revised.
             if (State is UpdateState.Downloading or UpdateState.Checking or UpdateState.ReadyToInstall)
             {
-                if (!revised)
+                if (revised)
                     RestartLoopIfStarted();
                 return;
             }
