@@ -8,8 +8,8 @@ public sealed record FavoriteGroup<T>(string? Folder, IReadOnlyList<T> Items);
 
 /// <summary>
 /// Grouping rules for favourites: banners come from the folders the favourites are filed in,
-/// one per distinct folder, ordered by name; favourites with no folder follow, each under a
-/// null banner.
+/// one per distinct folder, ordered by name; favourites with no folder follow under one
+/// shared null banner.
 /// </summary>
 public static class FavoriteFolders
 {
@@ -23,7 +23,7 @@ public static class FavoriteFolders
 
     /// <summary>
     /// Banners for <paramref name="items"/>: one per folder (<paramref name="folderOf"/>),
-    /// ordered by name, followed by the unfiled (null) banners. Folders a caller wants banners
+    /// ordered by name, followed by one unfiled (null) banner. Folders a caller wants banners
     /// for even when empty are passed as <paramref name="savedFolders"/>.
     /// </summary>
     public static IReadOnlyList<FavoriteGroup<T>> Group<T>(
@@ -72,9 +72,11 @@ public static class FavoriteFolders
             .OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase)
             .Select(f => new FavoriteGroup<T>(f.Name, f.Items))
             .ToList();
-        // Each unfiled favourite gets its own null banner rather than one shared bucket, so three
-        // unfiled items produce three groups after the sorted folders.
-        groups.AddRange(unfiled.Select(item => new FavoriteGroup<T>(null, new[] { item })));
+        // All unfiled favourites share one null banner after the sorted folders, in input order.
+        if (unfiled.Count > 0)
+        {
+            groups.Add(new FavoriteGroup<T>(null, unfiled));
+        }
         return groups;
     }
 }
