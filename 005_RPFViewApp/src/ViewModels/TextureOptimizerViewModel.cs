@@ -438,7 +438,8 @@ public sealed partial class TextureOptimizerViewModel : ObservableObject
         folder = Path.GetFullPath(folder);
         // Kept originals must not be written under a folder being optimized, where they would be
         // listed and shrunk on the next run.
-        if (Rows.Any(r => !r.InArchive && VirtualPaths.IsUnder(r.VirtualPath, folder)))
+        if (Rows.Any(r => !r.InArchive && VirtualPaths.IsUnder(r.VirtualPath, folder))
+            || _sources.Any(s => !ArchiveSessionManager.IsArchivePath(s) && VirtualPaths.IsUnder(folder, s)))
         {
             _dialogs.ShowError("Optimize textures", "The folder for the original files must not be one of the folders being optimized.");
             return null;
