@@ -75,7 +75,12 @@ public sealed partial class TreeNodeViewModel : ObservableObject {
     public Task EnsureLoadedAsync() {
         if (IsPlaceholder || IsLoaded)
             return Task.CompletedTask;
-        return _loadTask ??= LoadAsync();
+        if (_loadTask is not null)
+            return _loadTask;
+        var task = LoadAsync();
+        if (!task.IsCompleted)
+            _loadTask = task;
+        return task;
     }
 
     /// <summary>
