@@ -121,7 +121,7 @@ internal sealed class StudioTextureWriter
 
             // Here the mip setting differs from the source, so the texture is converted in its own
             // format.
-            if (request.KeepSourceFormat)
+            if (request.KeepSourceFormat && IsOfferedFormat(sourceTexture.Format))
             {
                 // Re-encode in the source's own format with the requested mip setting.
                 options = new TextureEncodeOptions
