@@ -8,15 +8,15 @@ using RPFView.App.Services;
 
 namespace RPFView.App.ViewModels;
 
-/// <summary>The model of the Favorites editor (item 33): its rows, in their real order — each
-/// folder (item 36) header followed by its items — with the drag reordering
+/// <summary>The model of the Favorites editor: its rows, in their real order — each
+/// folder header followed by its items — with the drag reordering
 /// and the folder renaming behind the manager. Held in memory: OK returns the result to
-/// FavoritesService, so a Cancel changes nothing.</summary>
+/// MainViewModel, so a Cancel changes nothing.</summary>
 public sealed partial class FavoritesDialogViewModel : ObservableObject
 {
     private readonly IDialogService? _dialogs;
 
-    /// <summary>The folders in order, each with its items in order — item 36. The last group has
+    /// <summary>The folders in order, each with its items in order. The last group has
     /// no name: the ungrouped items.</summary>
     private readonly List<(FavoriteFolderRow Folder, List<FavoriteEditItem> Items)> _groups = [];
     /// <summary>
@@ -50,10 +50,10 @@ public sealed partial class FavoritesDialogViewModel : ObservableObject
     /// <summary>Every item, in the order the list shows it — the header rows aside.</summary>
     public IEnumerable<FavoriteEditItem> Items => _groups.SelectMany(g => g.Items);
 
-    /// <summary>The real folders (item 36), for the "New folder" name check.</summary>
+    /// <summary>The real folders, for the "New folder" name check.</summary>
     public IEnumerable<string> FolderNames => _groups.Where(g => g.Folder.IsFolder).Select(g => g.Folder.Name);
 
-    /// <summary>The rows of the list (item 36): each folder with its count, then its items.</summary>
+    /// <summary>The rows of the list: each folder with its count, then its items.</summary>
     public ObservableCollection<object> Rows { get; } = new();
 
     /// <summary>The selected row — a <see cref="FavoriteEditItem"/> or a
@@ -161,7 +161,7 @@ public sealed partial class FavoritesDialogViewModel : ObservableObject
     private void Move(int direction)
     {
         if (SelectedItem is not { } item) return;
-        var items = GroupOf(FolderOf(item)).Items; // reordering inside its folder, item 33
+        var items = GroupOf(FolderOf(item)).Items; // reordering inside its folder
         var index = items.IndexOf(item);
         var target = index + direction;
         if (target < 0 || target >= items.Count) return;
@@ -171,7 +171,7 @@ public sealed partial class FavoritesDialogViewModel : ObservableObject
     }
 
     /// <summary>Drags <paramref name="item"/> in next to <paramref name="target"/> — its item rows
-    /// as well as a folder one (item 36): onto a folder header puts it at the end of that folder,
+    /// as well as a folder one: onto a folder header puts it at the end of that folder,
     /// onto an item row right before it, or right after it when <paramref name="after"/> is
     /// set. False when the move is void.</summary>
     public bool Drop(FavoriteEditItem item, object? target, bool after = false)
@@ -254,7 +254,7 @@ public sealed partial class FavoritesDialogViewModel : ObservableObject
     private bool CanRenameFolder() => _dialogs is not null && SelectedFolder is not null;
 
     /// <summary>The folder-name check of the dialogs: empty, or one of the other folders. The
-    /// invisible ungrouped items are never a name (item 36) — that check stands apart.</summary>
+    /// invisible ungrouped items are never a name — that check stands apart.</summary>
     private Func<string, string?> ValidateFolderName(FavoriteFolderRow? renaming)
         => text => FavoriteFolders.Clean(text) is { } name
             ? (_groups.Any(g => g.Folder.IsFolder && !ReferenceEquals(g.Folder, renaming)
