@@ -50,8 +50,8 @@ public sealed class GameFolderDetectionOptions
     public bool UseRegistry { get; init; } = true;
     public TimeSpan ProbeTimeout { get; init; } = TimeSpan.FromSeconds(4);
 
-    /// <summary>test seam: replaces the drive scan (which is the only part that can ever hang on a USB drive). returns (folder, denote) pairs; may be slow, it runs off-ui.</summary>
-    internal Func<string, List<(string folder, string denote)>>? DriveProbeOverride { get; init; }
+    /// <summary>test seam: replaces the drive scan (which is the only part that can ever hang on a USB drive). returns (folder, source) pairs; may be slow, it runs off-ui.</summary>
+    internal Func<string, List<(string folder, string source)>>? DriveProbeOverride { get; init; }
     /// <summary>test seam: replaces the structural folder check used by folder-name probes.</summary>
     internal Func<string, bool>? FolderCheckOverride { get; init; }
 }

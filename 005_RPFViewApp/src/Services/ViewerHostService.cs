@@ -289,10 +289,10 @@ public sealed class ViewerHostService(ArchiveSessionManager sessions,
                 {
                     return ((string, string)?)null;
                 }
-                string game2 = Path.Combine(game, relative);
+                string original = Path.Combine(game, relative);
                 // A pair is returned only when both archives exist on disk.
-                return File.Exists(game2) && File.Exists(archiveFile)
-                    ? (VirtualPaths.Normalize(game2), VirtualPaths.Normalize(archiveFile))
+                return File.Exists(original) && File.Exists(archiveFile)
+                    ? (VirtualPaths.Normalize(original), VirtualPaths.Normalize(archiveFile))
                     : ((string, string)?)null;
             }
 

@@ -16,10 +16,10 @@ public static class WebLinks
         // The fragment is split off so the referral tag lands in the query, before "#":
         // "/privacy#app-events" gives "/privacy?ref=app#app-events".
         var hash = path.IndexOf('#');
-        var hpart = hash >= 0 ? path[hash..] : "";
+        var fragment = hash >= 0 ? path[hash..] : "";
         path = hash >= 0 ? path[..hash] : path;
         // An existing query gets "&" instead of a second "?".
-        return Website + path + (path.Contains('?') ? "&" : "?") + "ref=app" + hpart;
+        return Website + path + (path.Contains('?') ? "&" : "?") + "ref=app" + fragment;
     }
 
     public static string Changelog => Page("/changelog");

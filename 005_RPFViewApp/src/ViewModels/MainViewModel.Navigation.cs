@@ -459,8 +459,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _forward.Push(current);
 
         // Select the place being left, where it is listed in the target.
-        string? current2 = CurrentPath;
-        await NavigateAsync(target, current2 is null ? null : new[] { VirtualPaths.GetName(current2) }, addToHistory: false).ConfigureAwait(true);
+        string? leaving = CurrentPath;
+        await NavigateAsync(target, leaving is null ? null : new[] { VirtualPaths.GetName(leaving) }, addToHistory: false).ConfigureAwait(true);
     }
 
     /// <summary>Confirms abandoning unsaved edits when a navigation leaves the edited target.</summary>
