@@ -23,10 +23,10 @@ public sealed partial class FeedbackDialogViewModel : ObservableObject
     }
 
     /// <summary>Longest accepted message.</summary>
-    public int MaxMessageLength => 5000;
+    public int MaxMessageLength => FeedbackService.MaxMessageLength;
 
     /// <summary>Longest accepted email address.</summary>
-    public int MaxEmailLength => 254;
+    public int MaxEmailLength => FeedbackService.MaxEmailLength;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsProblem))]

@@ -583,7 +583,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // The notice is shown from the fourth launch on, after first-run setup, and only until it
         // has been dismissed once.
         return canSendFeedback && settings.FirstRunCompleted &&
-               !settings.FeedbackNoticeDone && settings.LaunchCount >= 4;
+               !settings.FeedbackNoticeDone && settings.LaunchCount >= FeedbackNoticeLaunch;
     }
 
     private void CountLaunch()

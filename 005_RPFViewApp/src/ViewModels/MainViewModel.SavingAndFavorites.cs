@@ -512,7 +512,7 @@ namespace RPFView.App.ViewModels
         /// shown just then.</summary>
         internal static bool IsRatePromptDue(AppSettings settings, bool otherNoticeShown) =>
             !settings.RatePromptShown && settings.FirstRunCompleted &&
-            settings.SuccessfulActions >= 5 && !otherNoticeShown;
+            settings.SuccessfulActions >= RatePromptThreshold && !otherNoticeShown;
 
         private void ShowRatePromptIfDue()
         {
