@@ -35,7 +35,7 @@ public sealed partial class PreviewViewModel : ObservableObject
     private bool _editsDiscarded;
     private IUnsavedEditsSource? _editsSource;
 
-    /// <param name="host">The viewer deck the content is drawn through. Optional, which is what keeps the split-pane proof able to construct these previews off the UI thread: it only ever asks for the inline presentation.</param>
+    /// <param name="host">The viewer deck the content is drawn through. Optional, which is what keeps a caller that only ever asks for the inline presentation able to construct these previews off the UI thread.</param>
     public PreviewViewModel(PreviewService service, IViewerHost? host = null, IDialogService? dialogs = null)
     {
         _service = service;
@@ -43,7 +43,7 @@ public sealed partial class PreviewViewModel : ObservableObject
         _dialogs = dialogs;
     }
 
-    /// <summary>The deck the preview pane is drawn through, or null when it was built without one (the split-pane proof).</summary>
+    /// <summary>The deck the preview pane is drawn through, or null when it was built without one.</summary>
     public IViewerHost? Host { get; }
 
     /// <summary>
