@@ -189,8 +189,8 @@ internal sealed class PsoFile
 
             // The high byte of the header word is the description kind: 0 = struct, 1 = enum.
             uint header = BinaryPrimitives.ReadUInt32BigEndian(s[offset..]);
-            byte cookie = (byte)(header >> 24);
-            if (cookie == 0)
+            byte kind = (byte)(header >> 24);
+            if (kind == 0)
             {
                 if (offset + 12 > s.Length)
                     continue;
@@ -199,17 +199,17 @@ internal sealed class PsoFile
                 int memberCount = (int)(header & 0xFFFF);
                 byte flags = (byte)(header >> 16);
                 int size = BinaryPrimitives.ReadInt32BigEndian(s[(offset + 4)..]);
-                int discriptionOffset = offset + 12;
+                int membersOffset = offset + 12;
                 // The count is clamped to the members that fit. With 40 bytes left after the
                 // header, at most 3 members are read.
-                memberCount = Math.Max(0, Math.Min(memberCount, (s.Length - discriptionOffset) / 12));
+                memberCount = Math.Max(0, Math.Min(memberCount, (s.Length - membersOffset) / 12));
                 usedDescriptionBytes -= 12 + memberCount * 12L;
                 if (usedDescriptionBytes < 0)
                     throw new InvalidDataException("PSO PSCH descriptions overlap or exceed the chunk size.");
                 var members = new PsoMember[memberCount];
                 for (int m = 0; m < members.Length; m++)
                 {
-                    var md = s.Slice(discriptionOffset + m * 12, 12);
+                    var md = s.Slice(membersOffset + m * 12, 12);
                     members[m] = new PsoMember(
                         NameHash: BinaryPrimitives.ReadUInt32BigEndian(md),
                         Type: (PsoType)md[4],
@@ -220,7 +220,7 @@ internal sealed class PsoFile
                 localStructs[offset] = (flags, size, members);
                 Structs.TryAdd(nameHash, new PsoStructInfo(nameHash, flags, size, members));
             }
-            else if (cookie == 1)
+            else if (kind == 1)
             {
                 // The enum entry count is the low 24 bits. Each entry is a name hash followed by
                 // an int32 value.

@@ -112,7 +112,7 @@ internal static class RbfXml
             }
 
             // Value / element name descriptor.
-            var type = Need(data, ref pos);
+            var type = ReadByte(data, ref pos);
             string name;
             // A marker equal to the name count defines the next name, so names must be defined in
             // index order. Markers 0xFD and 0xFF are handled above and never reach this check.
@@ -281,12 +281,12 @@ internal static class RbfXml
 
     private static void Expect(byte[] d, ref int pos, byte value)
     {
-        var actual = Need(d, ref pos);
+        var actual = ReadByte(d, ref pos);
         if (actual != value)
             throw new InvalidDataException($"RBF: expected 0x{value:X2} at 0x{pos - 1:X} but found 0x{actual:X2}.");
     }
 
-    private static byte Need(byte[] d, ref int pos)
+    private static byte ReadByte(byte[] d, ref int pos)
     {
         if (pos >= d.Length)
             throw new InvalidDataException("RBF data is truncated.");

@@ -132,26 +132,26 @@ internal sealed class RscMeta
             uint unkKey = r.ReadUInt32(rec + 4);
             ulong entriesAddr = r.ReadUInt64(rec + 16);
             int structSize = r.ReadInt32(rec + 24);
-            int flags = r.ReadUInt16(rec + 30);
+            int entryCount = r.ReadUInt16(rec + 30);
 
             RscEntryInfo[] entryInfos;
             // Structures that point at the same entry table with the same count share one array,
             // so the table is read and its bytes charged against the resource size only once.
-            if (flags > 0 && entryInfosByTable.TryGetValue((entriesAddr, flags), out var existingInfos))
+            if (entryCount > 0 && entryInfosByTable.TryGetValue((entriesAddr, entryCount), out var existingInfos))
                 entryInfos = existingInfos;
             else
             {
-                entryInfos = new RscEntryInfo[flags];
-                if (flags > 0)
+                entryInfos = new RscEntryInfo[entryCount];
+                if (entryCount > 0)
                 {
                     // Each entry record is 16 bytes; the running total of distinct tables may not
                     // exceed the resource's combined data size, so counts cannot claim more
                     // entries than the file could hold. For example, 3 entries add 48 bytes.
-                    structEntryBytes += flags * 16L;
+                    structEntryBytes += entryCount * 16L;
                     if (structEntryBytes > available)
                         throw new InvalidDataException("Meta structure entry tables overlap or exceed the resource size.");
-                    var bytes = r.GetSpan(entriesAddr, flags * 16);
-                    for (int ei = 0; ei < flags; ei++)
+                    var bytes = r.GetSpan(entriesAddr, entryCount * 16);
+                    for (int ei = 0; ei < entryCount; ei++)
                     {
                         var e = bytes.Slice(ei * 16, 16);
                         entryInfos[ei] = new RscEntryInfo(
@@ -163,7 +163,7 @@ internal sealed class RscMeta
                             BitConverter.ToUInt32(e[12..])  // referenceKey
                         );
                     }
-                    entryInfosByTable[(entriesAddr, flags)] = entryInfos;
+                    entryInfosByTable[(entriesAddr, entryCount)] = entryInfos;
                 }
             }
             structInfos[si] = new RscStructureInfo(structKey, unkKey, structSize, entryInfos);
@@ -223,10 +223,10 @@ internal sealed class RscMeta
                 // Checked add: the running total across distinct blocks must stay within the
                 // file's system plus graphics data length; a repeated (address, length) range
                 // reuses the earlier array and is not counted again.
-                long newAvailable = checked(blockDataBytes + dataSize);
-                if (newAvailable > available)
+                long newBlockDataBytes = checked(blockDataBytes + dataSize);
+                if (newBlockDataBytes > available)
                     throw new InvalidDataException("Meta data blocks overlap or exceed the resource size.");
-                blockDataBytes = newAvailable;
+                blockDataBytes = newBlockDataBytes;
                 data = r.ReadBytes(dataAddr, dataSize);
                 // Zero-length blocks are not cached, so every empty block gets its own result from
                 // ReadBytes.
