@@ -450,7 +450,7 @@ public sealed class GameTexture
         private readonly int _bytesPerBlock;
         private readonly int _tileWidth;
         private readonly int _tileHeight;
-        private readonly bool _blocks;
+        private readonly bool _isBlockCompressed;
 
         public Rdr2Layout(TextureFormat format, int width, int height, int depth, int storedMips)
         {
@@ -467,11 +467,11 @@ public sealed class GameTexture
             _layoutWidth = padded ? (int)BitOperations.RoundUpToPowerOf2((uint)Math.Max(1, width)) : width;
             _layoutHeight = padded ? (int)BitOperations.RoundUpToPowerOf2((uint)Math.Max(1, height)) : height;
             _layoutDepth = padded ? (int)BitOperations.RoundUpToPowerOf2((uint)_depth) : _depth;
-            _blocks = TextureFormats.IsBlockCompressed(format);
+            _isBlockCompressed = TextureFormats.IsBlockCompressed(format);
             // For uncompressed formats a 1x1 surface size gives the bytes per texel, used in place
             // of a block size.
-            _bytesPerBlock = _blocks ? TextureFormats.GetBlockSize(format) : (int)TextureFormats.GetSurfaceSize(format, 1, 1);
-            if (_blocks)
+            _bytesPerBlock = _isBlockCompressed ? TextureFormats.GetBlockSize(format) : (int)TextureFormats.GetSurfaceSize(format, 1, 1);
+            if (_isBlockCompressed)
             {
                 _tileWidth = 8;
                 _tileHeight = 8;
@@ -488,7 +488,7 @@ public sealed class GameTexture
         /// Block formats count 4x4 blocks, rounded up: 10 pixels gives 3 blocks. Uncompressed
         /// formats count texels. Both are at least 1.
         /// </summary>
-        private int Blocks(int pixels) => !_blocks ? Math.Max(1, pixels) : Math.Max(1, (pixels + 3) / 4);
+        private int Blocks(int pixels) => !_isBlockCompressed ? Math.Max(1, pixels) : Math.Max(1, (pixels + 3) / 4);
 
         /// <summary>
         /// Rounds up to a multiple of alignment, e.g. Align(10, 8) = 16.

@@ -285,8 +285,8 @@ public sealed class TextureDictionary
             throw new ResourceFormatException($"Invalid texture dictionary pointer 0x{pointer:X}.");
         // GTA IV layout (32 bytes): ptr-to-unk0 @16, count0 @20 (ushort), ptr-to-unk1 @24, count1 @28 (ushort).
         // Different from GTA V, which used HashesOffset=32 and TexturesOffset=48.
-        var count0HashesPointer = reader.ReadUInt32(pointer + 16);
-        var count0HashesCount = reader.ReadUInt16(pointer + 20);
+        var hashesPointer = reader.ReadUInt32(pointer + 16);
+        var hashesCount = reader.ReadUInt16(pointer + 20);
         var texturesPointer = reader.ReadUInt32(pointer + 24);
         var texturesCount = reader.ReadUInt16(pointer + 28);
         // Unlike the hash array, an invalid texture pointer array is an error, because without it
@@ -294,8 +294,8 @@ public sealed class TextureDictionary
         if (texturesCount > 0 && !reader.IsValid(texturesPointer, texturesCount * sizeof(uint)))
             throw new ResourceFormatException($"Invalid texture array at 0x{texturesPointer:X} ({texturesCount} textures).");
         var texturePointers = texturesCount == 0 ? Array.Empty<uint>() : reader.ReadUInt32Array(texturesPointer, texturesCount);
-        var hashes = count0HashesCount > 0 && reader.IsValid(count0HashesPointer, count0HashesCount * 4)
-            ? reader.ReadUInt32Array(count0HashesPointer, count0HashesCount)
+        var hashes = hashesCount > 0 && reader.IsValid(hashesPointer, hashesCount * 4)
+            ? reader.ReadUInt32Array(hashesPointer, hashesCount)
             : Array.Empty<uint>();
         var textures = new GameTexture[texturePointers.Length];
         var hashArray = new uint[texturePointers.Length];

@@ -75,8 +75,8 @@ internal static class MipChainBuilder
 
             // target is non-null whenever alphaTestReference is, since both come from the same
             // check above.
-            float alphaScale = alphaTestReference is { } refl
-                ? FindAlphaScale(mip, refl, target!.Value)
+            float alphaScale = alphaTestReference is { } reference
+                ? FindAlphaScale(mip, reference, target!.Value)
                 : 1;
 
             chain[level] = ToBytes(mip, space, alphaScale, blueMax);
@@ -190,8 +190,8 @@ internal static class MipChainBuilder
             int rowEnd = rowStart + image.Width * 4;
             for (int i = rowStart; i < rowEnd; i += 4)
             {
-                float x = p[i], yy = p[i + 1], z = p[i + 2];
-                float len = MathF.Sqrt(z * z + yy * yy + x * x);
+                float z = p[i], yy = p[i + 1], x = p[i + 2];
+                float len = MathF.Sqrt(x * x + yy * yy + z * z);
                 // A zero-length vector cannot be divided by its length; slot 0 is blue, which
                 // holds Z, so 1 there means straight up.
                 if (len < 1e-6F)
@@ -203,9 +203,9 @@ internal static class MipChainBuilder
                 }
                 else
                 {
-                    p[i] = x / len;
+                    p[i] = z / len;
                     p[i + 1] = yy / len;
-                    p[i + 2] = z / len;
+                    p[i + 2] = x / len;
                 }
             }
         });

@@ -140,12 +140,12 @@ internal static class PixelEncoder
             (item, state, encoder) =>
             {
                 int band = item / tilesPerBand, offset = item % tilesPerBand * tileBlocks;
-                int bands = Math.Min(tileBlocks, blocksPerRow - offset);
+                int tileBlockCount = Math.Min(tileBlocks, blocksPerRow - offset);
                 // The last band may be short, but height is a multiple of 4, so rows is too.
                 int firstRow = band * tileRows, rows = Math.Min(tileRows, height - firstRow);
                 byte[] encoded;
 
-                if (bands == blocksPerRow)
+                if (tileBlockCount == blocksPerRow)
                     encoded = encoder.EncodeToRawBytes(
                         pixels.AsSpan(firstRow * width * 4, rows * width * 4), width, rows,
                         Encoder.PixelFormat.Bgra32, 0, out _, out _);
@@ -153,7 +153,7 @@ internal static class PixelEncoder
                 {
                     // Tiles cover fewer block columns than the image is wide, and
                     // a block never splits across a tile.
-                    int tileWidth = bands * 4;
+                    int tileWidth = tileBlockCount * 4;
                     byte[] tile = new byte[tileWidth * rows * 4];
                     for (int r = 0; r < rows; r++)
                         pixels.AsSpan(((firstRow + r) * width + offset * 4) * 4, tileWidth * 4)
