@@ -229,7 +229,7 @@ public sealed class TextureDictionary
         {
             // The hash array may be shorter than the texture array or absent; missing entries read
             // as 0, which Placeholder turns into a "texture_<index>" name.
-            var hash = (uint)(i < hashes.Length ? hashes[i] : 0);
+            var hash = i < hashes.Length ? hashes[i] : 0;
             GameTexture texture;
             try
             {
@@ -301,7 +301,7 @@ public sealed class TextureDictionary
         var hashArray = new uint[texturePointers.Length];
         for (var i = 0; i < texturePointers.Length; i++)
         {
-            var hash = (uint)(i < hashes.Length ? hashes[i] : 0u);
+            var hash = i < hashes.Length ? hashes[i] : 0u;
             GameTexture texture;
             try
             {

@@ -99,12 +99,12 @@ internal sealed class RscMeta
 
         // Every header field read below lies within the first 0x70 bytes after the virtual base,
         // so one check covers them all.
-        if (!r.IsValid((ulong)VirtualBase, 0x70))
+        if (!r.IsValid(VirtualBase, 0x70))
             throw new InvalidDataException("Meta resource is too small for a rage::Meta header.");
 
         // RDR2 moves the root index to offset 32 and shifts the three table pointers by 8; it has
         // no name pointer.
-        int rootBlockIndex = r.ReadInt32((ulong)VirtualBase + (rdr2 ? 32UL : 28UL));
+        int rootBlockIndex = r.ReadInt32(VirtualBase + (rdr2 ? 32UL : 28UL));
         ulong structAddr = r.ReadUInt64(VirtualBase + 32 + (rdr2 ? 8UL : 0));  // typeInfos
         ulong enumAddr = r.ReadUInt64(VirtualBase + 40 + (rdr2 ? 8UL : 0));    // enumInfos
         ulong blocksAddr = r.ReadUInt64(VirtualBase + 48 + (rdr2 ? 8UL : 0));  // dataBlocks

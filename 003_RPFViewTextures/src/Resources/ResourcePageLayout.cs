@@ -84,7 +84,7 @@ internal static class ResourcePageLayout
 		var minimumShift = 0;
 		// The largest block must fit the largest class, 16 base pages. For a 200,000-byte block,
 		// 8192 × 16 = 131,072 is too small, so the minimum shift is 1 (16384 × 16 = 262,144).
-		while (minimumShift < MaxShift && (long)(MinBaseSize << minimumShift) * 16 < largest)
+		while (minimumShift < MaxShift && (MinBaseSize << minimumShift) * 16 < largest)
 			minimumShift++;
 		for (var shift = minimumShift; shift <= MaxShift; shift++)
 		{
