@@ -164,7 +164,7 @@ internal static class DdsCodec
 		// A null name becomes empty and is still hashed.
 		name ??= string.Empty;
 		// Files shorter than the full 128-byte header are refused before any field is read.
-		if (dds.Length < 128 || R32(dds, 0) != Magic || R32(dds, 4) != 124)
+		if (dds.Length < 128 || R32(dds, 0) != Magic || R32(dds, 4) != HeaderSize)
 		{
 			throw new FormatException("Not a DDS file.");
 		}
@@ -176,7 +176,7 @@ internal static class DdsCodec
 		int mipLevels = Math.Max(1, (int)R32(dds, 28));
 		// Values of 2^31 or more come out negative after the cast, so this check also rejects
 		// them.
-		if (width <= 0 || height <= 0 || width > 16384 || height > 16384)
+		if (width <= 0 || height <= 0 || width > TextureFormats.MaxDimension || height > TextureFormats.MaxDimension)
 		{
 			throw new FormatException($"Unsupported DDS size {width}x{height}.");
 		}
@@ -394,9 +394,9 @@ internal static class DdsCodec
 
 	private static TextureFormat FromDxgi(uint dxgi) => dxgi switch
 	{
-		2 => TextureFormat.A32B32G32R32F,  // DXGI_FORMAT_R32G32B32A32_FLOAT
-		10 => TextureFormat.A16B16G16R16F, // DXGI_FORMAT_R16G16B16A16_FLOAT
-		54 => TextureFormat.R16F,          // DXGI_FORMAT_R16_FLOAT
+		DxgiR32G32B32A32Float => TextureFormat.A32B32G32R32F,  // DXGI_FORMAT_R32G32B32A32_FLOAT
+		DxgiR16G16B16A16Float => TextureFormat.A16B16G16R16F, // DXGI_FORMAT_R16G16B16A16_FLOAT
+		DxgiR16Float => TextureFormat.R16F,          // DXGI_FORMAT_R16_FLOAT
 		DxgiR8G8B8A8Unorm => TextureFormat.A8B8G8R8,
 		DxgiB8G8R8A8Unorm => TextureFormat.A8R8G8B8,
 		DxgiB8G8R8X8Unorm => TextureFormat.X8R8G8B8,
@@ -410,11 +410,11 @@ internal static class DdsCodec
 		DxgiBc4Unorm => TextureFormat.ATI1,
 		DxgiBc5Unorm => TextureFormat.ATI2,
 		DxgiBc7Unorm or DxgiBc7UnormSrgb => TextureFormat.BC7,
-		56 => TextureFormat.R16,           // DXGI_FORMAT_R16_UNORM
-		41 => TextureFormat.R32F,          // DXGI_FORMAT_R32_FLOAT
-		26 => TextureFormat.R11G11B10F,    // DXGI_FORMAT_R11G11B10_FLOAT
-		24 => TextureFormat.A2B10G10R10,   // DXGI_FORMAT_R10G10B10A2_UNORM
-		95 or 96 => TextureFormat.BC6H,    // BC6H_UF16 / BC6H_SF16
+		DxgiR16Unorm => TextureFormat.R16,           // DXGI_FORMAT_R16_UNORM
+		DxgiR32Float => TextureFormat.R32F,          // DXGI_FORMAT_R32_FLOAT
+		DxgiR11G11B10Float => TextureFormat.R11G11B10F,    // DXGI_FORMAT_R11G11B10_FLOAT
+		DxgiR10G10B10A2Unorm => TextureFormat.A2B10G10R10,   // DXGI_FORMAT_R10G10B10A2_UNORM
+		DxgiBc6hUf16 or DxgiBc6hSf16 => TextureFormat.BC6H,    // BC6H_UF16 / BC6H_SF16
 		_ => TextureFormat.Unknown
 	};
 

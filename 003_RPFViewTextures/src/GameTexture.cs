@@ -202,7 +202,7 @@ public sealed class GameTexture
         ulong dataPointer = BinaryPrimitives.ReadUInt64LittleEndian(header[112..]);
 
         // 16384 is the largest accepted dimension; larger values are taken as a misread header.
-        if (width > 16384 || height > 16384 || depth > 16384)
+        if (width > TextureFormats.MaxDimension || height > TextureFormats.MaxDimension || depth > TextureFormats.MaxDimension)
             throw new ResourceFormatException($"Texture at 0x{pointer:X} has invalid dimensions {width}x{height}x{depth}.");
 
         string? name = TryReadString(reader, namePointer);
@@ -259,7 +259,7 @@ public sealed class GameTexture
         ulong namePointer = BinaryPrimitives.ReadUInt64LittleEndian(header[NamePointerOffset..]);
         ulong dataPointer = BinaryPrimitives.ReadUInt64LittleEndian(header[56..]);
 
-        if (width > 16384 || height > 16384 || depth > 16384)
+        if (width > TextureFormats.MaxDimension || height > TextureFormats.MaxDimension || depth > TextureFormats.MaxDimension)
             throw new ResourceFormatException($"Texture at 0x{pointer:X} has invalid dimensions {width}x{height}x{depth}.");
 
         string? name = TryReadString(reader, namePointer);
@@ -316,7 +316,7 @@ public sealed class GameTexture
         int levels = header[34];
         ulong namePointer = BinaryPrimitives.ReadUInt64LittleEndian(header[NamePointerOffset..]);
         ulong dataPointer = BinaryPrimitives.ReadUInt64LittleEndian(header[56..]);
-        if (width > 16384 || height > 16384 || depth > 16384)
+        if (width > TextureFormats.MaxDimension || height > TextureFormats.MaxDimension || depth > TextureFormats.MaxDimension)
             throw new ResourceFormatException($"Texture at 0x{pointer:X} has invalid dimensions {width}x{height}x{depth}.");
 
         string? name = TryReadString(reader, namePointer);
@@ -409,8 +409,8 @@ public sealed class GameTexture
         long offset = (long)(pointer & 0x0FFFFFFFUL);
         byte[] segment = @base switch
         {
-            0x50000000UL => reader.File.SystemData,
-            0x60000000UL => reader.File.GraphicsData,
+            ResourceReader.SystemBase => reader.File.SystemData,
+            ResourceReader.GraphicsBase => reader.File.GraphicsData,
             _ => []
         };
         // Bytes from the offset to the end of the segment, or 0 when the offset lies past it.
@@ -591,7 +591,7 @@ public sealed class GameTexture
         int levels = header[39];
         ulong dataPointer = BinaryPrimitives.ReadUInt32LittleEndian(header[(type7 ? 68 : 72)..]);
 
-        if (width > 16384 || height > 16384)
+        if (width > TextureFormats.MaxDimension || height > TextureFormats.MaxDimension)
             throw new ResourceFormatException($"Texture at 0x{pointer:X} has invalid dimensions {width}x{height}.");
 
         // Stored GTA IV names may carry a prefix and a .dds extension; Gta4Name strips them before

@@ -147,7 +147,7 @@ public sealed class TextureDictionary
             throw new NotSupportedException(UnsupportedVersionMessage(resource.Version));
         var gen9 = resource.Version == Gen9ResourceVersion;
         // The resource's root structure is read at the virtual base 0x50000000.
-        var dictionary = Read(new ResourceReader(resource), 0x50000000ul, gen9);
+        var dictionary = Read(new ResourceReader(resource), ResourceReader.VirtualBase, gen9);
         if (gen9)
         {
             // Empty is a shared singleton, so a fresh instance is needed before the Gen9 flag is
@@ -175,7 +175,7 @@ public sealed class TextureDictionary
         if (resource.Version != Rdr2ResourceId)
             throw new NotSupportedException(
                 $"Unsupported Red Dead Redemption 2 texture dictionary resource id {resource.Version} (expected {Rdr2ResourceId}).");
-        var dictionary = ReadDictionary(new ResourceReader(resource), 0x50000000ul, TextureLayoutKind.Rdr2);
+        var dictionary = ReadDictionary(new ResourceReader(resource), ResourceReader.VirtualBase, TextureLayoutKind.Rdr2);
         // Same reason as the Gen9 path: never flag the shared Empty instance, or unrelated empty
         // dictionaries would report IsRdr2.
         if (ReferenceEquals(dictionary, Empty)) dictionary = new TextureDictionary([]);
@@ -327,7 +327,7 @@ public sealed class TextureDictionary
             throw new NotSupportedException(
                 $"Unsupported GTA IV texture dictionary resource type {resource.Version} (expected {Gta4ResourceType}).");
         // Type 7 is passed down so the older header variant is read with its own texture layout.
-        return ReadGta4(new ResourceReader(resource), 0x50000000ul, resource.Version == Gta4OldResourceType);
+        return ReadGta4(new ResourceReader(resource), ResourceReader.Gta4Base, resource.Version == Gta4OldResourceType);
     }
 }
 

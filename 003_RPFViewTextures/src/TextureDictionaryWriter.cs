@@ -143,7 +143,7 @@ public static class TextureDictionaryWriter
         }
 
         // The resource version is 5 for a GTA V Enhanced dictionary and 13 for Legacy.
-        return builder.BuildResource(gen9 ? 5 : 13);
+        return builder.BuildResource(gen9 ? TextureDictionary.Gen9ResourceVersion : TextureDictionary.ResourceVersion);
     }
 
     /// <summary>
@@ -522,7 +522,7 @@ public static class TextureDictionaryWriter
             texture.Data.AsSpan(0, (int)texture.ExpectedDataSize).CopyTo(graphics.AsSpan(pixels[i]));
         }
 
-        return Gta4Resource.Build(8, resource, graphics);
+        return Gta4Resource.Build(TextureDictionary.Gta4ResourceType, resource, graphics);
     }
 
     private static int Gta4Stride(GameTexture texture)

@@ -70,7 +70,7 @@ internal sealed class PsoXml
         // which stops XML amplification from hostile files.
         _w = new MetaXmlWriter(
             (int)Math.Min(0x4000000L, 4096 + (long)pso.Data.Length * 8),
-            maxChars: 0x10000000);
+            maxChars: MetaXmlWriter.DefaultMaxChars);
     }
 
     public static string Convert(PsoFile pso, HashResolver names)

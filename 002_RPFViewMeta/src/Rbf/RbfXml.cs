@@ -31,7 +31,7 @@ internal static class RbfXml
         var root = Parse(data);
         // The starting buffer is four times the input size, with a floor of 4096. For example, a
         // 10,000-byte file starts at 40,000.
-        var w = new MetaXmlWriter(Math.Max(4096, data.Length * 4), 256 * 1024 * 1024);
+        var w = new MetaXmlWriter(Math.Max(4096, data.Length * 4), MetaXmlWriter.DefaultMaxChars);
         Write(w, root);
         return w.ToString();
     }

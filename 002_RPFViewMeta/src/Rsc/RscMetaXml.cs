@@ -27,7 +27,7 @@ internal sealed class RscMetaXml
     {
         _meta = meta;
         _names = names;
-        _w = new MetaXmlWriter(capacity, 256 << 20);
+        _w = new MetaXmlWriter(capacity, MetaXmlWriter.DefaultMaxChars);
         // TryAdd keeps the first structure info for a repeated name hash, so a duplicate never
         // throws and later copies are ignored.
         foreach (RscStructureInfo s in meta.StructureInfos) _structs.TryAdd(s.NameHash, s);
