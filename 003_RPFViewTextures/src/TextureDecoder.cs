@@ -749,7 +749,7 @@ public static class TextureDecoder
 	private static byte[] BuildNormalZTable()
 	{
 		// 256 by 256 constant, one index per possible x, y pair, so the square roots are taken once.
-		byte[] map = new byte[ParallelPixelThreshold];
+		byte[] map = new byte[256 * 256];
 
 		for (int x = 0; x < 256; x++)
 		{

@@ -89,7 +89,7 @@ public static class TextureDictionaryWriter
         var pixels = new ResourceBlock[sorted.Count];
         ResourceBlock? pagesInfo = null;
 
-        builder.Add(ResourceSegment.System, DictionarySize, Gta4Alignment, (_, span) =>
+        builder.Add(ResourceSegment.System, DictionarySize, ResourceBuilder.StructureAlignment, (_, span) =>
         {
             BinaryPrimitives.WriteUInt32LittleEndian(span, gen9 ? Gen9DictionaryVft : DictionaryVft);
             BinaryPrimitives.WriteUInt32LittleEndian(span[4..], 1);
@@ -100,7 +100,7 @@ public static class TextureDictionaryWriter
             // The hash array header sits at offset 32 and the pointer array header at 48; each
             // holds a 64-bit pointer and two 16-bit counts. With no textures both pointers are
             // written as zero.
-            WriteArrayHeader(span[Gta4DictionarySize..], hashes, sorted.Count);
+            WriteArrayHeader(span[32..], hashes, sorted.Count);
             WriteArrayHeader(span[48..], pointers, sorted.Count);
         });
         
@@ -112,12 +112,12 @@ public static class TextureDictionaryWriter
         // pointer and a count of 0.
         if (sorted.Count > 0)
         {
-            hashes = builder.Add(ResourceSegment.System, 4 * sorted.Count, Gta4Alignment, (_, span) =>
+            hashes = builder.Add(ResourceSegment.System, 4 * sorted.Count, ResourceBuilder.StructureAlignment, (_, span) =>
             {
                 for (var i = 0; i < sorted.Count; i++)
                     BinaryPrimitives.WriteUInt32LittleEndian(span[(i * 4)..], sorted[i].Hash);
             });
-            pointers = builder.Add(ResourceSegment.System, 8 * sorted.Count, Gta4Alignment, (_, span) =>
+            pointers = builder.Add(ResourceSegment.System, 8 * sorted.Count, ResourceBuilder.StructureAlignment, (_, span) =>
             {
                 for (var i = 0; i < sorted.Count; i++)
                     BinaryPrimitives.WriteUInt64LittleEndian(span[(i * 8)..], headers[i].Pointer);
@@ -133,8 +133,8 @@ public static class TextureDictionaryWriter
             
             // Gen9 headers are 0x80 bytes and need their own address, because they point at a view
             // inside themselves. Legacy headers are 0x90 bytes.
-            headers[i] = gen9 ? builder.Add(ResourceSegment.System, 0x80, Gta4Alignment, (block, span) => WriteGen9TextureHeader(span, texture, block.Pointer, names[index].Pointer, pixels[index].Pointer))
-                : builder.Add(ResourceSegment.System, 0x90, Gta4Alignment, (_, span) => WriteTextureHeader(span, texture, names[index].Pointer, pixels[index].Pointer));
+            headers[i] = gen9 ? builder.Add(ResourceSegment.System, 0x80, ResourceBuilder.StructureAlignment, (block, span) => WriteGen9TextureHeader(span, texture, block.Pointer, names[index].Pointer, pixels[index].Pointer))
+                : builder.Add(ResourceSegment.System, 0x90, ResourceBuilder.StructureAlignment, (_, span) => WriteTextureHeader(span, texture, names[index].Pointer, pixels[index].Pointer));
             names[i] = builder.AddString(texture.Name);
             // Only ExpectedDataSize bytes are written. Any extra bytes in Data are dropped, and
             // GetProblem has already checked that there are enough.
@@ -365,7 +365,7 @@ public static class TextureDictionaryWriter
         BinaryPrimitives.WriteUInt16LittleEndian(span[0x1C..], (ushort)texture.Depth);
         span[0x1E] = 1;
         span[0x1F] = (byte)Gen9Format(texture);
-        span[Gta4DictionarySize] = MaxNameLength;
+        span[0x20] = 0xFF;
         span[0x22] = (byte)texture.MipLevels;
         bool noStreamingTag = texture.IsGen9 ||
                               texture.Format is TextureFormat.DXT1 or TextureFormat.DXT5;
@@ -375,11 +375,11 @@ public static class TextureDictionaryWriter
         // Points at the view object at offset 0x58 inside this same header.
         BinaryPrimitives.WriteUInt64LittleEndian(span[0x30..], selfPointer + 0x58);
         BinaryPrimitives.WriteUInt64LittleEndian(span[0x38..], dataPointer);
-        BinaryPrimitives.WriteUInt32LittleEndian(span[DictionarySize..], metadata.UsageData);
+        BinaryPrimitives.WriteUInt32LittleEndian(span[0x40..], metadata.UsageData);
         BinaryPrimitives.WriteUInt32LittleEndian(span[0x44..], 2);
         BinaryPrimitives.WriteUInt64LittleEndian(span[0x58..], Gen9ViewVft);
         span[0x68] = metadata.Gen9ViewFlags;
-        span[0x6A..0x70].Fill(MaxNameLength);
+        span[0x6A..0x70].Fill(0xFF);
         // The rest of the header is reserved.
     }
 

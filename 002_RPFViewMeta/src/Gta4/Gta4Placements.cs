@@ -129,7 +129,7 @@ public static class Gta4Placements
                 for (var slot = 0; slot < 10; slot++)
                 {
                     // Only some slots carry a name; the rest are zeroed or hold a bare hash.
-                    var name = Line.Decode(r.Slice(HeaderSize + slot * 32, 32));
+                    var name = Line.Decode(r.Slice(68 + slot * 32, 32));
                     var modelHash = Hash(r, 28 + slot * 4);
                     // A named slot writes its name and a fully zero slot writes nothing, so rows
                     // can have fewer than ten model columns.
