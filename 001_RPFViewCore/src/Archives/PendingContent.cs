@@ -102,9 +102,9 @@ internal sealed class PendingContent
         }
 
         Span<byte> head = stackalloc byte[16];
-        using var head0 = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         // This file is larger than 64 MiB, so reading exactly 16 header bytes cannot hit the end.
-        head0.ReadExactly(head);
+        stream.ReadExactly(head);
 
         // The full path and write time are recorded so that later reads can detect a changed file.
         return new PendingContent(null, info.FullName, info.Length, info.LastWriteTimeUtc, head);

@@ -145,20 +145,20 @@ internal sealed partial class RpfWriter
         var nameOffset = new uint[entries.Count];
         // Names are shared by exact text, so two entries called "a" in different directories point
         // at one string.
-        var byPath = new Dictionary<string, uint>(StringComparer.Ordinal) { [""] = 0 };
+        var byName = new Dictionary<string, uint>(StringComparer.Ordinal) { [""] = 0 };
         using var names = new MemoryStream();
         names.WriteByte(0); // offset 0 is reserved for the root entry
         for (var e = 1; e < entries.Count; e++)
         {
             string name = entries[e].Name;
-            if (!byPath.TryGetValue(name, out uint offset))
+            if (!byName.TryGetValue(name, out uint offset))
             {
                 // Each distinct name is stored once; later entries with the same name reuse it.
                 offset = (uint)names.Length;
                 byte[] encoded = RpfFormat.NameEncoding.GetBytes(name);
                 names.Write(encoded);
                 names.WriteByte(0);
-                byPath[name] = offset;
+                byName[name] = offset;
                 // Checking inside the loop stops early instead of encoding every name of an
                 // oversized archive.
                 if (names.Length > 65536)

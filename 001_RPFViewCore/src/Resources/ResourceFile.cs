@@ -157,9 +157,9 @@ public sealed partial class ResourceFile
             {
             // Pinning lets UnmanagedMemoryStream read the span in place without first copying it
             // to an array.
-            fixed (byte* data_byte = &payload.GetPinnableReference())
+            fixed (byte* data = &payload.GetPinnableReference())
             {
-                using var stream = new ZLibStream(new UnmanagedMemoryStream((byte*) data_byte, payload.Length), CompressionMode.Decompress);
+                using var stream = new ZLibStream(new UnmanagedMemoryStream((byte*) data, payload.Length), CompressionMode.Decompress);
                 // The order matters: the inflated stream holds the system segment immediately
                 // followed by the graphics segment.
                 stream.ReadAtLeast(system, system.Length, throwOnEndOfStream: false);
