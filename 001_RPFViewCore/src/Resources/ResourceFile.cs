@@ -159,7 +159,7 @@ public sealed partial class ResourceFile
             // to an array.
             fixed (byte* data = &payload.GetPinnableReference())
             {
-                using var stream = new ZLibStream(new UnmanagedMemoryStream((byte*) data, payload.Length), CompressionMode.Decompress);
+                using var stream = new ZLibStream(new UnmanagedMemoryStream(data, payload.Length), CompressionMode.Decompress);
                 // The order matters: the inflated stream holds the system segment immediately
                 // followed by the graphics segment.
                 stream.ReadAtLeast(system, system.Length, throwOnEndOfStream: false);
