@@ -45,16 +45,16 @@ internal sealed partial class RpfWriter
     /// </summary>
     public static byte[] CreateEmptyArchive()
     {
-        var archive = new byte[512];
+        var archive = new byte[RpfFormat.BlockSize];
         // Magic of an RPF7 header.
-        BinaryPrimitives.WriteUInt32LittleEndian(archive, 0x52504637u);
+        BinaryPrimitives.WriteUInt32LittleEndian(archive, RpfFormat.Magic);
         BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(4), 1); // entries
         BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(8), 16); // names length
         // The archive is marked as unencrypted (Open), so the table that follows is read in plain
         // form.
         BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(12), (uint)RpfEncryption.Open);
         // The root is the single entry, a directory record at offset 16 whose name offset is 0.
-        BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(20), 0x7FFFFF00u); // directory marker
+        BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(20), RpfFormat.DirectoryMarker); // directory marker
         BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(24), 0); // first child index
         BinaryPrimitives.WriteUInt32LittleEndian(archive.AsSpan(28), 0); // child count
         return archive;
@@ -161,7 +161,7 @@ internal sealed partial class RpfWriter
                 byName[name] = offset;
                 // Checking inside the loop stops early instead of encoding every name of an
                 // oversized archive.
-                if (names.Length > 65536)
+                if (names.Length > RpfFormat.MaxNamesLength)
                 {
                     throw new InvalidOperationException($"The names table of '{archive.Name}' exceeds 64 KiB; "
                         + "the archive has too many distinct entry names. Split it into several archives.");
@@ -178,7 +178,7 @@ internal sealed partial class RpfWriter
             names.WriteByte(0);
         }
 
-        if (names.Length > 65536)
+        if (names.Length > RpfFormat.MaxNamesLength)
         {
             throw new InvalidOperationException($"The names table of '{archive.Name}' exceeds 64 KiB; "
                 + "the archive has too many distinct entry names. Split it into several archives.");
@@ -195,7 +195,7 @@ internal sealed partial class RpfWriter
         this.PadToBlock(archiveStart);
         // The limit 8388606 is one block lower than the resource limit, keeping the 24-bit block
         // field below the value of the resource marker bit.
-        uint blockOffset = this.GetBlockOffset(archiveStart, 8388606u, entry, archive);
+        uint blockOffset = this.GetBlockOffset(archiveStart, RpfFormat.MaxBinaryOffset, entry, archive);
 
         uint storedCompressed;
         uint storedSize;
@@ -301,7 +301,7 @@ internal sealed partial class RpfWriter
     private void WriteResource(RpfArchive archive, RpfResourceFileEntry entry, long archiveStart, uint nameOffset, Span<byte> record)
     {
         this.PadToBlock(archiveStart);
-        uint blockOffset = this.GetBlockOffset(archiveStart, 8388607u, entry, archive);
+        uint blockOffset = this.GetBlockOffset(archiveStart, RpfFormat.MaxResourceOffset, entry, archive);
 
         long size;
         uint systemFlags;
@@ -318,7 +318,7 @@ internal sealed partial class RpfWriter
             content.ReadExactly(head);
             // When the record cannot hold the size (0xFFFFFF and above), the real size goes into
             // the copied 16-byte header instead.
-            if (size >= 0xFFFFFF)
+            if (size >= RpfFormat.ResourceSizeMarker)
             {
                 RpfFormat.WriteLargeResourceSize(head, (uint)size);
             }
@@ -336,7 +336,7 @@ internal sealed partial class RpfWriter
             graphicsFlags = entry.StoredGraphicsFlags;
 
             archive.Source.ReadExactly(offset, head);
-            if (size >= 0xFFFFFF)
+            if (size >= RpfFormat.ResourceSizeMarker)
             {
                 RpfFormat.WriteLargeResourceSize(head, (uint)size);
             }
@@ -350,7 +350,7 @@ internal sealed partial class RpfWriter
 
         // The size saturates at 0xFFFFFF here; readers then take it from the resource header
         // written above.
-        uint small = (uint)Math.Min(size, 0xFFFFFF);
+        uint small = (uint)Math.Min(size, RpfFormat.ResourceSizeMarker);
         BinaryPrimitives.WriteUInt16LittleEndian(record, (ushort)nameOffset);
         record[2] = (byte)small;
         record[3] = (byte)(small >> 8);
@@ -381,7 +381,7 @@ internal sealed partial class RpfWriter
     {
         // Offsets count 512-byte blocks from the start of the archive that contains the entry, not
         // from the start of the output stream.
-        long blocks = (this._out.Position - archiveStart) / 512;
+        long blocks = (this._out.Position - archiveStart) / RpfFormat.BlockSize;
         if (blocks > max)
         {
             throw new InvalidOperationException(
