@@ -41,7 +41,7 @@ internal sealed class PendingContent
             this.SystemFlags = BinaryPrimitives.ReadUInt32LittleEndian(head[8..]);
             this.GraphicsFlags = BinaryPrimitives.ReadUInt32LittleEndian(head[12..]);
         }
-        else if (Gta4Resource.IsRsc5(head) && (BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) & 0xC0000000u) == 0xC0000000u)
+        else if (Gta4Resource.IsRsc5(head) && (BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) & Gta4Resource.RequiredFlags) == Gta4Resource.RequiredFlags)
         {
             // GTA IV resource: keep its type and flags.
             this.IsGta4Resource = true;

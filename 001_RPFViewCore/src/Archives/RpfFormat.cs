@@ -50,7 +50,7 @@ namespace RPFView.Core.Archives
         /// <summary>Writes the 16-byte header a file with the RSC7 signature must start with.</summary>
         public static void WriteRsc7Header(Span<byte> header, uint systemFlags, uint graphicsFlags)
         {
-            BinaryPrimitives.WriteUInt32LittleEndian(header, 0x37435352); // RSC7
+            BinaryPrimitives.WriteUInt32LittleEndian(header, RPFView.Core.Resources.ResourceFile.Rsc7Magic); // RSC7
             // The version word is derived from the flags, so callers cannot write a header whose
             // version disagrees with them.
             BinaryPrimitives.WriteUInt32LittleEndian(header[4..],
