@@ -9,7 +9,7 @@ namespace RPFView.Core.Indexing;
 ///
 /// Name-matching files on disk are emitted raw; every discovered archive is opened
 /// (nested archives recurse), so its stored files are also name-matched.
-/// <see cref="GameFile.Archive"/> equal to null marks a raw match.
+/// <see cref="GameFile.IsInArchive"/> equal to false marks a raw match.
 /// </summary>
 public static class GameFileScanner
 {
