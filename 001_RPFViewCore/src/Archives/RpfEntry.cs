@@ -193,7 +193,7 @@ namespace RPFView.Core.Archives
         /// <summary>Gets the expanded file payload size as exposed by the parsed entry.</summary>
         public abstract long Size { get; }
 
-        /// <summary>Gets whether the stored payload uses the game's AES encryption format.</summary>
+        /// <summary>Gets whether the stored payload is encrypted.</summary>
         public abstract bool IsEncrypted { get; }
 
         /// <summary>
@@ -259,7 +259,7 @@ namespace RPFView.Core.Archives
         /// <summary>Gets the expanded payload size in bytes.</summary>
         public override long Size => Pending is { } p ? p.Length : StoredUncompressedSize;
 
-        /// <summary>Gets whether the stored payload uses the game's AES encryption format.</summary>
+        /// <summary>Gets whether the stored payload is encrypted (AES in AES archives, NG otherwise).</summary>
         public override bool IsEncrypted => Pending is null && EncryptionFlag != 0;
 
         internal uint EncryptionFlag { get; }
