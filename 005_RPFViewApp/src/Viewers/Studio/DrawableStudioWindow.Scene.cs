@@ -37,19 +37,19 @@ public partial class DrawableStudioWindow
         }
         var meshes = new List<StudioMesh>(built.Meshes.Count);
         IReadOnlyList<ModelMaterial> materials = drawable.Materials;
-        foreach (BuiltMesh built3 in built.Meshes)
+        foreach (BuiltMesh builtMesh in built.Meshes)
         {
             // An out-of-range material index gives a null material, so that mesh never joins a
             // texture slot.
-            ModelMaterial? material = built3.MaterialIndex >= 0 && built3.MaterialIndex < materials.Count
-                ? materials[built3.MaterialIndex]
+            ModelMaterial? material = builtMesh.MaterialIndex >= 0 && builtMesh.MaterialIndex < materials.Count
+                ? materials[builtMesh.MaterialIndex]
                 : null;
-            var model = built3.Geometry is null
+            var model = builtMesh.Geometry is null
                 ? null
-                : new GeometryModel3D(built3.Geometry, NeutralMaterial) { BackMaterial = NeutralMaterial };
+                : new GeometryModel3D(builtMesh.Geometry, NeutralMaterial) { BackMaterial = NeutralMaterial };
             var mesh = new StudioMesh
             {
-                Mesh = built3,
+                Mesh = builtMesh,
                 Material = material,
                 Model = model,
                 Alpha = ModelTextureLoader.AlphaModeFor(material)

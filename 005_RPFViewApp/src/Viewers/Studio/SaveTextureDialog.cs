@@ -212,14 +212,14 @@ internal partial class SaveTextureDialog : Window, IComponentConnector
         // disable the box.
         bool smaller = originalW != _options.SourceWidth || originalH != _options.SourceHeight;
         bool helps = _options.SourceWidth > originalW || _options.SourceHeight > originalH;
-        string reference2 = ofVariation
+        string referenceName = ofVariation
             ? $"variation “{_options.ReplaceVariationLetter}”'s size"
             : "the original size";
         // Resizing up adds no detail; recommend it only for shrinking.
         ResizeCheck.IsChecked = smaller && helps;
         ResizeCheck.IsEnabled = smaller;
         ResizeCheck.Content = smaller
-            ? $"Resize to {reference2} ({StudioImaging.Size(originalW, originalH)})"
+            ? $"Resize to {referenceName} ({StudioImaging.Size(originalW, originalH)})"
             : ofVariation
                 ? $"Same size as variation “{_options.ReplaceVariationLetter}” ({StudioImaging.Size(originalW, originalH)})"
                 : $"Same size as the original ({StudioImaging.Size(originalW, originalH)})";

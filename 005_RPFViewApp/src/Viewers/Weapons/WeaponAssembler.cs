@@ -381,10 +381,10 @@ internal sealed class WeaponAssembler : IDisposable
 		{
 			return m;
 		}
-		var us = bone.LastIndexOf('_');
+		var underscore = bone.LastIndexOf('_');
 		// A trailing all-digit suffix is stripped: "bone_2" falls back to "bone". An empty suffix
 		// also passes, so "bone_" tries "bone", and a leading underscore is never stripped.
-		if (us > 0 && bone[(us + 1)..].All(char.IsAsciiDigit) && weapon.Bones.TryGetValue(bone[..us], out m))
+		if (underscore > 0 && bone[(underscore + 1)..].All(char.IsAsciiDigit) && weapon.Bones.TryGetValue(bone[..underscore], out m))
 		{
 			return m;
 		}

@@ -263,14 +263,14 @@ public sealed class StudioHarnessHost : IViewerHost, IDisposable
         // Forward slashes become backslashes and empty segments are dropped. E.g.
         // "C:/mods/a.rpf/x/y.ytd" gives ("C:\mods\a.rpf", "x\y.ytd").
         var parts = virtualPath.Replace('/', '\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
-        var so = "";
+        var prefix = "";
         for (var i = 0; i < parts.Length; i++)
         {
             // A bare drive gets a backslash, because Path.Combine("C:", "x") gives the
             // drive-relative "C:x".
-            so = i == 0 ? parts[0] + (parts[0].EndsWith(':') ? "\\" : "") : Path.Combine(so, parts[i]);
-            if (so.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase) && File.Exists(so))
-                return (so, string.Join('\\', parts.Skip(i + 1)));
+            prefix = i == 0 ? parts[0] + (parts[0].EndsWith(':') ? "\\" : "") : Path.Combine(prefix, parts[i]);
+            if (prefix.EndsWith(".rpf", StringComparison.OrdinalIgnoreCase) && File.Exists(prefix))
+                return (prefix, string.Join('\\', parts.Skip(i + 1)));
         }
         return (null, "");
     }
