@@ -177,7 +177,7 @@ internal static class TextureImaging
         if (bgra.Length != (long)width * height * 4)
         {
             throw new InvalidOperationException(
-                string.Create(CultureInfo.InvariantCulture, $"The decoder returned {(long)bgra.Length:N0} bytes for a {width}x{height} image (expected {(long)width * height * 4:N0})."));
+                string.Create(CultureInfo.InvariantCulture, $"The decoder returned {bgra.Length:N0} bytes for a {width}x{height} image (expected {(long)width * height * 4:N0})."));
         }
 
         return new DecodedImage(bgra, width, height, level, stretched);

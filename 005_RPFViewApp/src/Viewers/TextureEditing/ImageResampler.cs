@@ -23,7 +23,7 @@ internal static class ImageResampler
         if (newWidth <= 0 || newHeight <= 0 || newWidth > MaxDimension || newHeight > MaxDimension)
             throw new ArgumentException($"Invalid target size {newWidth}×{newHeight}.");
         // The size product is computed in long so it cannot wrap before the comparison.
-        if ((long)bgra.Length != (long)width * height * 4)
+        if (bgra.Length != (long)width * height * 4)
             throw new ArgumentException($"The pixel buffer has {bgra.Length:N0} bytes; {width}×{height} needs {(long)width * height * 4:N0}.");
 
         // When the size is unchanged, the caller gets its own array back, not a copy.
