@@ -5,7 +5,7 @@ using RPFView.Textures;
 namespace RPFView.App.Viewers
 {
     /// <summary>
-    /// Background decoder feeding TextureWindow list thumbnails, using at most two workers.
+    /// Background decoder feeding TextureViewer list thumbnails, using at most two workers.
     /// Pending requests are decoded newest-first, so the rows that most recently asked for
     /// a thumbnail (the ones on screen) are served before older ones.
     /// </summary>

@@ -6,7 +6,7 @@ using HelixToolkit.Wpf;
 namespace RPFView.App.Viewers;
 
 /// <summary>
-/// Shared viewport camera pivot behavior for HelixViewer3D-derived viewers. When a click lands
+/// Shared viewport camera pivot behavior for HelixViewport3D-based viewers. When a click lands
 /// on one of the given models, rotate and zoom start around the point under the cursor.
 /// Rotation is anchored on the model center only while the camera is not zoomed in, so
 /// zoomed-out orbits stay stable.
