@@ -206,19 +206,19 @@ internal partial class SaveTextureDialog : Window, IComponentConnector
         }
 
         ResizeCheck.Visibility = Visibility.Visible;
-        // "smaller" is true whenever the sizes differ, in either direction; "helps" is true only
+        // "differs" is true whenever the sizes differ, in either direction; "helps" is true only
         // when the source is larger in some dimension. Source 2048×2048 with reference 1024×1024
         // is ticked; source 512×512 with reference 1024×1024 is enabled but unticked; equal sizes
         // disable the box.
-        bool smaller = originalW != _options.SourceWidth || originalH != _options.SourceHeight;
+        bool differs = originalW != _options.SourceWidth || originalH != _options.SourceHeight;
         bool helps = _options.SourceWidth > originalW || _options.SourceHeight > originalH;
         string referenceName = ofVariation
             ? $"variation “{_options.ReplaceVariationLetter}”'s size"
             : "the original size";
         // Resizing up adds no detail; recommend it only for shrinking.
-        ResizeCheck.IsChecked = smaller && helps;
-        ResizeCheck.IsEnabled = smaller;
-        ResizeCheck.Content = smaller
+        ResizeCheck.IsChecked = differs && helps;
+        ResizeCheck.IsEnabled = differs;
+        ResizeCheck.Content = differs
             ? $"Resize to {referenceName} ({StudioImaging.Size(originalW, originalH)})"
             : ofVariation
                 ? $"Same size as variation “{_options.ReplaceVariationLetter}” ({StudioImaging.Size(originalW, originalH)})"

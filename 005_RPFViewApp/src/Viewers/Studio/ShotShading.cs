@@ -64,17 +64,17 @@ internal static class ShotShading
             diffuseBgra = (byte[])diffuseBgra.Clone();
             ApplyRelief(diffuseBgra, diffuse.Width, diffuse.Height, normal, ClothingRelief);
         }
-        var diffuseBrush = ModelTextureLoader.CreateImageMaterial(diffuseBgra, diffuse.Width, diffuse.Height, alpha, normal == null);
+        var diffuseMaterial = ModelTextureLoader.CreateImageMaterial(diffuseBgra, diffuse.Width, diffuse.Height, alpha, normal == null);
         // A dull map adds no highlight at all, rather than a faint one.
         if (specular == null || IsDull(specular))
         {
-            return diffuseBrush;
+            return diffuseMaterial;
         }
         // Gloss 0.5 gives 8 + 0.5 × 32 = 24.
         var power = alpha == TextureAlphaMode.Blend
             ? GlassPower
             : ClothingMinPower + Gloss(specular) * (ClothingMaxPower - ClothingMinPower);
-        return WithSpecular(diffuseBrush, SpecularBrush(specular, 0, ClothingSpecularLevel), power);
+        return WithSpecular(diffuseMaterial, SpecularBrush(specular, 0, ClothingSpecularLevel), power);
     }
 
     /// <summary>
