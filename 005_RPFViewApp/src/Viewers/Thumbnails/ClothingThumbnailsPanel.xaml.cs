@@ -233,11 +233,11 @@ internal partial class ClothingThumbnailsPanel : UserControl, IThemeAwareViewer
 
         // The pattern follows the choice without making the user pick it again each time:
         // kind to kind, but a pattern a user typed and reloads still returns.
-        var isPreset = PresetOf(PatternBox.Text.Trim());
+        var boxPreset = PresetOf(PatternBox.Text.Trim());
         // A preset left in the box is replaced when the new catalog cannot fill it: game numbers
         // without a merged catalog, or a FiveM preset where fiveM is false.
-        var stale = isPreset is not null && (isPreset.NeedsGameNumbers && !catalog.IsMerged
-            || (isPreset.IsFiveM && !fiveM));
+        var stale = boxPreset is not null && (boxPreset.NeedsGameNumbers && !catalog.IsMerged
+            || (boxPreset.IsFiveM && !fiveM));
         // Same rule as the folder: only the panel's own last pattern, or a stale preset, is
         // replaced.
         if (_autoPattern is null || PatternBox.Text == _autoPattern || stale) PatternBox.Text = pattern;
