@@ -61,7 +61,7 @@ public partial class DrawableStudioWindow : Window, IThemeAwareViewer
     /// newer scan supersedes it), so its opener/textures stop with it instead of racing the
     /// ones the built model holds.</summary>
     private CancellationTokenSource? _busyCts;
-    /// <summary>Host saves run on the task pool (<see cref="TextureEditing.BuildImageAsync"/>),
+    /// <summary>Host saves run on the task pool (<see cref="PrepareSaveDataAsync"/>),
     /// so they are awaited rather than undone synchronously; one in flight keeps the buttons
     /// off and stands the busy overlay up, so a slow encode cannot queue a second save.</summary>
     private int _hostSaves;
