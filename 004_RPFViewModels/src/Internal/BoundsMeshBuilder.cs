@@ -82,7 +82,7 @@ internal sealed class BoundsMeshBuilder
         // Round shapes use material -1, which gives the grey "shape" material whatever their real
         // surface is.
         var mesh = MeshFor(part, -1);
-        var rows = new List<(int Sign, float HalfTo)>();
+        var rows = new List<(int Ring, float HalfTo)>();
         // The rings run from the upper pole to the equator, lifted by
         // halfLength. They then run from the equator to the lower pole,
         // lowered by it.
@@ -94,16 +94,16 @@ internal sealed class BoundsMeshBuilder
         {
             // For a sphere, the doubled equator rows coincide, and a band between them would have
             // zero height.
-            if (rows[h].Sign == rows[h + 1].Sign && halfLength == 0) continue; // the equator
+            if (rows[h].Ring == rows[h + 1].Ring && halfLength == 0) continue; // the equator
             for (int k = 0; k < SphereSegments; k++)
             {
                 // At the poles, two corners coincide, so each pole quad becomes a degenerate
                 // triangle plus a real one.
                 mesh.AddSmoothFace(
-                    [(SpherePoint(rows[h].Sign, k), rows[h].HalfTo),
-                     (SpherePoint(rows[h].Sign, k + 1), rows[h].HalfTo),
-                     (SpherePoint(rows[h + 1].Sign, k + 1), rows[h + 1].HalfTo),
-                     (SpherePoint(rows[h + 1].Sign, k), rows[h + 1].HalfTo)],
+                    [(SpherePoint(rows[h].Ring, k), rows[h].HalfTo),
+                     (SpherePoint(rows[h].Ring, k + 1), rows[h].HalfTo),
+                     (SpherePoint(rows[h + 1].Ring, k + 1), rows[h + 1].HalfTo),
+                     (SpherePoint(rows[h + 1].Ring, k), rows[h + 1].HalfTo)],
                     center, radius, transform);
             }
         }

@@ -116,7 +116,7 @@ internal static class Gta4BoundsReader {
     private static void AddPolygons(ParseContext ctx, ulong bound, Matrix4x4 transform, BoundsMeshBuilder builder,
         string name, bool hasMaterials) {
         ResourceReader reader = ctx.Reader;
-        uint oct = reader.ReadUInt32(bound + 140);
+        uint polygonArray = reader.ReadUInt32(bound + 140);
         Vector3 quantum = reader.ReadVector3(bound + 144);
         Vector3 center = reader.ReadVector3(bound + 160);
         uint vertexData = reader.ReadUInt32(bound + 176);
@@ -128,7 +128,7 @@ internal static class Gta4BoundsReader {
         int materialCount = materialData == 0 ? 0 : reader.ReadInt32(bound + 216);
         // Shapes with no vertices, no polygons or a null data pointer add nothing and raise no
         // warning.
-        if (vertexCount <= 0 || polyCount <= 0 || vertexData == 0 || oct == 0) {
+        if (vertexCount <= 0 || polyCount <= 0 || vertexData == 0 || polygonArray == 0) {
             return;
         }
         // The checked multiplication throws on overflow instead of asking for a wrapped, too-short
@@ -145,7 +145,7 @@ internal static class Gta4BoundsReader {
             vertices[i] = Vector3.Transform(coded * quantum + center, transform);
         }
         uint[] polyMaterials = materialCount > 0 ? reader.ReadUInt32Array(materialData, materialCount) : Array.Empty<uint>();
-        ReadOnlySpan<byte> octants = reader.GetSpan(oct, checked(polyCount * 32));
+        ReadOnlySpan<byte> polygons = reader.GetSpan(polygonArray, checked(polyCount * 32));
         // Normals use the transform without its translation row, so moving a child shape does not
         // tilt its face normals.
         Matrix4x4 normalTransform = transform;
@@ -154,7 +154,7 @@ internal static class Gta4BoundsReader {
         normalTransform.M43 = 0;
         int invalid = 0;
         for (int i = 0; i < polyCount; i++) {
-            ReadOnlySpan<byte> poly = octants.Slice(i * 32, 32);
+            ReadOnlySpan<byte> poly = polygons.Slice(i * 32, 32);
             Vector3 normal = Vector3.Normalize(Vector3.TransformNormal(new Vector3(
                 BitConverter.ToSingle(poly), BitConverter.ToSingle(poly[4..]), BitConverter.ToSingle(poly[8..])),
                 normalTransform));

@@ -201,24 +201,24 @@ internal static class Gta5BoundsReader
 
     /// <summary>
     /// The four points are box corners. The axis vectors below are half their sums and differences,
-    /// so the six faces are centre ± out2, ± u and ± v.
+    /// so the six faces are centre ± w, ± u and ± v.
     /// </summary>
     private static void AddBox(BoundsMesh mesh, Vector3 pW, Vector3 pU, Vector3 pV, Vector3 pO)
     {
         // Center and half-axes from the four corners; v is flipped so the axes are right-handed.
-        var center = (pW + pU + pV + pO) / 4; var out2 = (pW + pU - pV - pO) / 4;
+        var center = (pW + pU + pV + pO) / 4; var w = (pW + pU - pV - pO) / 4;
         var u = (pW - pU + pV - pO) / 4; var v = (pW - pU - pV + pO) / 4;
-        // If out2, u and v form a left-handed set, v is flipped. The face calls below rely on a
+        // If w, u and v form a left-handed set, v is flipped. The face calls below rely on a
         // right-handed set so that Cross(u, v) in AddBoxFace points outward.
-        if (Vector3.Dot(Vector3.Cross(out2, u), v) < 0) v = -v;
-        AddBoxFace(mesh, center, out2, u, v);
+        if (Vector3.Dot(Vector3.Cross(w, u), v) < 0) v = -v;
+        AddBoxFace(mesh, center, w, u, v);
         // Each face passes its two in-plane axes in the order whose cross product equals the face
         // direction. Swapping them would flip the face's normal and winding.
-        AddBoxFace(mesh, center, -out2, v, u);
-        AddBoxFace(mesh, center, u, v, out2);
-        AddBoxFace(mesh, center, -u, out2, v);
-        AddBoxFace(mesh, center, v, out2, u);
-        AddBoxFace(mesh, center, -v, u, out2);
+        AddBoxFace(mesh, center, -w, v, u);
+        AddBoxFace(mesh, center, u, v, w);
+        AddBoxFace(mesh, center, -u, w, v);
+        AddBoxFace(mesh, center, v, w, u);
+        AddBoxFace(mesh, center, -v, u, w);
     }
 
     private static void AddBoxFace(BoundsMesh mesh, Vector3 center, Vector3 @out, Vector3 u, Vector3 v)
