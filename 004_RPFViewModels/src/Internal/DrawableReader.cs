@@ -189,9 +189,9 @@ internal static class DrawableReader
         ulong indexPointer = reader.ReadUInt64(mp + 32);
         // The packed word sits at a different offset for RDR2. Its second byte flags skinning and
         // its top byte holds the bone index.
-        uint lodBytePacked = reader.ReadUInt32(mp + (ulong)(ctx.Rdr2 ? 48 : 40));
-        bool hasSkin = ((lodBytePacked >> 8) & 0xFF) != 0;
-        int boneIndex = (int)(lodBytePacked >> 24);
+        uint skeletonBinding = reader.ReadUInt32(mp + (ulong)(ctx.Rdr2 ? 48 : 40));
+        bool hasSkin = ((skeletonBinding >> 8) & 0xFF) != 0;
+        int boneIndex = (int)(skeletonBinding >> 24);
         if (geometryCount == 0 || geometryPointer == 0)
         {
             return;
@@ -279,13 +279,13 @@ internal static class DrawableReader
         }
 
         ushort stride;
-        ulong indexDataPtr, declPointer, indexElements;
+        ulong vertexBytesPtr, declPointer, indexElements;
         long vertexCount;
         if (ctx.Gen9)
         {
             vertexCount = reader.ReadUInt32(vertexDataPtr + 8);
             stride = reader.ReadUInt16(vertexDataPtr + 12);
-            indexDataPtr = reader.ReadUInt64(vertexDataPtr + 24);
+            vertexBytesPtr = reader.ReadUInt64(vertexDataPtr + 24);
             declPointer = reader.ReadUInt64(vertexDataPtr + 56);
             indexElements = reader.ReadUInt64(indexInfoPtr + 24);
             int indexSize = reader.ReadUInt16(indexInfoPtr + 12);
@@ -300,13 +300,13 @@ internal static class DrawableReader
         else
         {
             stride = reader.ReadUInt16(vertexDataPtr + 8);
-            indexDataPtr = reader.ReadUInt64(vertexDataPtr + 16);
+            vertexBytesPtr = reader.ReadUInt64(vertexDataPtr + 16);
             vertexCount = reader.ReadUInt32(vertexDataPtr + 24);
-            if (indexDataPtr == 0)
+            if (vertexBytesPtr == 0)
             {
                 // If the first slot is empty, the vertex data pointer is taken from the second
                 // slot.
-                indexDataPtr = reader.ReadUInt64(vertexDataPtr + 32);
+                vertexBytesPtr = reader.ReadUInt64(vertexDataPtr + 32);
             }
 
             declPointer = reader.ReadUInt64(vertexDataPtr + 48);
@@ -317,9 +317,9 @@ internal static class DrawableReader
         // itself; these fill any gaps left by the vertex buffer.
         if (!ctx.Rdr2)
         {
-            if (indexDataPtr == 0)
+            if (vertexBytesPtr == 0)
             {
-                indexDataPtr = reader.ReadUInt64(gp + 120);
+                vertexBytesPtr = reader.ReadUInt64(gp + 120);
             }
 
             if (vertexCount == 0)
@@ -333,7 +333,7 @@ internal static class DrawableReader
             }
         }
 
-        if (vertexCount == 0 || indexDataPtr == 0 || declPointer == 0)
+        if (vertexCount == 0 || vertexBytesPtr == 0 || declPointer == 0)
         {
             return null;
         }
@@ -373,9 +373,9 @@ internal static class DrawableReader
                 "Unsupported vertex declaration (" + layoutDescription + ").");
         }
         int vcount = checked((int)vertexCount);
-        // Despite its name, indexDataPtr points at the vertex bytes here; the indices are read
+        // vertexBytesPtr points at the vertex bytes; the indices are read
         // from indexElements. The checked multiply turns an overflowing size into an exception.
-        ReadOnlySpan<byte> vertexBytes = reader.GetSpan(indexDataPtr, checked(vcount * stride));
+        ReadOnlySpan<byte> vertexBytes = reader.GetSpan(vertexBytesPtr, checked(vcount * stride));
 
         int indexCount = checked((int)reader.ReadUInt32(indexInfoPtr + 8));
         // A trailing partial triangle is trimmed, e.g. 100 indices become 99.

@@ -343,8 +343,8 @@ internal static class FragmentReader
             // This is the ground height under the source wheel: its bone height minus the tyre
             // radius. For example, a source bone at Z = 0.4 with radius 0.35 gives 0.05. A target
             // bone at Z = 0.5 then gives a scale of (0.5 - 0.05) / 0.35, about 1.29.
-            var srcRadius = src.Z - radius;
-            var scale = (dst.Translation.Z - srcRadius) / radius;
+            var groundHeight = src.Z - radius;
+            var scale = (dst.Translation.Z - groundHeight) / radius;
             // Scaling is applied only for finite factors between 0.5 and 2.5 that differ from 1 by
             // more than 2%. Outside that band the borrowed wheel keeps its own size.
             if (float.IsFinite(scale) && scale > 0.5f && scale < 2.5f && MathF.Abs(scale - 1) > 0.02f)

@@ -43,7 +43,7 @@ internal static class GlbWriter
         // Materials used by at least one mesh, with their diffuse textures re-encoded as PNG.
         var usedMaterials = meshes.Select(m => m.MaterialIndex).Distinct()
             .Where(i => i >= 0 && i < drawable.Materials.Count).Order().ToList();
-        var imageIndex = new Dictionary<int, int>();                      // material -> image
+        var materialSlot = new Dictionary<int, int>();                    // material -> slot
         var images = new List<(string Name, int View)>();                 // shared textures
         var imageForTexture = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var materialImages = new List<int?>();
@@ -69,7 +69,7 @@ internal static class GlbWriter
             // The value stored here is the material's slot in the glTF "materials" array, not an
             // image index. Slots follow the ascending order of usedMaterials, and materialImages
             // is kept parallel to it by slot.
-            imageIndex[materialIndex] = materialImages.Count;
+            materialSlot[materialIndex] = materialImages.Count;
             materialImages.Add(image);
         }
 
@@ -140,7 +140,7 @@ internal static class GlbWriter
 
             // A mesh whose material index is negative or out of range has no slot, so its
             // primitive is written without a material.
-            var material = imageIndex.TryGetValue(mesh.MaterialIndex, out var m) ? (int?)m : null;
+            var material = materialSlot.TryGetValue(mesh.MaterialIndex, out var m) ? (int?)m : null;
             primitives.Add(new Primitive(mesh.Name, positionAccessor, normal, texCoord, color, indexAccessor, material));
         }
 

@@ -183,7 +183,7 @@ internal static class Gta4ModelReader
 
         var seen = new HashSet<uint> { mainPtr }; // tyres share one model across children
         var parsed = new List<(int Bone, Parts Parts)>();
-        var chassis = new List<int>();
+        var bareWheels = new List<int>();
 
         for (int i = 0; i < childPtrs.Length; i++)
         {
@@ -213,7 +213,7 @@ internal static class Gta4ModelReader
             {
                 // A wheel bone whose child has no geometry of its own (missing, failed or already
                 // seen) is remembered so a parsed wheel can be copied onto it below.
-                if (isWheel) chassis.Add(boneIndex);
+                if (isWheel) bareWheels.Add(boneIndex);
                 continue;
             }
 
@@ -234,7 +234,7 @@ internal static class Gta4ModelReader
         if (parsed.Count == 0) return;
         var sourceIndices = new HashSet<int>(parsed.Select(w => w.Bone));
         var sourceNames = parsed.Select(w => main.Bones[w.Bone].Name).ToList();
-        foreach (int bone in chassis)
+        foreach (int bone in bareWheels)
         {
             // Add fails for bones that already carry their own wheel or were filled earlier, so
             // each bone gets at most one wheel.

@@ -70,18 +70,18 @@ internal static class ShaderGroupReader
 		var reader = ctx.Reader;
 		uint effectHash;
 		byte bucket;
-		List<(uint Hash, string Name)> params_;
+		List<(uint Hash, string Name)> parameters;
 		if (ctx.Gen9)
 		{
 			effectHash = reader.ReadUInt32(shaderPtr);
 			bucket = reader.ReadByte(shaderPtr + 57);
-			params_ = ReadGen9TextureParameters(ctx, shaderPtr);
+			parameters = ReadGen9TextureParameters(ctx, shaderPtr);
 		}
 		else
 		{
 			effectHash = reader.ReadUInt32(shaderPtr + 8);
 			bucket = reader.ReadByte(shaderPtr + 17);
-			params_ = ReadTextureParameters(ctx, shaderPtr);
+			parameters = ReadTextureParameters(ctx, shaderPtr);
 		}
 
 		var texParams = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -89,7 +89,7 @@ internal static class ShaderGroupReader
 		// A lower rank means an earlier entry in DiffuseFallbacks, which takes precedence.
 		var fallbackRank = int.MaxValue;
 
-		foreach (var (hash, name) in params_)
+		foreach (var (hash, name) in parameters)
 		{
 			var key = HashNames.Shared.Resolve(hash);
 

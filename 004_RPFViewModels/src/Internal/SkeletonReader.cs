@@ -63,7 +63,7 @@ internal static class SkeletonReader
 			var scale = reader.ReadVector3(bonePtr + 32);
 			var parentLegacy = reader.ReadInt16(bonePtr + (ulong)(rdr2 ? 70 : 50));
 			var namePtr = reader.ReadUInt64(bonePtr + (ulong)(rdr2 ? 48 : 56));
-			var index = reader.ReadUInt16(bonePtr + (ulong)(rdr2 ? 74 : 68));
+			var tag = reader.ReadUInt16(bonePtr + (ulong)(rdr2 ? 74 : 68));
 
 			var parent = parentIndices is not null ? parentIndices[i] : parentLegacy;
 			// Self-parents and out-of-range parents become roots; longer cycles are handled in
@@ -107,7 +107,7 @@ internal static class SkeletonReader
 				Name = name ?? $"bone_{i}",
 				Index = i,
 				ParentIndex = parent,
-				Tag = index,
+				Tag = tag,
 				Translation = translation,
 				Rotation = q,
 				Scale = scale
