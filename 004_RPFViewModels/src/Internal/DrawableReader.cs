@@ -120,7 +120,7 @@ internal static class DrawableReader
         ];
         HashSet<ulong> seenModels = [];
 
-        for (int lod = 0; lod < 4; lod++)
+        for (int lod = 0; lod < DrawableHeader.LodCount; lod++)
         {
             lods[lod] = [];
             // Models are deduplicated per LOD only, so the same model pointer in two LODs is read
@@ -343,12 +343,12 @@ internal static class DrawableReader
         if (ctx.Rdr2)
         {
             // The RDR2 layout takes the vertex count as well, unlike the other two formats.
-            layout = VertexLayout.CreateRdr2(reader.GetSpan(declPointer, 320), checked((int)vertexCount));
+            layout = VertexLayout.CreateRdr2(reader.GetSpan(declPointer, VertexLayout.Gen9DeclarationSize), checked((int)vertexCount));
             layoutDescription = $"RDR2 declaration, stride {stride}";
         }
         else if (ctx.Gen9)
         {
-            layout = VertexLayout.CreateGen9(reader.GetSpan(declPointer, 320));
+            layout = VertexLayout.CreateGen9(reader.GetSpan(declPointer, VertexLayout.Gen9DeclarationSize));
             layoutDescription = $"gen9 declaration, stride {stride}";
         }
         else

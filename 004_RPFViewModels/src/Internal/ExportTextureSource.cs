@@ -102,7 +102,7 @@ internal sealed class ExportTextureSource
         ReadOnlySpan<byte> controlBytes = TextureDecoder.DecodeToBgra(control);
         ReadOnlySpan<byte> sourceBytes = TextureDecoder.DecodeToBgra(source);
         // A null result falls back to the plain control-map PNG in GetPng.
-        byte[] tinted = VehicleTint.Apply(controlBytes, sourceBytes, source.Width, source.Height, 76);
+        byte[] tinted = VehicleTint.Apply(controlBytes, sourceBytes, source.Width, source.Height, VehicleTint.DefaultRow);
         return tinted is null ? null : PngWriter.EncodeBgra(tinted, control.Width, control.Height);
     }
 

@@ -76,7 +76,7 @@ internal static class FragmentReader
         var (materialOffset, mergedMaterials) = AppendMaterials(ctx, header, main);
 
         var lods = DrawableReader.ReadLods(ctx, header, main.Skeleton, mergedMaterials, null, main.Geometries, materialOffset, namePrefix);
-        for (var level = 0; level < 4; level++) main.LodMeshes[level].AddRange(lods[level]);
+        for (var level = 0; level < DrawableHeader.LodCount; level++) main.LodMeshes[level].AddRange(lods[level]);
     }
 
     /// <summary>
@@ -295,14 +295,14 @@ internal static class FragmentReader
             // Children on the root bone or without a bone are merged into the main drawable as they are.
             var lods = DrawableReader.ReadLods(ctx, header, skeleton, mergedMaterials, null,
                 main.Geometries, materialOffset, null);
-            for (var level = 0; level < 4; level++) main.LodMeshes[level].AddRange(lods[level]);
+            for (var level = 0; level < DrawableHeader.LodCount; level++) main.LodMeshes[level].AddRange(lods[level]);
         }
         return child;
     }
 
     private static void AppendPlaced(ParsedDrawable main, List<ModelMesh>[] localLods, Matrix4x4 placement, string boneName)
     {
-        for (var level = 0; level < 4; level++)
+        for (var level = 0; level < DrawableHeader.LodCount; level++)
         {
             foreach (var mesh in localLods[level])
                 main.LodMeshes[level].Add(DrawableReader.TransformMesh(mesh, placement, $"{boneName}_{mesh.Name}"));

@@ -48,7 +48,7 @@ internal static class Gta4ModelReader
 
         parts.Bones.AddRange(ReadSkeleton(ctx, r.ReadUInt32(p + 0x0C)));
 
-        for (int lod = 0; lod < 4; lod++)
+        for (int lod = 0; lod < DrawableHeader.LodCount; lod++)
         {
             parts.Distances[lod] = r.ReadSingle(p + 0x50 + (ulong)lod * 4);
             uint list = r.ReadUInt32(p + 0x40 + (ulong)lod * 4);
@@ -102,7 +102,7 @@ internal static class Gta4ModelReader
         };
         drawable.Materials.AddRange(parts.Materials);
         drawable.Bones.AddRange(parts.Bones);
-        for (int lod = 0; lod < 4; lod++)
+        for (int lod = 0; lod < DrawableHeader.LodCount; lod++)
         {
             // Empty detail levels are left out, so the output lists only levels that have meshes.
             if (parts.Lods[lod].Count == 0) continue;
@@ -250,7 +250,7 @@ internal static class Gta4ModelReader
 
     private static void Place(Parts main, Parts child, Matrix4x4 placement, string name)
     {
-        for (int lod = 0; lod < 4; lod++)
+        for (int lod = 0; lod < DrawableHeader.LodCount; lod++)
             foreach (var mesh in child.Lods[lod])
                 main.Lods[lod].Add(placement.IsIdentity ? mesh : DrawableReader.TransformMesh(mesh, placement, name + "_" + mesh.Name));
     }
@@ -421,8 +421,8 @@ internal static class Gta4ModelReader
         // Order sets precedence: a name containing both "decal" and "alpha" goes to bucket 2.
         if (shader.Contains("decal", StringComparison.OrdinalIgnoreCase)) return 2;
         if (shader.Contains("cutout", StringComparison.OrdinalIgnoreCase)) return 3;
-        if (shader.Contains("alpha", StringComparison.OrdinalIgnoreCase) || shader.Contains("glass", StringComparison.OrdinalIgnoreCase)) return 1;
-        return 0;
+        if (shader.Contains("alpha", StringComparison.OrdinalIgnoreCase) || shader.Contains("glass", StringComparison.OrdinalIgnoreCase)) return RenderBucketKind.Alpha;
+        return RenderBucketKind.Opaque;
     }
 
     // ---- Skeleton (224-byte bones) -----------------------------------------
@@ -441,13 +441,13 @@ internal static class Gta4ModelReader
 
             for (int i = 0; i < count; i++)
             {
-                ulong b = data + (ulong)i * 0xE0;
+                ulong b = data + (ulong)i * BoneSize;
                 uint parentOffset = r.ReadUInt32(b + 0x10);
                 // A parent is accepted only when its pointer lands exactly on a bone record inside
                 // this array; any other pointer, including one into the middle of a record, makes
                 // the bone a root (-1).
-                int parent = parentOffset >= data && (parentOffset - data) % 0xE0 == 0
-                    && (parentOffset - data) / 0xE0 < (uint)count ? (int)((parentOffset - data) / 0xE0) : -1;
+                int parent = parentOffset >= data && (parentOffset - data) % BoneSize == 0
+                    && (parentOffset - data) / BoneSize < (uint)count ? (int)((parentOffset - data) / BoneSize) : -1;
                 var rotation = new Quaternion(r.ReadSingle(b + 0x40), r.ReadSingle(b + 0x44),
                     r.ReadSingle(b + 0x48), r.ReadSingle(b + 0x4C));
                 bones.Add(new ModelBone
