@@ -299,7 +299,7 @@ public sealed partial class CliApp
               + (failed.Count > 0 ? $" {failed.Count} failed." : "");
         WriteSummary(game, index, "export-textures", summary,
                      new JsonRecord("summary").Add("files", files.Count).Add("textures", textures)
-                                              .Add("exported", _options.ListOnly ? null : (object)written.Count)
+                                              .Add("exported", _options.ListOnly ? null : written.Count)
                                               .Add("skipped", skipped.Count).Add("failed", failed.Count).Add("output", output));
         return failed.Count == 0 && !AllArchivesFailed(index) ? ExitOk : ExitFailed;
     }

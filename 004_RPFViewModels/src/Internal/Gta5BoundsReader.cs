@@ -106,9 +106,9 @@ internal static class Gta5BoundsReader
         // An empty or null vertex or polygon array ends this part silently, with no warning.
         if (vertexCount <= 0 || polygonCount <= 0 || vertexArray == 0 || polygonArray == 0) return;
 
-        // Each vertex is three little-endian int16 values, 6 bytes in all. The checked cast throws
+        // Each vertex is three little-endian int16 values, 6 bytes in all. The checked product throws
         // instead of wrapping for very large counts.
-        var vertexData = reader.GetSpan(vertexArray, checked((int)vertexCount * 6));
+        var vertexData = reader.GetSpan(vertexArray, checked(vertexCount * 6));
         var positions = new Vector3[vertexCount];
         for (var i = 0; i < vertexCount; i++)
         {
