@@ -7,7 +7,7 @@ namespace RPFView.Models;
 /// </summary>
 public sealed class ModelLod
 {
-    /// <summary>Level name (high, medium, low, vlow).</summary>
+    /// <summary>Level name (High, Medium, Low, VeryLow, or Collision for bounds).</summary>
     public required string Name { get; init; }
 
     /// <summary>Distance at which this level is used, as stored in the model.</summary>

@@ -319,8 +319,8 @@ internal sealed class VertexLayout
     }
 
     /// <summary>
-    /// These pairs map declaration slots to semantics. Both CreateGen9 and CreateRdr2 read only
-    /// these slots.
+    /// These pairs map declaration slots to semantics. Both CreateGen9 and CreateRdr2 take semantics
+    /// only from these slots.
     /// </summary>
     private static readonly (int Slot, VertexSemantic Semantic)[] Gen9Slots =
     [
