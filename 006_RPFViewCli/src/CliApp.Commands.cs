@@ -216,7 +216,7 @@ public sealed partial class CliApp
         var ordered = matches.OrderBy(m => m.File.RelativePath, StringComparer.OrdinalIgnoreCase).ThenBy(m => m.Line).ToList();
         int limit = _options.Limit ?? int.MaxValue;
         // Number of distinct files with a match, for the summary.
-        int files1 = ordered.Select(m => m.File.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        int matchedFiles = ordered.Select(m => m.File.RelativePath).Distinct(StringComparer.OrdinalIgnoreCase).Count();
         int shown = 0;
         foreach (var (file, line, text) in ordered)
         {
@@ -234,13 +234,13 @@ public sealed partial class CliApp
             Problem($"Warning: the expression took too long on {timeouts} line(s); they were skipped.");
         if (noText > 0)
             Detail($"{noText} file(s) have no text and were skipped.");
-        string found1 = _options.FilesWithMatches ? $"{files1} file(s) match"
-                                                  : $"{ordered.Count} match(es) in {files1} file(s)";
-        string summary = found1 + (shown < ordered.Count ? $", {shown} shown (--limit)" : "")
+        string foundText = _options.FilesWithMatches ? $"{matchedFiles} file(s) match"
+                                                     : $"{ordered.Count} match(es) in {matchedFiles} file(s)";
+        string summary = foundText + (shown < ordered.Count ? $", {shown} shown (--limit)" : "")
                        + $"; {files.Count} file(s) searched in {timer.Elapsed.TotalSeconds:0.0} s."
                        + (failed.Count > 0 ? $" {failed.Count} could not be read." : "");
         WriteSummary(game, index, "grep", summary,
-                     new JsonRecord("summary").Add("matches", ordered.Count).Add("files", files1).Add("shown", shown)
+                     new JsonRecord("summary").Add("matches", ordered.Count).Add("files", matchedFiles).Add("shown", shown)
                                               .Add("searched", files.Count).Add("noText", noText).Add("failed", failed.Count));
         // Exit 0 even with unread files or no matches, as grep results are reported in the
         // summary.
