@@ -19,11 +19,10 @@ public static class Program
         Console.CancelKeyPress += cancelEvent;
         // Redirected output gets UTF-8 without a byte-order mark, so piped JSON does not start
         // with stray bytes. A terminal keeps Console.Out.
-        var rawOut = Console.IsOutputRedirected
+        using var output = Console.IsOutputRedirected
             ? new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false))
             { AutoFlush = false }
             : null;
-        using var output = rawOut;
         var app = new CliApp(output ?? Console.Out, Console.Error, !Console.IsErrorRedirected);
         try
         {
