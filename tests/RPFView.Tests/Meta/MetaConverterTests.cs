@@ -37,7 +37,7 @@ public class MetaConverterTests
         Assert.Contains("<empty />", xml);
         Assert.Contains("<pos x=\"1\" y=\"2\" z=\"3\" />", xml);
         Assert.Contains("<scale value=\"1.5\" />", xml);
-        Assert.Equal("text: a- - -b", System.Xml.Linq.XDocument.Parse(xml).Root!.Nodes().OfType<System.Xml.Linq.XComment>().Single().Value.Trim());
+        Assert.Contains("<!-- text: a- - -b -->", xml);
     }
 
     [Fact]
