@@ -60,7 +60,7 @@ public sealed partial record TextureMetadata
     public static TextureMetadata ForName(string name, bool isNormalMap = false) => new()
     {
         // An explicit normal-map request takes precedence over the name's own hint.
-        Usage = isNormalMap ? TextureUsage.Normal : InferUsage(name),
+        Usage = isNormalMap ? TextureUsage.Normal : InferUsage(Path.GetFileNameWithoutExtension(name)),
     };
 
     /// <summary>

@@ -59,6 +59,8 @@ public class TextureDictionaryTests
 
         Assert.Equal(bgra.Length, decoded.Length);
         Assert.True(bgra.Zip(decoded).Max(p => Math.Abs(p.First - p.Second)) <= 12);
+        // The usage comes from the name, whether or not it keeps its extension.
+        Assert.Equal(TextureUsage.Normal, Encode("rock_n.dds", 16, TextureFormat.DXT1).Metadata?.Usage);
     }
 
     [Fact]
